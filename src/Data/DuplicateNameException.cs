@@ -1,0 +1,15 @@
+/*
+ * CategoryRepository throws this when SQL Server rejects a name as a duplicate key.
+ */
+using System;
+
+namespace OBLEBEX.Data
+{
+    /// <summary>
+    /// A category or sub category name is already taken; the message is meant for the user.
+    /// </summary>
+    internal sealed class DuplicateNameException : Exception
+    {
+        public DuplicateNameException(string message) : base(message) { }
+    }
+}
