@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Globalization;
 using OBLEBEX.Documents;
-using OBLEBEX.Preferences;
 
 namespace OBLEBEX.Data
 {

@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
-using OBLEBEX.Preferences;
 
 namespace OBLEBEX.Data
 {

@@ -11,8 +11,6 @@
  */
 using System;
 using System.Windows.Forms;
-using OBLEBEX.Security;
-using OBLEBEX.Services;
 
 namespace OBLEBEX.Data
 {

@@ -80,12 +80,12 @@ namespace OBLEBEX.Data
             return new Field { Column = column, Label = label, Kind = FieldKind.Date, NewIsToday = newIsToday };
         }
 
-        public static Field DateTime(string column, string label, bool newIsToday = false)
+        public static Field DateTime(string column, string label, bool newIsToday = false, bool required = false)
         {
-            return new Field { Column = column, Label = label, Kind = FieldKind.DateTime, NewIsToday = newIsToday };
+            return new Field { Column = column, Label = label, Kind = FieldKind.DateTime, NewIsToday = newIsToday, Required = required };
         }
 
-        public static Field Decimal(string column, string label, byte precision, byte scale)
+        public static Field Decimal(string column, string label, byte precision = 18, byte scale = 2)
         {
             return new Field { Column = column, Label = label, Kind = FieldKind.Decimal, Precision = precision, Scale = scale };
         }
@@ -95,7 +95,7 @@ namespace OBLEBEX.Data
             return new Field { Column = column, Label = label, Kind = FieldKind.Integer, MinValue = minValue, MaxValue = maxValue };
         }
 
-        public static Field Bool(string column, string label, bool newValue)
+        public static Field Bool(string column, string label, bool newValue = false)
         {
             return new Field { Column = column, Label = label, Kind = FieldKind.Bool, NewValue = newValue };
         }

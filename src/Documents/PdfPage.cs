@@ -50,14 +50,14 @@ namespace OBLEBEX.Documents
                 N(rgb[0]), N(rgb[1]), N(rgb[2]), N(lineWidth), N(x1), N(height - y1), N(x2), N(height - y2));
         }
 
-        public void Text(string text, double x, double y, double size, bool isBold, Align align = Align.Left, double[] rgb = null)
+        public void Text(string text, double x, double y, double size, bool bold = false, Align align = Align.Left, double[] color = null)
         {
             if (string.IsNullOrEmpty(text)) return;
-            double w = Width(text, size, isBold);
+            double w = Width(text, size, bold);
             if (align == Align.Center) x -= w / 2; else if (align == Align.Right) x -= w;
-            rgb = rgb ?? Black;
+            color = color ?? Black;
             content.AppendFormat(CultureInfo.InvariantCulture, "BT {0} {1} {2} rg /{3} {4} Tf 1 0 0 1 {5} {6} Tm (",
-                N(rgb[0]), N(rgb[1]), N(rgb[2]), isBold ? "F2" : "F1", N(size), N(x), N(height - y));
+                N(color[0]), N(color[1]), N(color[2]), bold ? "F2" : "F1", N(size), N(x), N(height - y));
             foreach (byte b in WinAnsi.GetBytes(text))
             {
                 if (b == 40 || b == 41 || b == 92) content.Append('\\').Append((char)b);
@@ -81,27 +81,27 @@ namespace OBLEBEX.Documents
 
         /// <summary>Largest size, at most the given one and no smaller than about 6.5, at which the
         /// text fits the width.</summary>
-        public double FitSize(string text, double width, double size, bool isBold)
+        public double FitSize(string text, double width, double size, bool bold = false)
         {
-            while (size > 6.5 && Width(text, size, isBold) > width) size -= 0.25;
+            while (size > 6.5 && Width(text, size, bold) > width) size -= 0.25;
             return size;
         }
 
         /// <summary>Words wrapped to a width; a word wider than the width is broken up.</summary>
-        public List<string> Wrap(string text, double width, double size, bool isBold)
+        public List<string> Wrap(string text, double width, double size, bool bold = false)
         {
             var lines = new List<string>();
             var line = "";
             foreach (var word in (text ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 var trial = line.Length == 0 ? word : line + " " + word;
-                if (Width(trial, size, isBold) <= width) { line = trial; continue; }
+                if (Width(trial, size, bold) <= width) { line = trial; continue; }
                 if (line.Length > 0) lines.Add(line);
                 line = word;
-                while (Width(line, size, isBold) > width && line.Length > 1)
+                while (Width(line, size, bold) > width && line.Length > 1)
                 {
                     int cut = line.Length - 1;
-                    while (cut > 1 && Width(line.Substring(0, cut), size, isBold) > width) cut--;
+                    while (cut > 1 && Width(line.Substring(0, cut), size, bold) > width) cut--;
                     lines.Add(line.Substring(0, cut));
                     line = line.Substring(cut);
                 }
