@@ -8,6 +8,7 @@ namespace OBLEBEX.Data
     /// <summary>
     /// A category or sub category name is already taken; the message is meant for the user.
     /// </summary>
+    [Serializable]
     internal sealed class DuplicateNameException : Exception
     {
         public DuplicateNameException(string message) : base(message) { }

@@ -147,6 +147,7 @@ namespace OBLEBEX.Remote
     }
 
     /// <summary>Thrown when the central database refuses a call. The message is ready to show.</summary>
+    [Serializable]
     internal sealed class RemoteDataException : Exception
     {
         public RemoteDataException(string message) : base(message) { }
@@ -155,6 +156,7 @@ namespace OBLEBEX.Remote
 
     /// <summary>The server turned this login away while the shop was running: it was signed out, or its computer
     /// stopped being allowed to sign in.</summary>
+    [Serializable]
     internal sealed class LoginEndedException : Exception
     {
         public LoginEndedException() { }
