@@ -69,6 +69,7 @@ namespace OBLEBEX.Documents
                         DateTime sentOn;
                         try { sentOn = (DateTime)item.SentOn; }
                         catch (RuntimeBinderException) { continue; }
+                        catch (COMException) { continue; }
                         if (sentOn < since) break;
                         subjects.Add(Convert.ToString(item.Subject) ?? "");
                     }
@@ -113,6 +114,7 @@ namespace OBLEBEX.Documents
             try { action(); }
             catch (COMException ex) { throw new InvalidOperationException("Outlook didn't do it: " + ex.Message, ex); }
             catch (InvalidComObjectException ex) { throw new InvalidOperationException("Outlook closed: " + ex.Message, ex); }
+            catch (UnauthorizedAccessException ex) { throw new InvalidOperationException("Outlook refused: " + ex.Message, ex); }
             catch (RuntimeBinderException ex) { throw new InvalidOperationException("Outlook didn't answer as expected: " + ex.Message, ex); }
         }
 
