@@ -323,7 +323,7 @@ namespace OBLEBEX.Documents
 
         /// <summary>A plate as it reads off our own paper: 1 and L are one
         /// character in this type.</summary>
-        private static string PlateKey(string text)
+        internal static string PlateKey(string text)
         {
             return Key(text).Replace('L', '1');
         }
