@@ -348,15 +348,15 @@ namespace OBLEBEX.Data
 
         /// <summary>
         /// Returns null when no lease has the id. After position 6 the columns are in a different
-        /// order from GetLeases, so the indexes below belong to this query only; DueAnchor is not
-        /// read here.
+        /// order from GetLeases, so the indexes below belong to this query only.
         /// </summary>
         public Lease Get(int leaseId)
         {
             using (SqlConnection connection = Open())
             using (SqlCommand command = new SqlCommand(
                        "SELECT LeaseId, CarId, DriverId, LeaseRate, StartDate, EndDate, StartMileage, DocumentPath, SignedDocumentPath, StartTime, ReturnTime, " +
-                           (InvoiceRepository.HasNoDeductible(connection, null) ? "NoDeductibleFee " : "CAST(NULL AS decimal(18, 2)) ") +
+                           (InvoiceRepository.HasNoDeductible(connection, null) ? "NoDeductibleFee, " : "CAST(NULL AS decimal(18, 2)), ") +
+                           (InvoiceRepository.HasAdjustments(connection, null) ? "DueAnchor " : "CAST(NULL AS date) ") +
                        "FROM dbo.Leasing WHERE LeaseId = @LeaseId", connection))
             {
                 command.Parameters.Add("@LeaseId", SqlDbType.Int).Value = leaseId;
@@ -368,6 +368,7 @@ namespace OBLEBEX.Data
                     lease.SignedDocumentPath = Text(reader, 8);
                     ReadTimes(reader, 9, lease);
                     lease.NoDeductibleFee = reader.IsDBNull(11) ? (decimal?)null : reader.GetDecimal(11);
+                    lease.DueAnchor = reader.IsDBNull(12) ? (DateTime?)null : reader.GetDateTime(12);
                     return lease;
                 }
             }
