@@ -48,6 +48,26 @@ namespace OBLEBEX.Tests.Documents
             Assert.Equal(path, docs.ExistingPathFor(lease, Driver));
         }
 
+        [Fact]
+        public void Write_still_makes_the_lease_when_the_note_cannot_be_added()
+        {
+            // A template whose page tree the filler can't follow takes its boxes but not the note.
+            string standard = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Templates", "Lease.pdf");
+            Directory.CreateDirectory(Path.Combine(folder, "Templates"));
+            var latin1 = Encoding.GetEncoding(28591);
+            File.WriteAllBytes(Path.Combine(folder, "Templates", "Lease.pdf"),
+                latin1.GetBytes(latin1.GetString(File.ReadAllBytes(standard)).Replace("/Kids", "/KIDS")));
+            Environment.SetEnvironmentVariable("OBLEBEX_APP", folder);
+
+            LeaseDocuments docs = LocalStore();
+            var lease = new Lease { LeaseId = 8, LeaseRate = 900M, StartDate = new DateTime(2026, 3, 4), EndDate = new DateTime(2026, 9, 4), NoDeductibleFee = 50M };
+            string pdf = latin1.GetString(File.ReadAllBytes(docs.Write(lease, Car, Driver, null)));
+
+            Assert.Contains("no-deductible note can't be added", docs.NoDeductibleWarning);
+            Assert.Contains("/V(John Sample)", pdf);
+            Assert.DoesNotContain("NO DEDUCTIBLE", pdf);
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
