@@ -266,6 +266,7 @@ namespace OBLEBEX
                 lease.LeaseId = loaded.LeaseId;
                 lease.DocumentPath = loaded.DocumentPath;
                 lease.SignedDocumentPath = loaded.SignedDocumentPath;
+                lease.DueAnchor = loaded.DueAnchor;
                 // Leases.Update gets the copied id. If it fails, tolls and the document are left
                 // as they were.
                 if (!TryDbOperation("Update lease", () => Leases.Update(lease)))
