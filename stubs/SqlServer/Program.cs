@@ -30,6 +30,9 @@ sealed class Server
 
     public void Trace(string sql) { if (trace) Console.Error.WriteLine(sql); }
 
+    /// <summary>Statements PostgreSQL refused go to the log, as translated; unique keys refused are expected.</summary>
+    public void Failed(string sql, PostgresException e) { if (e.SqlState != "23505") Console.Error.WriteLine(e.MessageText + "\n  in: " + sql); }
+
     /// <summary>The PostgreSQL database that holds a SQL Server database (master is postgres).</summary>
     static string PgName(string database) => database.Equals("master", StringComparison.OrdinalIgnoreCase) ? "postgres" : database.ToLowerInvariant();
 

@@ -186,9 +186,10 @@ sealed class Session
             var se = Values.Error(e);
             results.Add(new Result { ErrorNumber = se.Number, ErrorClass = se.Class, ErrorMessage = se.Message });
         }
-        catch (Exception e) when (e is NpgsqlException || e is InvalidOperationException || e is OperationCanceledException)
+        catch (Exception e) when (e is not IOException && e is not SocketException)
         {
             if (!cancelled) results.Add(new Result { ErrorNumber = 50000, ErrorClass = 16, ErrorMessage = e.Message });
+            if (e is not NpgsqlException && e is not OperationCanceledException) Console.Error.WriteLine(e);
         }
         if (cancelled) { tds.Send(0x04, w.ToArray()); return; }   // the attention's DONE follows
 
@@ -297,6 +298,7 @@ sealed class Session
         using var cmd = Command(sql, ps);
         running = cmd;
         try { return cmd.ExecuteNonQuery(); }
+        catch (PostgresException e) { server.Failed(sql, e); throw; }
         finally { running = null; }
     }
 
@@ -324,6 +326,7 @@ sealed class Session
             affected = rd.RecordsAffected;
             return new Result { Columns = cols, Rows = rows };
         }
+        catch (PostgresException e) { server.Failed(sql, e); throw; }
         finally { running = null; }
     }
 

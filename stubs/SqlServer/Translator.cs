@@ -173,7 +173,12 @@ sealed class Translator
         return string.Join(".", ids.Select(i => i.Value.StartsWith("#") ? Quote(i.Value) : Quote(i.Value)));
     }
 
-    static string Literal(ScalarExpression e) => e is StringLiteral s ? s.Value : e is ColumnReferenceExpression c ? c.MultiPartIdentifier.Identifiers.Last().Value : null;
+    static string Literal(ScalarExpression e) => e switch
+    {
+        Literal l => l.Value,
+        ColumnReferenceExpression { MultiPartIdentifier: not null } c => c.MultiPartIdentifier.Identifiers.Last().Value,
+        _ => null
+    };
 
     string Function(FunctionCall f)
     {

@@ -21,6 +21,32 @@ namespace OBLEBEX.Tests.Data
             }
         }
 
+        /// <summary>Adds a car through the program's own table repository.</summary>
+        public static int Car(string plate, bool? active = true)
+        {
+            return Store().Table(Tables.Cars).Add(new System.Collections.Generic.Dictionary<string, object>
+                { { "Make", "Toyota" }, { "Model", "Camry" }, { "PlateNo", plate }, { "Active", active } });
+        }
+
+        public static int Driver(string first, string last)
+        {
+            return Store().Table(Tables.Drivers).Add(new System.Collections.Generic.Dictionary<string, object>
+                { { "FirstName", first }, { "LastName", last }, { "Active", true }, { "DateAdded", System.DateTime.Today } });
+        }
+
+        public static int Lease(int car, int driver, System.DateTime start, System.DateTime end, decimal rate = 350m)
+        {
+            return Store().Leases.Add(new Lease { CarId = car, DriverId = driver, StartDate = start, EndDate = end, LeaseRate = rate });
+        }
+
+        /// <summary>Every table the repositories write, emptied.</summary>
+        public static void ClearAll()
+        {
+            Clear("AccidentFiles", "Accidents", "LeaseInsurance", "InvoiceAdjustments", "Invoices", "Tolls", "TollCredits",
+                  "AccountEntries", "SubCategories", "Categories", "Parties", "Tickets", "Repairs", "Leasing", "LeasingArchive",
+                  "Cars", "Drivers", "Company", "CompanySettings");
+        }
+
         public static object Scalar(string sql)
         {
             using (var c = new SqlConnection(TableRepository.AppConfigConnectionString()))
