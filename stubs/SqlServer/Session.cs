@@ -194,6 +194,7 @@ sealed class Session
         if (cancelled) { tds.Send(0x04, w.ToArray()); return; }   // the attention's DONE follows
 
         bool error = false;
+        server.Trace("results: " + string.Join(", ", results.Select(x => x.ErrorMessage ?? x.Count.ToString())));
         byte inner = rpc ? (byte)0xFF : (byte)0xFD;
         foreach (var res in results)
         {
