@@ -182,6 +182,12 @@ sealed class Interpreter
             case BeginTransactionStatement: session.Begin(System.Data.IsolationLevel.ReadCommitted); return;
             case CommitTransactionStatement: session.Commit(); return;
             case RollbackTransactionStatement: session.Rollback(); return;
+            case WaitForStatement wf when wf.WaitForOption == WaitForOption.Delay:
+                {
+                    var delay = TimeSpan.Parse(Convert.ToString(Eval(wf.Parameter)), System.Globalization.CultureInfo.InvariantCulture);
+                    session.NonQuery("SELECT pg_sleep(" + delay.TotalSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture) + ")", null);
+                    return;
+                }
             case SetOnOffStatement: case SetTransactionIsolationLevelStatement: case SetCommandStatement:
             case PrintStatement: case SetRowCountStatement:
                 return;

@@ -44,6 +44,9 @@ sealed class Session
                 }
             }
             catch (Exception) { }
+            // The client has gone: what it asked for last is stopped.
+            cancelled = true;
+            try { running?.Cancel(); } catch (Exception) { }
             queue.CompleteAdding();
         }) { IsBackground = true };
         reader.Start();
@@ -191,7 +194,7 @@ sealed class Session
             if (!cancelled) results.Add(new Result { ErrorNumber = 50000, ErrorClass = 16, ErrorMessage = e.Message });
             if (e is not NpgsqlException && e is not OperationCanceledException) Console.Error.WriteLine(e);
         }
-        if (cancelled) { tds.Send(0x04, w.ToArray()); return; }   // the attention's DONE follows
+        if (cancelled) return;   // the attention's DONE answers the request
 
         bool error = false;
         server.Trace("results: " + string.Join(", ", results.Select(x => x.ErrorMessage ?? x.Count.ToString())));
