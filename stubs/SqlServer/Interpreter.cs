@@ -71,6 +71,7 @@ sealed class Interpreter
         "SCOPE_IDENTITY" or "@@IDENTITY" => scopeIdentity,
         "@@TRANCOUNT" => session.InTransaction ? 1 : 0,
         "@@ERROR" => 0,
+        "DB_NAME" => session.Database,
         _ => throw new SqlError(137, "Must declare the scalar variable \"" + name + "\".", 15)
     };
 
@@ -178,7 +179,13 @@ sealed class Interpreter
             case DropDatabaseStatement dd:
                 foreach (var d in dd.Databases) session.DropDatabase(d.Value, dd.IsIfExists);
                 return;
-            case UseStatement use: session.Use(use.DatabaseName.Value); return;
+            case UseStatement use:
+                {
+                    string old = session.Database;
+                    session.Use(use.DatabaseName.Value);
+                    results.Add(new Result { NewDatabase = session.Database, OldDatabase = old });
+                    return;
+                }
             case BeginTransactionStatement: session.Begin(System.Data.IsolationLevel.ReadCommitted); return;
             case CommitTransactionStatement: session.Commit(); return;
             case RollbackTransactionStatement: session.Rollback(); return;

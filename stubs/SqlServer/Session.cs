@@ -19,6 +19,7 @@ sealed class Session
     volatile bool cancelled;
     volatile NpgsqlCommand running;
     public string Database = "master";
+    string loginDatabase = "master";
     public int RowCount;
     public bool InTransaction => tx != null;
     readonly Dictionary<string, string> identities = new Dictionary<string, string>();
@@ -127,7 +128,7 @@ sealed class Session
             return false;
         }
         if (string.IsNullOrEmpty(database)) database = "master";
-        try { conn = server.Open(database); Database = database; }
+        try { conn = server.Open(database); Database = loginDatabase = database; }
         catch (SqlError)
         {
             w.Error(4060, 11, "Cannot open database \"" + database + "\" requested by the login. The login failed.");
@@ -158,6 +159,7 @@ sealed class Session
     void Reset()
     {
         if (tx != null) { try { tx.Rollback(); } catch (Exception) { } tx = null; }
+        if (Database != loginDatabase) Use(loginDatabase);
         NonQuery("DISCARD TEMP", null);
     }
 
@@ -201,6 +203,11 @@ sealed class Session
         byte inner = rpc ? (byte)0xFF : (byte)0xFD;
         foreach (var res in results)
         {
+            if (res.NewDatabase != null)
+            {
+                w.EnvChange(1, Encoding.Unicode.GetBytes(res.NewDatabase), Encoding.Unicode.GetBytes(res.OldDatabase), true);
+                continue;
+            }
             if (res.ErrorMessage != null)
             {
                 w.Error(res.ErrorNumber, res.ErrorClass, res.ErrorMessage);

@@ -35,6 +35,7 @@ sealed class Result
     public int ErrorNumber;
     public byte ErrorClass;
     public string ErrorMessage;
+    public string NewDatabase, OldDatabase;   // USE changed the database
 }
 
 sealed class SqlError : Exception

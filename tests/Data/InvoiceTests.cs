@@ -103,6 +103,20 @@ namespace OBLEBEX.Tests.Data
         }
 
         [Fact]
+        public void A_car_swap_credits_the_day_already_paid_on_the_old_car()
+        {
+            int old = Db.Lease(car, driver, Mon, Mon.AddDays(13), 700m);
+            store.Invoices.CreateFor(old, Mon);
+            store.Invoices.CreateFor(old, Mon.AddDays(7));
+            int swapped = Db.Lease(Db.Car("NEW2"), driver, Mon.AddDays(13), Mon.AddDays(40), 700m);
+            InvoiceRecord first = Only(store.Invoices.CreateFor(swapped, Mon.AddDays(13)));
+            Assert.Equal(Mon.AddDays(13), first.DueOn);
+            InvoiceAdjustment credit = store.Invoices.GetAdjustments(first.InvoiceId).Single();
+            Assert.Equal(-100m, credit.Amount);
+            Assert.Equal("Already paid 06/14 (1 day) on car AB123 (car swap)", credit.Note);
+        }
+
+        [Fact]
         public void A_car_that_came_back_shortens_and_removes_invoices()
         {
             int lease = Db.Lease(car, driver, Mon, Mon.AddDays(60), 700m);
