@@ -195,6 +195,9 @@ sealed class Interpreter
                     session.NonQuery("SELECT pg_sleep(" + delay.TotalSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture) + ")", null);
                     return;
                 }
+            case PredicateSetStatement ps when (ps.Options & SetOptions.NoCount) != 0:
+                session.NoCount = ps.IsOn;
+                return;
             case SetOnOffStatement: case SetTransactionIsolationLevelStatement: case SetCommandStatement:
             case PrintStatement: case SetRowCountStatement:
                 return;

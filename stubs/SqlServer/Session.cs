@@ -21,6 +21,7 @@ sealed class Session
     public string Database = "master";
     string loginDatabase = "master";
     public int RowCount;
+    public bool NoCount;   // SET NOCOUNT ON: no row counts in DONE tokens
     public bool InTransaction => tx != null;
     readonly Dictionary<string, string> identities = new Dictionary<string, string>();
 
@@ -160,6 +161,7 @@ sealed class Session
     {
         if (tx != null) { try { tx.Rollback(); } catch (Exception) { } tx = null; }
         if (Database != loginDatabase) Use(loginDatabase);
+        NoCount = false;
         NonQuery("DISCARD TEMP", null);
     }
 
@@ -219,7 +221,7 @@ sealed class Session
                 w.ColMetadata(res.Columns);
                 foreach (var row in res.Rows) w.Row(res.Columns, row);
             }
-            w.Done(inner, 0x01 | 0x10, res.CurCmd, res.Count);
+            w.Done(inner, (ushort)(NoCount && res.CurCmd != 0xC1 ? 0x01 : 0x11), res.CurCmd, res.Count);
         }
         if (rpc) { w.B(0x79); w.U32(error ? 1u : 0u); w.Done(0xFE, (ushort)(error ? 0x02 : 0), 0, 0); }
         else w.Done(0xFD, (ushort)(error ? 0x02 : 0), 0, 0);

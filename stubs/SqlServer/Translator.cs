@@ -133,8 +133,8 @@ sealed class Translator
                     };
                     return "(" + Expr(b.FirstExpression) + " " + op + " " + Expr(b.SecondExpression) + ")";
                 }
-            case CastCall cc: return "CAST(" + Expr(cc.Parameter) + " AS " + PgTypeName(cc.DataType) + ")";
-            case ConvertCall cv: return "CAST(" + Expr(cv.Parameter) + " AS " + PgTypeName(cv.DataType) + ")";
+            case CastCall cc: return Cast(Expr(cc.Parameter), cc.DataType);
+            case ConvertCall cv: return Cast(Expr(cv.Parameter), cv.DataType);
             case SearchedCaseExpression sc:
                 {
                     var sb = new StringBuilder("CASE");
@@ -160,6 +160,15 @@ sealed class Translator
             case FunctionCall f: return Function(f);
         }
         throw new SqlError(102, "The stand-in cannot run the expression " + e.GetType().Name + ".", 15);
+    }
+
+    /// <summary>CAST as T-SQL does it; to bit, any value but zero (or 'false') is 1.</summary>
+    static string Cast(string value, DataTypeReference type)
+    {
+        if (Values.TypeOf(type).Kind == TdsKind.Bit)
+            return "CAST(CASE WHEN (" + value + ") IS NULL THEN NULL WHEN lower((" + value + ")::text) IN ('0', 'false') OR ((" + value +
+                   ")::text ~ '^\\s*-?[0-9.]+\\s*$' AND (" + value + ")::text::numeric = 0) THEN 0 ELSE 1 END AS tsql_bit)";
+        return "CAST(" + value + " AS " + PgTypeName(type) + ")";
     }
 
     string Column(ColumnReferenceExpression c)

@@ -147,7 +147,7 @@ static class Values
 
     public static SqlError Error(PostgresException e)
     {
-        string table = e.TableName != null ? "dbo." + e.TableName : "";
+        string table = e.TableName != null ? (e.SchemaName ?? "dbo") + "." + e.TableName : "";
         switch (e.SqlState)
         {
             case "23505":
