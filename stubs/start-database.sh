@@ -3,6 +3,8 @@
 # PostgreSQL on a private data folder, and the SQL Server stand-in (stubs/SqlServer) in front of it,
 # which speaks SQL Server's protocol and T-SQL. Creates the database MyCars from src/Data/Schema.sql
 # when it is new. Does nothing when both already run. Returns once the stand-in accepts connections.
+# When Schema.sql has changed since the database was made, the database is made again only on CI
+# or with OBLEBEX_DB_RESET=1 (its rows are lost); otherwise a warning is printed.
 #   OBLEBEX_DB_DIR   folder for the data and logs (default /var/tmp/oblebex-sqlserver)
 #   OBLEBEX_PG_PORT  PostgreSQL's port on 127.0.0.1 (default 54330)
 #   OBLEBEX_SQL_PORT the stand-in's port on 127.0.0.1 (default 14330)
@@ -38,7 +40,14 @@ app="$dir/standin"
 if ! listening "$sqlport"; then
   dotnet build "$here/SqlServer/SqlServer.csproj" -c Release -o "$app" -nologo -v q >"$dir/build.log"
   pg="Host=127.0.0.1;Port=$pgport;Username=postgres"
-  dotnet "$app/SqlServerStandIn.dll" --postgres "$pg" --create MyCars "$root/src/Data/Schema.sql"
+  sum="$(sha256sum "$root/src/Data/Schema.sql" | cut -d' ' -f1)"
+  drop=()
+  if [ -f "$dir/schema.sha256" ] && [ "$(cat "$dir/schema.sha256")" != "$sum" ]; then
+    if [ "${CI:-}" = true ] || [ "${OBLEBEX_DB_RESET:-}" = 1 ]; then drop=(--drop MyCars)
+    else echo "src/Data/Schema.sql has changed since MyCars was made; OBLEBEX_DB_RESET=1 makes it again (its rows are lost)." >&2; fi
+  fi
+  dotnet "$app/SqlServerStandIn.dll" --postgres "$pg" "${drop[@]}" --create MyCars "$root/src/Data/Schema.sql"
+  [ -n "${drop[*]}" ] || [ ! -f "$dir/schema.sha256" ] && echo "$sum" >"$dir/schema.sha256"
   nohup dotnet "$app/SqlServerStandIn.dll" --postgres "$pg" --port "$sqlport" >"$dir/standin.log" 2>&1 &
   for i in $(seq 1 100); do listening "$sqlport" && break; sleep 0.2; done
   listening "$sqlport" || { cat "$dir/standin.log" >&2; exit 1; }

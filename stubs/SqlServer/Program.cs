@@ -2,7 +2,7 @@
 // It listens on 127.0.0.1 at the port it is given, speaks TDS to System.Data.SqlClient, and runs the
 // T-SQL it receives on PostgreSQL, one PostgreSQL database per SQL Server database.
 //   SqlServerStandIn --postgres "Host=127.0.0.1;Port=54330;Username=postgres" --port 14330 [--login user:password]
-//   SqlServerStandIn --postgres "..." --create MyCars Schema.sql   (creates the database when new and runs the script on it)
+//   SqlServerStandIn --postgres "..." [--drop MyCars] --create MyCars Schema.sql   (creates the database when new and runs the script on it)
 using System.Net;
 using System.Net.Sockets;
 using Npgsql;
@@ -119,7 +119,7 @@ CREATE OR REPLACE FUNCTION public.tsql_support_1() RETURNS int LANGUAGE sql IMMU
     {
         string pg = "Host=127.0.0.1;Port=54330;Username=postgres", login = "oblebex:oblebex";
         int port = 14330;
-        string createDb = null, script = null;
+        string createDb = null, script = null, dropDb = null;
         for (int i = 0; i < args.Length; i++)
         {
             switch (args[i])
@@ -128,10 +128,12 @@ CREATE OR REPLACE FUNCTION public.tsql_support_1() RETURNS int LANGUAGE sql IMMU
                 case "--port": port = int.Parse(args[++i]); break;
                 case "--login": login = args[++i]; break;
                 case "--create": createDb = args[++i]; script = args[++i]; break;
+                case "--drop": dropDb = args[++i]; break;
                 default: Console.Error.WriteLine("Unknown argument " + args[i]); return 2;
             }
         }
         var server = new Server(pg, login);
+        if (dropDb != null) server.DropDatabase(dropDb, true);
         if (createDb != null)
         {
             if (server.Exists(createDb)) return 0;
