@@ -63,7 +63,7 @@ sealed class Interpreter
         foreach (var st in statements) Exec(st);
     }
 
-    Translator NewTranslator() => new Translator(Get, Global);
+    Translator NewTranslator() => new Translator(Get, Global, session.BitColumns());
 
     object Global(string name) => name.ToUpperInvariant() switch
     {
@@ -158,7 +158,7 @@ sealed class Interpreter
             case DeleteStatement del: Delete(del.DeleteSpecification); return;
             case RaiseErrorStatement re: RaiseError(re); return;
             case ExecuteStatement ex: Execute(ex.ExecuteSpecification); return;
-            case CreateTableStatement ct: CreateTable(ct); return;
+            case CreateTableStatement ct: CreateTable(ct); session.SchemaChanged(); return;
             case CreateIndexStatement ci:
                 {
                     var tr = NewTranslator();

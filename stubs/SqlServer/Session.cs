@@ -343,6 +343,21 @@ sealed class Session
         finally { running = null; }
     }
 
+    HashSet<string> bitColumns;
+
+    public void SchemaChanged() { bitColumns = null; identities.Clear(); }
+
+    /// <summary>The names of the database's bit columns.</summary>
+    public ISet<string> BitColumns()
+    {
+        if (bitColumns == null)
+        {
+            var res = Query("SELECT DISTINCT a.attname::text FROM pg_attribute a WHERE a.atttypid = to_regtype('tsql_bit') AND NOT a.attisdropped", null, out _);
+            bitColumns = new HashSet<string>(res.Rows.Select(r => (string)r[0]));
+        }
+        return bitColumns;
+    }
+
     /// <summary>The identity column of a table, or null; SCOPE_IDENTITY() follows its inserts.</summary>
     public string IdentityColumn(string table)
     {
@@ -366,6 +381,6 @@ sealed class Session
     {
         var next = server.Open(name);
         conn?.Dispose();
-        conn = next; Database = name; identities.Clear();
+        conn = next; Database = name; identities.Clear(); bitColumns = null;
     }
 }

@@ -27,9 +27,11 @@ sealed class Translator
     public readonly List<NpgsqlParameter> Parameters = new List<NpgsqlParameter>();
     readonly Dictionary<string, int> bound = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
-    public Translator(Func<string, Variable> lookup, Func<string, object> global)
+    readonly ISet<string> bitColumns;
+
+    public Translator(Func<string, Variable> lookup, Func<string, object> global, ISet<string> bitColumns = null)
     {
-        this.lookup = lookup; this.global = global;
+        this.lookup = lookup; this.global = global; this.bitColumns = bitColumns;
     }
 
     public static string Quote(string name) => "\"" + name.ToLowerInvariant().Replace("\"", "\"\"") + "\"";
@@ -197,7 +199,12 @@ sealed class Translator
         string distinct = f.UniqueRowFilter == UniqueRowFilter.Distinct ? "DISTINCT " : "";
         switch (name)
         {
-            case "ISNULL": return "COALESCE(" + A(0) + ", " + A(1) + ")";
+            case "ISNULL":
+                // ISNULL takes the type of its first argument, so ISNULL(bitColumn, 1) stays a bit.
+                if (bitColumns != null && a[0] is ColumnReferenceExpression { MultiPartIdentifier: not null } col &&
+                    bitColumns.Contains(col.MultiPartIdentifier.Identifiers.Last().Value.ToLowerInvariant()))
+                    return "CAST(COALESCE(" + A(0) + ", " + A(1) + ") AS tsql_bit)";
+                return "COALESCE(" + A(0) + ", " + A(1) + ")";
             case "COUNT":
                 if (a.Count == 1 && a[0] is ColumnReferenceExpression cr && cr.ColumnType == ColumnType.Wildcard) return "count(*)::int";
                 return "count(" + distinct + A(0) + ")::int";
