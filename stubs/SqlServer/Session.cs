@@ -65,7 +65,7 @@ sealed class Session
                         var w = new TdsWriter(); w.Done(0xFD, 0x20, 0, 0); tds.Send(0x04, w.ToArray());
                         break;
                     default:
-                        if ((status & 0x08) != 0) Reset();
+                        if ((status & 0x18) != 0) Reset((status & 0x10) != 0);
                         Request(type, data);
                         break;
                 }
@@ -157,12 +157,12 @@ sealed class Session
     static int Unscramble(byte b) { b ^= 0xA5; return (b >> 4 | b << 4) & 0xFF; }
 
     /// <summary>A pooled connection handed to a new user: its transaction and temporary tables go.</summary>
-    void Reset()
+    void Reset(bool keepTransaction)
     {
-        if (tx != null) { try { tx.Rollback(); } catch (Exception) { } tx = null; }
+        if (tx != null && !keepTransaction) { try { tx.Rollback(); } catch (Exception) { } tx = null; }
         if (Database != loginDatabase) Use(loginDatabase);
         NoCount = false;
-        NonQuery("DISCARD TEMP", null);
+        if (tx == null) NonQuery("DISCARD TEMP", null);
     }
 
     void Request(byte type, byte[] data)
