@@ -216,11 +216,12 @@ namespace OBLEBEX.Documents
         // "Ticket No. 0123456789", "Citation #: 12-3456", "Violation Number 77812": at least
         // three digits, so a word read after the label is not taken for the number.
         static readonly Regex TicketNumberLabel = new Regex(
-            @"\b(?:ticket|citation|violation|notice)[ \t]*(?:number|n[o0][.,]?|#)[ \t]*[:#.]?[ \t]*((?=[A-Z0-9\-]*\d[A-Z0-9\-]*\d[A-Z0-9\-]*\d)[A-Z0-9][A-Z0-9\-]{3,})", Opt);
+            @"\b(?:ticket|citation|violation|notice)[ \t]*(?:number|n[o0](?![a-z])[.,]?|#)[ \t]*[:#.]?[ \t]*((?=[A-Z0-9\-]*\d[A-Z0-9\-]*\d[A-Z0-9\-]*\d)[A-Z0-9][A-Z0-9\-]{3,})", Opt);
 
-        // "License Plate: ABC 1234", "Plate No. 76381HH", "Plate # IL 12345".
+        // "License Plate: ABC 1234", "Plate No. 76381HH", "Plate # IL 12345": one or two parts,
+        // a digit in each part after the first.
         static readonly Regex PlateLabel = new Regex(
-            @"\bplate[ \t]*(?:number|n[o0][.,]?|#)?[ \t]*[:#.]?[ \t]*([A-Z0-9][A-Z0-9 \-]{1,10}[A-Z0-9])", Opt);
+            @"\bplate[ \t]*(?:number|n[o0](?![a-z])[.,]?|#)?[ \t]*[:#.]?[ \t]*((?=[A-Z]*[ \-]?[A-Z]*\d)[A-Z0-9]{1,8}(?:[ \-](?=[A-Z]*\d)[A-Z0-9]{1,8})?)\b", Opt);
 
         // "Location: 100 Main St, Evanston", "Place of violation: ...", "Address: ...".
         static readonly Regex PlaceLabel = new Regex(
@@ -238,7 +239,7 @@ namespace OBLEBEX.Documents
 
         // 2:35 PM, 02.35pm, 14:35.
         static readonly Regex Clock = new Regex(
-            @"\b(\d{1,2})[ \t]*[:.][ \t]*(\d{2})(?:[ \t]*([AP])\.?[ \t]*M\.?)?(?![\d/\-])", Opt);
+            @"\b(\d{1,2})[ \t]*[:.][ \t]*(\d{2})(?:[ \t]*([AP])\.?[ \t]*M\.?)?(?![\d/\-]|\.\d)", Opt);
 
         // What kind of ticket, by the words on it; the first that fits wins.
         static readonly KeyValuePair<string, Regex>[] Kinds =

@@ -1,0 +1,76 @@
+/*
+ * Stand-in for Windows.Graphics.Imaging (WinRT) for running on Linux under Mono: BitmapDecoder
+ * reads a picture from a stream into a SoftwareBitmap, which the stand-in OCR engine reads. The
+ * decoding is System.Drawing's (libgdiplus).
+ */
+using System;
+using System.Drawing;
+using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices.WindowsRuntime;
+using System.Threading.Tasks;
+using Windows.Foundation;
+using Windows.Storage.Streams;
+
+[assembly: AssemblyTitle("Stand-in for Windows.Graphics.Imaging (Mono on Linux)")]
+[assembly: InternalsVisibleTo("Windows.Media.Ocr")]
+
+namespace Windows.Graphics.Imaging
+{
+    public sealed class BitmapDecoder
+    {
+        readonly byte[] picture;
+
+        BitmapDecoder(byte[] picture) { this.picture = picture; }
+
+        public static IAsyncOperation<BitmapDecoder> CreateAsync(IRandomAccessStream stream)
+        {
+            return AsyncInfo.Run(_ => Now(() =>
+            {
+                using (Stream input = stream.GetInputStreamAt(0).AsStreamForRead())
+                using (var bytes = new MemoryStream())
+                {
+                    input.CopyTo(bytes);
+                    return new BitmapDecoder(bytes.ToArray());
+                }
+            }));
+        }
+
+        public IAsyncOperation<SoftwareBitmap> GetSoftwareBitmapAsync()
+        {
+            return AsyncInfo.Run(_ => Now(() =>
+            {
+                using (var bytes = new MemoryStream(picture))
+                using (var decoded = new Bitmap(bytes))
+                {
+                    var copy = new Bitmap(decoded);
+                    if (decoded.HorizontalResolution > 0 && decoded.VerticalResolution > 0)
+                        copy.SetResolution(decoded.HorizontalResolution, decoded.VerticalResolution);
+                    return new SoftwareBitmap(copy);
+                }
+            }));
+        }
+
+        // Does the work on the calling thread and hands back its outcome as a finished task,
+        // so a caller that blocks on it needs no thread-pool thread.
+        static Task<T> Now<T>(Func<T> work)
+        {
+            var task = new Task<T>(work);
+            task.RunSynchronously();
+            return task;
+        }
+    }
+
+    public sealed class SoftwareBitmap : IDisposable
+    {
+        internal readonly Bitmap Bitmap;
+
+        internal SoftwareBitmap(Bitmap bitmap) { Bitmap = bitmap; }
+
+        public int PixelWidth { get { return Bitmap.Width; } }
+        public int PixelHeight { get { return Bitmap.Height; } }
+
+        public void Dispose() { Bitmap.Dispose(); }
+    }
+}
