@@ -11,7 +11,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
@@ -196,7 +195,7 @@ namespace OBLEBEX.Documents
                 finally { (bitmap as IDisposable)?.Dispose(); }
             }
             catch (TicketReaderException) { throw; }
-            catch (Exception ex) when (!(ex is OutOfMemoryException))
+            catch (Exception ex)
             {
                 throw new TicketReaderException("Windows couldn't read the text on this page: " + Inner(ex).Message, ex);
             }
