@@ -21,15 +21,6 @@ namespace OBLEBEX
     public partial class Form1 : Form
     {
         /// <summary>
-        /// Accounts and Tolls are written in pairs for each credit, while Categories and Parties
-        /// only supply lookups; all four are used inside TryDbOperation callbacks.
-        /// </summary>
-        private IAccountRepository Accounts { get; }
-        private ITollRepository Tolls { get; }
-        private ICategoryRepository Categories { get; }
-        private IPartyRepository Parties { get; }
-
-        /// <summary>
         /// Adds the given toll credits to Accounts > Payment as one expense entry each, paid to the
         /// "I-PASS (Illinois Tollway)" party by card, and links each TollCredit row to its entry.
         ///

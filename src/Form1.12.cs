@@ -326,7 +326,7 @@ namespace OBLEBEX
                 }
                 // Puts the chosen name in place of the company name written in the standard text.
                 // If the name is empty, the signature is left with no company name.
-                return StandardEmailBody.Replace("Lakeshore Rides Company", (name ?? string.Empty).Trim());
+                return StandardEmailBody.Replace("Example Car Services", (name ?? string.Empty).Trim());
             }
         }
 

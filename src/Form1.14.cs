@@ -294,7 +294,7 @@ namespace OBLEBEX
                 // These arrays run in parallel with the items of colorBox and dpiBox. Index 2 of
                 // the colour box, for example, must mean BlackAndWhite, so the item order and the
                 // array order must change together.
-                var levels = new[] { ScanColor.Colour, ScanColor.Grayscale, ScanColor.BlackAndWhite };
+                var levels = new[] { ScanColor.Color, ScanColor.Grayscale, ScanColor.BlackAndWhite };
                 var dpis   = new[] { 150, 200, 300, 600 };
                 ScanColor level = levels[colorBox.SelectedIndex];
                 int dpi = dpis[dpiBox.SelectedIndex];

@@ -15,6 +15,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using OBLEBEX.Data;
 using OBLEBEX.Documents;
@@ -445,93 +446,12 @@ namespace OBLEBEX
             // starts. Save therefore never writes pages from a file other than the one the rows
             // came from.
             string sourcePath = null;
+            Action showTicked = WireSignedLeaseGrid(grid, saveButton, status, found, () => sourcePath);
 
-            Func<int> ticked = delegate
-            {
-                // Convert.ToBoolean turns a null cell value into false, so an untouched cell
-                // counts as unticked.
-                int count = 0;
-                foreach (DataGridViewRow row in grid.Rows)
-                    if (Convert.ToBoolean(row.Cells["Save"].Value))
-                        count++;
-                return count;
-            };
-
-            //The grid belongs to the last file read, so Save is only on while a file is read and a lease is ticked.
-            Action showTicked = delegate
-            {
-                saveButton.Enabled = (sourcePath != null && ticked() > 0);
-            };
-
-            //Tick changes are committed while editing, so CellValueChanged counts each tick as it is made.
-            grid.CurrentCellDirtyStateChanged += delegate
-            {
-                if (grid.IsCurrentCellDirty) grid.CommitEdit(DataGridViewDataErrorContexts.Commit);
-            };
-            grid.CellValueChanged += delegate(object gridSender, DataGridViewCellEventArgs gridEventArgs)
-            {
-                // Reacts only to changes in the Save column. Header cells and other columns are
-                // skipped.
-                if (gridEventArgs.RowIndex >= 0 && gridEventArgs.ColumnIndex >= 0
-                    && String.Equals(grid.Columns[gridEventArgs.ColumnIndex].Name, "Save", StringComparison.OrdinalIgnoreCase))
-                    showTicked();
-            };
-
-            grid.CellDoubleClick += delegate(object gridSender, DataGridViewCellEventArgs cell)
-            {
-                if (cell.RowIndex < 0)
-                    return;
-                // Tag is the SignedLeaseFound that render stored. Its Pages are joined for
-                // display, for example "3, 4".
-                SignedLeaseFound row = grid.Rows[cell.RowIndex].Tag as SignedLeaseFound;
-                if (row == null)
-                    return;
-                MessageBox.Show(this, row.NameRead + " is on page(s) " + string.Join(", ", row.Pages) + " of the scan.",
-                    "Pages of this lease", MessageBoxButtons.OK, MessageBoxIcon.Information);
-            };
-
-            Action render = delegate
-            {
-                grid.Rows.Clear();
-                // Matched leases sort by driver name, then by plate. Unmatched ones sort by "zzz"
-                // plus the name read, which in normal name order places them after the matched
-                // rows, grouped by the name on the lease.
-                List<SignedLeaseFound> ordered = found.OrderBy(delegate(SignedLeaseFound row)
-                {
-                    return row.Driver == null ? "zzz" + row.NameRead : row.Driver.Name + (row.Car == null ? "" : row.Car.PlateNo);
-                }).ToList();
-                foreach (SignedLeaseFound row in ordered)
-                {
-                    // Result names the case: no driver found, driver found but no car, or both
-                    // found. The same three cases pick the row colour below.
-                    string result = row.Driver == null ? "not in the app" : (row.Car == null ? "car not found" : "matched");
-                    // The tick starts from row.Saves. Rates show two decimals and are blank when
-                    // missing; "Saved as" stays empty until Save fills it.
-                    int added = grid.Rows.Add(row.Saves, string.Join(", ", row.Pages), row.NameRead, row.PlateRead, row.StartRead,
-                        row.RateRead.HasValue ? row.RateRead.Value.ToString("0.00") : "", row.RateNow.HasValue ? row.RateNow.Value.ToString("0.00") : "",
-                        row.Driver == null ? "" : row.Driver.Name, row.Car == null ? "" : row.Car.PlateNo, result, "");
-                    grid.Rows[added].Tag = row;
-
-                    // Red means no driver and not set to save. Blue means no driver but still set
-                    // to save. Orange means a driver was found but the car was not. Fully matched
-                    // rows keep the grid's default colour.
-                    if (row.Driver == null && !row.Saves) grid.Rows[added].DefaultCellStyle.ForeColor = Color.FromArgb(181, 24, 24);
-                    else if (row.Driver == null) grid.Rows[added].DefaultCellStyle.ForeColor = Color.FromArgb(24, 90, 188);
-                    else if (row.Car == null) grid.Rows[added].DefaultCellStyle.ForeColor = Color.FromArgb(181, 91, 0);
-                }
-                // Counts rows with no driver or not preset to save. For example, 10 leases with 2
-                // such rows give "10 signed leases read from the scan. 2 not matched to anything
-                // in the app and not ticked."
-                int notFiled = found.Count(row => row.Driver == null || !row.Saves);
-                status.Text = found.Count == 0
-                    ? "Choose the scanned file to list the signed leases on it."
-                    : found.Count + " signed leases read from the scan. " + (notFiled == 0 ? "Tick the ones to save." : notFiled + " not matched to anything in the app and not ticked.");
-                // The rows were rebuilt, so Save's enabled state is worked out again from the new
-                // ticks.
-                showTicked();
-            };
-
-            readButton.Click += delegate
+            // Runs from the UI thread, so everything after the await resumes on that thread and
+            // may touch controls. The read button stays disabled while the pages are read, so a
+            // second read can't start over the shared found list.
+            readButton.Click += async delegate
             {
                 string file;
                 using (OpenFileDialog choose = new OpenFileDialog())
@@ -543,44 +463,44 @@ namespace OBLEBEX
                     file = choose.FileName;
                 }
 
+                List<LeaseListRow> leases = null;
+                List<LeaseCar> cars = null;
+                List<LeaseDriver> drivers = null;
+                // The three lists are loaded before anything on screen is cleared, so a failed
+                // load leaves the previous results in the grid.
+                if (!TryDbOperation("Load leases", () =>
+                {
+                    _ = LeaseDocs;
+                    leases = Leases.GetLeases();
+                    cars = Leases.GetCars();
+                    drivers = Leases.GetDrivers();
+                }))
+                    return;
+
                 // Both buttons go off and earlier results are dropped before reading. A failed
                 // read therefore leaves no rows from an earlier file, and Save stays off.
                 readButton.Enabled = false;
                 saveButton.Enabled = false;
                 progress.Visible = true;
                 progress.Value = 0;
-                status.Text = "Reading " + Path.GetFileName(file) + " (one page at a time).";
+                status.ForeColor = Color.FromArgb(46, 125, 50);
+                status.Text = "Reading " + Path.GetFileName(file) + "…";
                 sourcePath = null;
                 found.Clear();
                 grid.Rows.Clear();
-                // The read runs on the UI thread, so DoEvents lets the cleared grid and the status
-                // text paint first. The progress callback pumps events the same way after each
-                // page.
-                Application.DoEvents();
+
+                List<ScannedPage> pages = null;
+                string failure = null;
                 try
                 {
-                    CategoryForm.MatchSignedLeases(file, delegate(int index, int total)
-                    {
-                        // A total below 1 is raised to 1 so Maximum stays valid. The index is
-                        // clamped to Maximum so Value never goes past it.
-                        progress.Maximum = Math.Max(total, 1);
-                        progress.Value = Math.Min(index, progress.Maximum);
-                        Application.DoEvents();
-                    }, found);
-
-                    // The path is recorded only after the whole file has been read without error,
-                    // and only then are the rows drawn.
-                    sourcePath = file;
-                    render();
+                    // The pages are read off the UI thread, so the form keeps painting while a
+                    // long PDF is read.
+                    pages = await Task.Run(() => TicketReader.ReadPages(file,
+                        (done, all) => ReportReadProgress(progress, status, done, all)));
                 }
-                catch (Exception problem)
+                catch (Exception ex) when (ex is TicketReaderException || ex is PdfRendererException || ex is IOException || ex is UnauthorizedAccessException || ex is InvalidDataException || ex is ArgumentException)
                 {
-                    // Partial results from the failed read are discarded. showTicked then finds
-                    // sourcePath still null and keeps Save off.
-                    found.Clear();
-                    status.Text = "Could not read that scan.";
-                    showTicked();
-                    MessageBox.Show(this, problem.Message, "Lease Updating", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    failure = ex.Message;
                 }
                 finally
                 {
@@ -589,49 +509,53 @@ namespace OBLEBEX
                     progress.Visible = false;
                     readButton.Enabled = true;
                 }
-            };
 
-            saveButton.Click += delegate
-            {
-                // Guards against a click arriving after the grid was cleared or everything was
-                // unticked.
-                if (sourcePath == null || ticked() == 0)
-                    return;
-                if (MessageBox.Show(this, "Save the " + ticked() + " ticked signed leases into the driver folders?",
-                    "Save these leases?", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK)
-                    return;
-                readButton.Enabled = false;
-                saveButton.Enabled = false;
-                int made = 0;
-                try
+                // A failed read and a file with no pages end the same way: a red status, with the
+                // grid left empty.
+                if (failure != null || pages == null || pages.Count == 0)
                 {
-                    // Leases are saved one by one from the same source file. Each saved row gets
-                    // the returned file name in "Saved as" and is unticked, so running Save again
-                    // after an error retries only the rows not yet done.
-                    foreach (DataGridViewRow gridRow in grid.Rows)
-                    {
-                        SignedLeaseFound row = gridRow.Tag as SignedLeaseFound;
-                        if (row == null || !Convert.ToBoolean(gridRow.Cells["Save"].Value))
-                            continue;
-                        gridRow.Cells["File"].Value = CategoryForm.SaveSignedLease(sourcePath, row);
-                        gridRow.Cells["Save"].Value = false;
-                        made++;
-                    }
-                    status.Text = made + " signed leases saved into the driver folders.";
-                }
-                catch (Exception problem)
-                {
-                    // The exception stops the loop at the first failing lease. made tells how many
-                    // were written before it.
-                    status.Text = "Could not save the signed leases (" + made + " were saved).";
-                    MessageBox.Show(this, problem.Message, "Lease Updating", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                }
-                finally
-                {
-                    readButton.Enabled = true;
-                    // Save's state is worked out again; with every saved row unticked, it normally
-                    // ends disabled.
+                    status.ForeColor = Color.FromArgb(183, 28, 28);
+                    status.Text = "Couldn't read the file: " + (failure ?? "it has no pages.");
                     showTicked();
+                    return;
+                }
+
+                // The path is kept only after a successful read, so it always names the file the
+                // current rows came from. Split gives back the pages it did not place in any
+                // lease; Match fills in the lease, driver and car on the found leases.
+                sourcePath = file;
+                List<ScannedPage> notLeases;
+                found.AddRange(SignedLeaseSplitter.Split(pages, out notLeases));
+                SignedLeaseSplitter.Match(found, leases.Select(r => r.Lease).ToList(), drivers, cars);
+                RenderSignedLeases(grid, found);
+
+                int leaseCount = found.Count(f => f.Lease != null);
+                // With pages 3 and 7 left out this gives "2 pages left out (not a lease): pages 3,
+                // 7". With none it stays empty, and the status adds nothing.
+                string leftOut = notLeases.Count == 0
+                    ? ""
+                    : notLeases.Count + (notLeases.Count == 1 ? " page" : " pages") + " left out (not a lease): page"
+                          + (notLeases.Count == 1 ? " " : "s ")
+                          + string.Join(", ", notLeases.Select(p => p.Number));
+                int unmatchedSaved = found.Count(f => f.Lease == null && f.FolderDriver != null);
+                int noName = found.Count(f => f.Lease == null && f.FolderDriver == null);
+                int ratesSet = found.Count(f => f.SetsRate);
+                status.Text = pages.Count + (pages.Count == 1 ? " page: " : " pages: ") + found.Count + (found.Count == 1 ? " lease" : " leases")
+                    + " found, " + leaseCount + " matched to a lease"
+                    + (unmatchedSaved > 0 ? ", " + unmatchedSaved + " with no lease in the app (blue: saved by name)" : "")
+                    + (noName > 0 ? ", " + noName + " without a readable name (red)" : "")
+                    + (ratesSet > 0 ? "; " + ratesSet + " leases get their weekly rate" : "")
+                    + "."
+                    + (leftOut.Length > 0 ? "  " + leftOut + "." : "");
+                showTicked();
+                // Someone who scanned an agreement that lost its title page should hear about it.
+                if (notLeases.Count > 0)
+                {
+                    MessageBox.Show(this,
+                        "The file has " + pages.Count + " pages and " + found.Count + (found.Count == 1 ? " lease" : " leases") + ".\r\n\r\n"
+                        + leftOut + ".\r\n\r\n"
+                        + "These pages don't have the title \"Motor Vehicle Lease Agreement\", so they aren't saved anywhere.",
+                        "Lease Update", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
             };
 
@@ -705,10 +629,8 @@ namespace OBLEBEX
         /// </summary>
         Control CreateCategoryTab()
         {
-            // Index of each main category in mainBox. It is also the index into the array returned
-            // by FetchSettingsCategories, and reload relies on that.
+            // Index of each main category in mainBox; CategoryEditor.MainType reads it back.
             const int mainReceivable = 0;
-            const int mainPayable = 1;
             // Returns a new Font on every call, so each label gets its own instance.
             Func<Font> bold = delegate { return new Font("Segoe UI", 9F, FontStyle.Bold); };
 
@@ -718,9 +640,6 @@ namespace OBLEBEX
             mainBox.Items.Add(Category.MainName('R'));
             mainBox.Items.Add(Category.MainName('P'));
             mainBox.SelectedIndex = mainReceivable;
-
-            // Only the Payable index gives 'P'; every other index, including none, gives 'R'.
-            Func<char> mainType = delegate { return (mainBox.SelectedIndex == mainPayable) ? 'P' : 'R'; };
 
             TextBox categoryBox = new TextBox();
             categoryBox.MaxLength = 150;
@@ -768,46 +687,21 @@ namespace OBLEBEX
             form.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50F));
             form.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 190F));
 
-            Action<string, int> addSection = delegate(string text, int row)
-            {
-                Label heading = new Label();
-                heading.Text = text;
-                heading.AutoSize = true;
-                heading.Font = new Font("Segoe UI", 9.5F, FontStyle.Bold);
-                heading.ForeColor = Color.FromArgb(35, 91, 150);
-                // Only the first heading, in row 0, gets no gap above it.
-                heading.Margin = new Padding(4, (row == 0) ? 0 : 10, 4, 4);
-                form.Controls.Add(heading, 0, row);
-                form.SetColumnSpan(heading, 2);
-            };
-            // Puts the label in column and the control in column + 1 of the same row. For example,
-            // addField(text, categoryBox, 1, 2, 1) places the label in column 2 and the box in
-            // column 3.
-            Action<string, Control, int, int, int> addField = delegate(string text, Control control, int row, int column, int columnSpan)
-            {
-                Label label = new Label();
-                label.Text = text;
-                label.Dock = DockStyle.Fill;
-                label.TextAlign = ContentAlignment.MiddleLeft;
-                label.Font = bold();
-                label.Margin = new Padding(4, 2, 4, 2);
-                form.Controls.Add(label, column, row);
+            CategoryEditor editor = new CategoryEditor();
+            editor.owner = this;
+            editor.form = form;
+            editor.bold = bold;
 
-                control.Margin = new Padding(4, 2, 4, 2);
-                form.Controls.Add(control, column + 1, row);
-                form.SetColumnSpan(control, columnSpan);
-            };
-
-            addSection("Add a category", 0);
-            addField("Main category", mainBox, 1, 0, 1);
-            addField("Category name", categoryBox, 1, 2, 1);
+            editor.AddHeading("Add a category", 0);
+            editor.AddField("Main category", mainBox, 1, 0, 1);
+            editor.AddField("Category name", categoryBox, 1, 2, 1);
             addCategoryButton.Size = new Size(180, 34);
             addCategoryButton.Margin = new Padding(4, 2, 4, 2);
             form.Controls.Add(addCategoryButton, 4, 1);
 
-            addSection("Add a sub category", 2);
-            addField("Category", parentBox, 3, 0, 1);
-            addField("Sub category name", subCategoryBox, 3, 2, 1);
+            editor.AddHeading("Add a sub category", 2);
+            editor.AddField("Category", parentBox, 3, 0, 1);
+            editor.AddField("Sub category name", subCategoryBox, 3, 2, 1);
             addSubCategoryButton.Size = new Size(180, 34);
             addSubCategoryButton.Margin = new Padding(4, 2, 4, 2);
             form.Controls.Add(addSubCategoryButton, 4, 3);
@@ -855,217 +749,25 @@ namespace OBLEBEX
             Font categoryFont = new Font("Segoe UI", 10.5F, FontStyle.Bold);
             Font mainFont = new Font("Segoe UI", 11.5F, FontStyle.Bold);
 
-            //The tree holds the two main categories, their categories and each category's sub categories.
-            Action<int?, int?> reload = delegate(int? selectedCategory, int? selectedSub)
-            {
-                // Index 0 holds the Receivable categories and index 1 the Payable ones, matching
-                // mainReceivable and mainPayable.
-                List<Category>[] loaded = Categories.FetchSettingsCategories();
-
-                // BeginUpdate holds off repainting until the whole tree is rebuilt.
-                tree.BeginUpdate();
-                tree.Nodes.Clear();
-                // The parent list is refilled with the same categories the tree gets, which also
-                // clears its selection.
-                parentBox.Items.Clear();
-                TreeNode selected = null;
-                for (int main = 0; main < 2; main++)
-                {
-                    char type = (main == mainPayable) ? 'P' : 'R';
-                    TreeNode mainNode = new TreeNode(Category.MainName(type));
-                    // Main nodes carry the type char as Tag, while category and sub category nodes
-                    // carry a Category. AfterSelect and the buttons tell them apart by that Tag
-                    // and by Level.
-                    mainNode.Tag = type;
-                    mainNode.NodeFont = mainFont;
-                    mainNode.ForeColor = Color.FromArgb(35, 91, 150);
-
-                    foreach (Category category in loaded[main])
-                    {
-                        TreeNode categoryNode = new TreeNode(category.Name);
-                        categoryNode.Tag = category;
-                        categoryNode.NodeFont = categoryFont;
-                        mainNode.Nodes.Add(categoryNode);
-                        parentBox.Items.Add(category);
-                        // The first category whose id equals selectedCategory is chosen. A null
-                        // selectedCategory never matches.
-                        if (selected == null && selectedCategory == category.Id)
-                        {
-                            selected = categoryNode;
-                            parentBox.SelectedItem = category;
-                        }
-
-                        // Sub categories are fetched with one repository call per category.
-                        foreach (Category sub in Categories.FetchSubCategories(category.Id))
-                        {
-                            TreeNode subNode = new TreeNode(sub.Name);
-                            subNode.Tag = sub;
-                            categoryNode.Nodes.Add(subNode);
-                            // A matching sub category replaces the category as the selected node.
-                            // So reload(parent, sub) ends on the new sub category while parentBox
-                            // still shows the parent.
-                            if (selectedSub.HasValue && selectedSub == sub.Id)
-                                selected = subNode;
-                        }
-                    }
-                    tree.Nodes.Add(mainNode);
-                }
-                tree.ExpandAll();
-                tree.EndUpdate();
-
-                listTitle.Text = "Categories";
-                // Setting SelectedNode raises AfterSelect, which writes the node name into
-                // listTitle. With no match the title stays "Categories".
-                if (selected != null)
-                    tree.SelectedNode = selected;
-            };
-
-            tree.AfterSelect += delegate
-            {
-                status.ForeColor = Color.FromArgb(46, 125, 50);     //a new selection is a new question
-                TreeNode node = tree.SelectedNode;
-                if (node == null)
-                {
-                    listTitle.Text = "Categories";
-                    return;
-                }
-                listTitle.Text = "Selected:  " + node.Text;
-                // Selecting a main node switches the Add-a-category main box. Selecting a category
-                // sets the sub category's parent. Selecting a sub category changes neither.
-                if (node.Tag is char)
-                    mainBox.SelectedIndex = ((char)node.Tag == 'P') ? mainPayable : mainReceivable;
-                else if (node.Level == 1)
-                    parentBox.SelectedItem = node.Tag;
-            };
-
-            Action addCategory = delegate
-            {
-                // Blank or whitespace names are refused before any repository call.
-                if (String.IsNullOrWhiteSpace(categoryBox.Text))
-                {
-                    status.Text = "Enter a name for the category.";
-                    categoryBox.Focus();
-                    return;
-                }
-                // Duplicates are checked by the repository within the chosen main type, so the
-                // same name may exist under the other main category.
-                if (Categories.ExistsCategory(mainType().ToString(), categoryBox.Text))
-                {
-                    status.Text = "This category is already added.";
-                    categoryBox.Focus();
-                    return;
-                }
-                categoryBox.Text = categoryBox.Text.Trim();
-                Category newCategory = new Category(mainType(), categoryBox.Text);
-                Categories.AddCategory(newCategory);
-                categoryBox.Clear();
-                // reload selects the new node using the Id newCategory carries after AddCategory.
-                reload(newCategory.Id, null);
-                status.Text = "Category added.";
-                categoryBox.Focus();
-            };
-
-            Action addSubCategory = delegate
-            {
-                if (String.IsNullOrWhiteSpace(subCategoryBox.Text))
-                {
-                    status.Text = "Enter a name for the sub category.";
-                    subCategoryBox.Focus();
-                    return;
-                }
-                // No parent chosen means nothing is added and the focus moves to the parent list.
-                if (parentBox.SelectedIndex < 0)
-                {
-                    status.Text = "Choose the category to add the sub category under.";
-                    parentBox.Focus();
-                    return;
-                }
-                Category parentCategory = (Category)parentBox.SelectedItem;
-                //Fetching again is cheap and keeps this from trusting a stale combobox backing store.
-                Category parent = Categories.FetchCategory(parentCategory.MainCategoryType.ToString(), parentCategory.Name);
-                if (parent == null)
-                {
-                    status.Text = "The selected category was not found.";
-                    return;
-                }
-                // Duplicate sub category names are checked only under this parent.
-                if (Categories.ExistsSubCategory(parent.Id, subCategoryBox.Text))
-                {
-                    status.Text = "This sub category is already added under " + parent.Name + ".";
-                    subCategoryBox.Focus();
-                    return;
-                }
-                subCategoryBox.Text = subCategoryBox.Text.Trim();
-                Category newSubCategory = new Category(subCategoryBox.Text, parent.Id);
-                Categories.AddSubCategory(newSubCategory);
-                subCategoryBox.Clear();
-                // Selects the parent in the list and the new sub category in the tree.
-                reload(parent.Id, newSubCategory.Id);
-                status.Text = "Sub category added under " + parent.Name + ".";
-                subCategoryBox.Focus();
-            };
-
-            addCategoryButton.Click += delegate { addCategory(); };
-            addSubCategoryButton.Click += delegate { addSubCategory(); };
-            // SuppressKeyPress keeps Enter from reaching the text box, so Enter acts like the Add
-            // button.
-            categoryBox.KeyDown += delegate(object sender, KeyEventArgs e) { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; addCategory(); } };
-            subCategoryBox.KeyDown += delegate(object sender, KeyEventArgs e) { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; addSubCategory(); } };
-
-            deleteButton.Click += delegate
-            {
-                TreeNode node = tree.SelectedNode;
-                if (node == null || node.Level == 0)
-                    return;                 //a main category cannot be deleted
-                Category category = (Category)node.Tag;
-                // A category with children in the tree is refused here, so only empty categories
-                // reach DeleteCategory.
-                if (node.Level == 1 && node.Nodes.Count > 0)
-                {
-                    MessageBox.Show(this, category.Name + " cannot be deleted while it has sub categories. Delete those first.",
-                        "Category", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                    return;
-                }
-                string what = (node.Level == 1) ? "category" : "sub category";
-                if (MessageBox.Show(this, "Delete the " + what + " " + category.Name + "?", "Delete",
-                    MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK)
-                    return;
-                // Level 1 nodes are categories and level 2 nodes are sub categories, and each has
-                // its own delete call.
-                if (node.Level == 1)
-                    Categories.DeleteCategory(category.Id);
-                else
-                    Categories.DeleteSubCategory(category.Id);
-                // Nothing is reselected after a delete, because the deleted node is gone.
-                reload(null, null);
-                status.Text = "Deleted " + what + " " + category.Name + ".";
-            };
-
-            //Moving a category to the other main category. Its parties go with it, because the category id does not change.
-            moveButton.Click += delegate
-            {
-                TreeNode node = tree.SelectedNode;
-                // Only categories, at level 1, can move; main nodes and sub categories are
-                // ignored.
-                if (node == null || node.Level != 1)
-                    return;
-                Category category = (Category)node.Tag;
-                // The target is always the other main type: P becomes R and R becomes P.
-                char to = (category.MainCategoryType == 'P') ? 'R' : 'P';
-                if (MessageBox.Show(this, "Move " + category.Name + " from " + Category.MainName(category.MainCategoryType) + " to " + Category.MainName(to) + "?",
-                    "Move Category", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK)
-                    return;
-
-                Categories.MoveCategory(category.Id, to);
-                reload(category.Id, null);
-                status.Text = "Moved " + category.Name + " to " + Category.MainName(to) + ".";
-                // mainBox follows the move, so the next category added goes to the same main
-                // category.
-                mainBox.SelectedIndex = (to == 'P') ? mainPayable : mainReceivable;
-            };
+            editor.mainBox = mainBox;
+            editor.parentBox = parentBox;
+            editor.tree = tree;
+            editor.mainFont = mainFont;
+            editor.categoryFont = categoryFont;
+            editor.listTitle = listTitle;
+            editor.categoryBox = categoryBox;
+            editor.status = status;
+            editor.subCategoryBox = subCategoryBox;
+            tree.AfterSelect += editor.Tree_AfterSelect;
+            addCategoryButton.Click += editor.AddCategoryButton_Click;
+            addSubCategoryButton.Click += editor.AddSubCategoryButton_Click;
+            categoryBox.KeyDown += editor.CategoryBox_KeyDown;
+            subCategoryBox.KeyDown += editor.SubCategoryBox_KeyDown;
+            deleteButton.Click += editor.DeleteButton_Click;
+            moveButton.Click += editor.MoveButton_Click;
 
             // The tree is filled once while the tab is being built, before it is shown.
-            reload(null, null);
+            editor.Reload(null, null);
 
             Panel treeHolder = new Panel();
             treeHolder.Dock = DockStyle.Fill;

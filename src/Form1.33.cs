@@ -101,7 +101,7 @@ namespace OBLEBEX
             return grid.Rows.Cast<DataGridViewRow>().Count(r => r.Cells["Save"].Value is bool && (bool)r.Cells["Save"].Value);
         }
 
-        private void WireSignedLeaseGrid(DataGridView grid, Button saveButton, Label status, List<SignedLeaseFound> found, Func<string> sourcePath)
+        private Action WireSignedLeaseGrid(DataGridView grid, Button saveButton, Label status, List<SignedLeaseFound> found, Func<string> sourcePath)
         {
             Func<int> ticked = () => CountTicked(grid);
             // The button also stays enabled while an unmatched row has no saved path, because such
@@ -121,6 +121,7 @@ namespace OBLEBEX
             grid.CellDoubleClick += (s, e) => OpenSignedLeaseRow(grid, e);
             // sourcePath is read at click time, so the save uses whatever source is current then.
             saveButton.Click += (s, e) => SaveSignedLeases(grid, status, sourcePath(), showTicked);
+            return showTicked;
         }
 
         private static void OpenSignedLeaseRow(DataGridView grid, DataGridViewCellEventArgs e)

@@ -1,11 +1,8 @@
 /*
- * Reads a scanned file of signed leases on a worker task, splits it into leases and matches each
- * one to a saved lease, driver and car, then fills the grid and reports what was found and which
- * pages were left out. Rows are filed afterwards: markRowSaved records where each lease went, and
- * the helpers around it classify rows by whether they are ticked, matched and already filed. The
- * nested CategoryEditor keeps the Receivable and Payable categories in a tree and a parent box.
- * Every add, delete and move reloads that tree and reselects the item that changed. All database
- * work goes through TryDbOperation, and a false result stops the action that called it.
+ * Part of the main form: the nested CategoryEditor keeps the Receivable and Payable categories in
+ * a tree and a parent box. Every add, delete and move reloads that tree and reselects the item
+ * that changed. All database work goes through TryDbOperation, and a false result stops the
+ * action that called it.
  */
 namespace OBLEBEX
 {
@@ -21,210 +18,6 @@ using OBLEBEX.Documents;
 
 public partial class Form1 : Form
 {
-        // ── Lease update ───────────────────────────────────────────────────────────────────────
-        // The signed leases come back as one scanned file: a task reads its pages
-        // (TicketReader.ReadPages), splits them into leases (SignedLeaseSplitter) and matches
-        // each to a saved lease, a driver and a car.
-        readonly List<SignedLeaseFound> found = new List<SignedLeaseFound>();
-
-        // The file the leases were last read from.
-        string sourcePath = null;
-
-        /// <summary>
-        /// Runs as async void from the UI thread, so everything after the await resumes on that
-        /// thread and may touch controls. The read button stays disabled while the pages are read,
-        /// so a second read can't start over the shared found list.
-        /// </summary>
-        async void readScannedLeases()
-        {
-            using (var dialog = new OpenFileDialog
-            {
-                Title = "Choose the file with the signed leases",
-                Filter = "PDF or picture (*.pdf;*.jpg;*.jpeg;*.png;*.tif;*.tiff)|*.pdf;*.jpg;*.jpeg;*.png;*.tif;*.tiff|All files (*.*)|*.*",
-            })
-            {
-                if (dialog.ShowDialog(this) != DialogResult.OK)
-                {
-                    return;
-                }
-
-                List<LeaseListRow> leases = null;
-                List<LeaseCar> cars = null;
-                List<LeaseDriver> drivers = null;
-                // The three lists are loaded before anything on screen is cleared, so a failed
-                // load leaves the previous results in the grid.
-                if (!TryDbOperation("Load leases", () =>
-                {
-                    // LeaseDocs is only evaluated here, so getting it runs under the same guard as
-                    // the loads and before the grid is cleared.
-                    _ = LeaseDocs;
-                    leases = Leases.GetLeases();
-                    cars = Leases.GetCars();
-                    drivers = Leases.GetDrivers();
-                }))
-                {
-                    return;
-                }
-
-                // Earlier results are dropped only once the file is chosen and the data is loaded.
-                found.Clear();
-                mainGrid.Rows.Clear();
-                saveButton.Enabled = false;
-                readButton.Enabled = false;
-                tsProgress.Value = 0;
-                tsProgress.Visible = true;
-                tsStatusLbl.ForeColor = Color.FromArgb(46, 125, 50);
-                tsStatusLbl.Text = $"Reading {Path.GetFileName(dialog.FileName)}…";
-
-                List<ScannedPage> pages = null;
-                string failure = null;
-                try
-                {
-                    // The pages are read off the UI thread, so the form keeps painting while a
-                    // long PDF is read.
-                    pages = await Task.Run(() => TicketReader.ReadPages(dialog.FileName,
-                        // The reader can't safely change the screen, so it asks and we do.
-                        (done, all) => Invoke((Action)(() =>
-                        {
-                            // Invoke runs this on the UI thread and holds the worker until it is
-                            // done. A Maximum of at least 1 avoids a zero range, and Value is
-                            // clamped because a ProgressBar rejects a Value above its Maximum. For
-                            // example, done 3 and all 0 gives Maximum 1 and Value 1.
-                            tsProgress.Maximum = Math.Max(1, all);
-                            tsProgress.Value = Math.Min(done, tsProgress.Maximum);
-                            tsStatusLbl.Text = $"Reading page {done} of {all}…";
-                        }))));
-                }
-                catch (Exception ex) when (ex is TicketReaderException or PdfRendererException or IOException or UnauthorizedAccessException or InvalidDataException or ArgumentException)
-                {
-                    // Only these read and file errors are turned into a status message; any other
-                    // exception is not caught here.
-                    failure = ex.Message;
-                }
-                finally
-                {
-                    // This runs on success and on failure alike, so the form never stays locked in
-                    // its reading state.
-                    tsProgress.Visible = false;
-                    readButton.Enabled = true;
-                }
-
-                // A failed read and a file with no pages end the same way: a red status, with the
-                // grid left empty.
-                if (failure != null || pages == null || pages.Count == 0)
-                {
-                    tsStatusLbl.ForeColor = Color.FromArgb(183, 28, 28);
-                    tsStatusLbl.Text = "Couldn't read the file: " + (failure ?? "it has no pages.");
-                    return;
-                }
-
-                // The path is kept only after a successful read, so it always names the file the
-                // current rows came from.
-                sourcePath = dialog.FileName;
-                // Split returns the lease groups and gives back the pages it did not place in any
-                // lease. Match then fills in the lease, driver and car on those same objects.
-                found.AddRange(SignedLeaseSplitter.Split(pages, out var notLeases));
-                SignedLeaseSplitter.Match(found, leases.Select(r => r.Lease).ToList(), drivers, cars);
-
-                // Pages that aren't a lease are left out and only listed in the status.
-                render();
-
-                var leaseCount = found.Count(f => f.Lease != null);
-                // With pages 3 and 7 left out this gives "2 pages left out (not a lease): pages 3,
-                // 7". With only page 4 it gives "1 page left out (not a lease): page 4". With none
-                // it stays empty, and the status adds nothing.
-                var leftOut = notLeases.Count == 0
-                    ? ""
-                    : $"{notLeases.Count} {(notLeases.Count == 1 ? "page" : "pages")} left out (not a lease): page"
-                          + (notLeases.Count == 1 ? " " : "s ")
-                          + string.Join(", ", notLeases.Select(p => p.Number));
-                // A lease that matched no saved lease still counts here if a driver was found by
-                // name. Only those with neither a lease nor a driver count as having no readable
-                // name.
-                var unmatchedSaved = found.Count(f => f.Lease == null && f.FolderDriver != null);
-                var noName = found.Count(f => f.Lease == null && f.FolderDriver == null);
-                var ratesSet = found.Count(f => f.SetsRate);
-                // Each clause is added only when its count is above zero. The left-out sentence
-                // follows after two spaces.
-                tsStatusLbl.Text =
-                    $"{pages.Count} {(pages.Count == 1 ? "page" : "pages")}: {found.Count} {(found.Count == 1 ? "lease" : "leases")} found, {leaseCount} matched to a lease"
-                    + (unmatchedSaved > 0 ? $", {unmatchedSaved} with no lease in the app (blue: saved by name)" : "")
-                    + (noName > 0 ? $", {noName} without a readable name (red)" : "")
-                    + (ratesSet > 0 ? $"; {ratesSet} leases get their weekly rate" : "")
-                    + "."
-                    + (leftOut.Length > 0 ? "  " + leftOut + "." : "");
-                ShowTicked();
-                // Leaving a page out because it isn't a lease is right - but worth saying, because
-                // someone who scanned an agreement that lost its title page should hear about it.
-                if (notLeases.Count > 0)
-                {
-                    // The same left-out text is reused in this notice, which appears only when
-                    // some pages were dropped.
-                    MessageBox.Show(
-                        $"The file has {pages.Count} pages and {found.Count} {(found.Count == 1 ? "lease" : "leases")}.\r\n\r\n"
-                        + $"{leftOut}.\r\n\r\n"
-                        + "These pages don't have the title \"Motor Vehicle Lease Agreement\", so they aren't saved anywhere.",
-                        "Lease Update", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                }
-            }
-        }
-
-        // Where the leases are filed while saving.
-        LeaseDocuments docs;
-
-        void openLeaseDocs()
-        {
-            // Must run before markRowSaved is given a path, because that method uses docs.Root.
-            docs = LeaseDocs;
-        }
-
-        bool hasItem(DataGridViewRow r) => itemOf(r) != null;
-
-        /// <summary>
-        /// Like the other row checks below, this assumes the row holds an item. hasItem is the test
-        /// for rows that may not.
-        /// </summary>
-        bool isTickedWithLease(DataGridViewRow r) => isTicked(r) && itemOf(r).Lease != null;
-
-        bool isTickedByName(DataGridViewRow r) => isTicked(r) && itemOf(r).Lease == null && itemOf(r).FolderDriver != null;
-
-        /// <summary>
-        /// A row counts as filed once markRowSaved has stored a path in Tag. A row marked with a
-        /// null path still counts as unfiled here.
-        /// </summary>
-        bool isUnsavedWithoutName(DataGridViewRow r) => itemOf(r).Lease == null && itemOf(r).FolderDriver == null && itemOf(r).Tag == null;
-
-        bool setsRate(DataGridViewRow r) => itemOf(r).SetsRate;
-
-        void setLeaseRate(SignedLeaseFound item, decimal rate)
-        {
-            // Needs a matched lease. A row found only by driver name has no LeaseId to update.
-            Leases.SetLeaseRate(item.Lease.LeaseId, rate);
-        }
-
-        // Marks a row as filed: remembers where its lease went and shows the result.
-        void markRowSaved(DataGridViewRow row, string path, string note)
-        {
-            // The path is kept on the item itself, so the row checks can tell filed rows from the
-            // rest.
-            var item = itemOf(row);
-            item.Tag = path;
-            // Unticking the box and making it read-only stops the same row from being filed twice.
-            row.Cells["Save"].Value = false;
-            row.Cells["Save"].ReadOnly = true;
-            if (path != null)
-            {
-                // Shown relative to the documents folder when it's inside it.
-                row.Cells["File"].Value = path.StartsWith(docs.Root, StringComparison.OrdinalIgnoreCase)
-                    ? path.Substring(docs.Root.Length).TrimStart('\\')
-                    : Path.GetFileName(path);
-                row.Cells["File"].ToolTipText = path;
-            }
-            // The note is added to the item's own result text rather than replacing it.
-            row.Cells["Result"].Value = item.Result + note;
-            row.DefaultCellStyle.BackColor = Color.FromArgb(220, 237, 200);
-        }
-
         // ── Accounts categories ────────────────────────────────────────────────────────────────
         // Receivable and Payable, each with its categories and their sub categories, shown as a
         // tree, with boxes to add them and buttons to delete or move them.
@@ -290,6 +83,16 @@ public partial class Form1 : Form
                 {
                     form.SetColumnSpan(input, span);
                 }
+            }
+
+            int EntriesUsingCategory(Category category)
+            {
+                return owner.Categories.EntriesUsing(category.CategoryId, null);
+            }
+
+            void MoveCategory(Category category, char to)
+            {
+                owner.Categories.MoveCategory(category.CategoryId, to, category.Name);
             }
 
             /// <summary>

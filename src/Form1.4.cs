@@ -1261,6 +1261,10 @@ namespace OBLEBEX
                         placeBox.Text = read.Place;
                         found.Add("Place:  " + read.Place);
                     }
+                    else
+                    {
+                        missing.Add("place");
+                    }
 
                     if (read.Issuer != null)
                     {
@@ -1269,7 +1273,7 @@ namespace OBLEBEX
                     }
                     else
                     {
-                        missing.Add("place");
+                        missing.Add("issued by");
                     }
 
                     if (read.TicketType != null)
@@ -1303,7 +1307,7 @@ namespace OBLEBEX
                         // chooses, and a null answer leaves the driver unset.
                         if (lease != null && lease.SameDay.Count > 0)
                         {
-                            DriverAtTime picked = AskWhichDriver(lease, whenBox.Value, car, carBox.Items.Cast<LeaseDriver>());
+                            DriverAtTime picked = AskWhichDriver(lease, whenBox.Value, car, driverBox.Items.Cast<LeaseDriver>());
 
                             if (picked != null)
                             {

@@ -109,20 +109,7 @@ namespace OBLEBEX
                 f.CancelButton = cancel;
 
                 dayBox.SelectedIndexChanged += (s, e) =>
-                {
-                    // The pattern match unboxes the selected item and skips the preview when
-                    // nothing is selected.
-                    if (dayBox.SelectedItem is DayOfWeek chosen)
-                    {
-                        result.Text = DueDayMath.Build(inv, chosen, date, us)
-                            .PreviewText;
-                        ok.Enabled = true;
-                    }
-                    else
-                    {
-                        result.Text = "Choose a day to see what changes.";
-                    }
-                };
+                    PreviewDueDayChange(inv, dayBox, result, ok, date, us);
 
                 // Change is only enabled after a selection, but the second test is still what
                 // binds newDay for the save below.
@@ -134,7 +121,7 @@ namespace OBLEBEX
 
                 DueDayChange change = null;
                 TryDbOperation("Change the due day", () =>
-                    change = Db.ChangeLeaseDueDay(inv.LeaseId, newDay));
+                    change = Invoices.ChangeDueDay(inv.LeaseId, newDay));
                 return change;
             }
         }

@@ -30,42 +30,6 @@ namespace OBLEBEX
     public partial class Form1 : Form
     {
         /// <summary>
-        /// Created on first use by Db from the application config, or set by UseServer; it is
-        /// static, so every Form1 shares the same store.
-        /// </summary>
-        static DataStore db;
-
-        /// <summary>
-        /// Filled on first request by RepositoryFor, so each table's repository is made once per
-        /// form and reused by every page and handler.
-        /// </summary>
-        readonly Dictionary<TableDefinition, ITableRepository> repositories =
-            new Dictionary<TableDefinition, ITableRepository>();
-
-        /// <summary>
-        /// Background of the banners above the Cars and Drivers lists.
-        /// </summary>
-        static readonly Color WorkspaceBackColor = Color.FromArgb(34, 34, 34);
-
-        // The fields on a driver's licence, in the order that we put them on
-        // the driver form.
-        static readonly string[] LicenseColumns =
-        {
-            "DriversLicenseNo", "ClassType", "LastName", "FirstName", "MiddleName",
-            "HomeAddress", "HomeZipCode", "BirthDate", "Height", "Eyes",
-            "Sex", "ExpiresOn", "Endorsements",
-        };
-
-        /// <summary>
-        /// The cast throws InvalidCastException if the Leases repository does not implement
-        /// ILeaseRepository.
-        /// </summary>
-        ILeaseRepository Leases
-        {
-            get { return (ILeaseRepository)RepositoryFor(Tables.Leases); }
-        }
-
-        /// <summary>
         /// Puts the details that a driver's licence gave us onto the driver form.
         /// The person has to read the form and press save to check the details.
         /// </summary>

@@ -21,6 +21,7 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using OBLEBEX.Data;
+using OBLEBEX.Documents;
 
 namespace OBLEBEX
 {
@@ -148,12 +149,12 @@ namespace OBLEBEX
             List<TollCredit> allCredits = new List<TollCredit>();
             bool loaded = false;
 
-            // Each predicate asks the toll itself, against today's date or DebitRate, so a row's
-            // state can change from one day to the next without new data.
+            // Each predicate asks the toll itself against today's date, so a row's state can
+            // change from one day to the next without new data.
             Func<Toll, bool> waits = t => t.IsWaiting(DateTime.Today);
             Func<Toll, bool> leftOver = t => t.IsLeftOver(DateTime.Today);
-            Func<Toll, bool> cantBill = t => !t.IsBillable(DebitRate);
-            Func<Toll, string> billing = t => t.BillingStatus(DebitRate);
+            Func<Toll, bool> cantBill = t => CantBill(t, waits, leftOver);
+            Func<Toll, string> billing = t => BillingNote(t, waits, leftOver, us);
 
             DataGridViewCellStyle waitingStyle = new DataGridViewCellStyle { BackColor = Color.FromArgb(255, 248, 225) };    // soft yellow: nothing charged yet
             DataGridViewCellStyle leftOverStyle = new DataGridViewCellStyle { BackColor = Color.FromArgb(236, 239, 241) };   // grey: leases ended
@@ -170,13 +171,13 @@ namespace OBLEBEX
                 if (periodBox.SelectedIndex == 1) from = DateTime.Today.AddDays(-13);
                 if (periodBox.SelectedIndex == 2) from = DateTime.Today.AddMonths(-1);
 
-                List<Toll> shown = TollRules.FilterByDate(all, from);
+                List<Toll> shown = all.Where(t => t.TollDateTime.Date >= from).ToList();
                 // "Billed to drivers" is whatever is not waiting, not left over and billable, so
                 // it is the rest of the first three filters.
                 Func<Toll, bool> show = showBox.SelectedIndex == 1 ? waits
                                       : showBox.SelectedIndex == 2 ? leftOver
                                       : showBox.SelectedIndex == 3 ? cantBill
-                                      : showBox.SelectedIndex == 4 ? (Func<Toll, bool>)(t => !waits(t) && !leftOver(t) && t.IsBillable(DebitRate))
+                                      : showBox.SelectedIndex == 4 ? (Func<Toll, bool>)(t => !waits(t) && !leftOver(t) && !cantBill(t))
                                       : (Func<Toll, bool>)(t => true);
                 shown = shown.Where(show).ToList();
 
@@ -191,8 +192,8 @@ namespace OBLEBEX
                                            toll.Place,
                                            toll.PlateNumber,
                                            toll.IpassNumber,
-                                           toll.CarLabel,
-                                           toll.DriverLabel,
+                                           toll.CarText,
+                                           toll.DriverName,
                                            toll.AmountCharged,
                                            billing(toll),
                                            toll.TypeOfToll,
@@ -228,10 +229,9 @@ namespace OBLEBEX
 
             showBox.SelectedIndexChanged += (s, e) => render();
             periodBox.SelectedIndexChanged += (s, e) => render();
-            // Switches to all tolls and all dates so the wanted toll is surely in the list; render
-            // is called again because setting an index that is already chosen raises no change
-            // event.
-            showTolls = tollId => { showBox.SelectedIndex = 0; periodBox.SelectedIndex = 3; render(); FocusRow(grid, "TollId", tollId); };
+            // Picks the given Show choice over all dates; render is called again because setting
+            // an index that is already chosen raises no change event.
+            showTolls = choice => { showBox.SelectedIndex = choice; periodBox.SelectedIndex = 3; render(); };
 
             // Counts loads begun; the Downloads check waits until this is above zero.
             int readings = 0;
@@ -240,7 +240,8 @@ namespace OBLEBEX
             Action load = () =>
             {
                 readings++;
-                all = Invoices.GetAllTolls();
+                Tolls.Match();
+                all = Tolls.GetAll();
                 allCredits = Tolls.GetCredits();
                 showCredits(allCredits);
                 render();
@@ -251,7 +252,8 @@ namespace OBLEBEX
             Func<Task> loadInBackground = () => LoadInBackground(grid, () =>
             {
                 readings++;
-                List<Toll> tolls = Invoices.GetAllTolls();
+                Tolls.Match();
+                List<Toll> tolls = Tolls.GetAll();
                 List<TollCredit> creditList = Tolls.GetCredits();
                 return () =>
                 {
@@ -274,14 +276,16 @@ namespace OBLEBEX
                 }
                 if (!ChooseTollPeriod(all, out DateTime fromDate, out DateTime toDate)) return;
                 string folder = TollsFolder();
+                CompanyInfo company = null;
+                // If the company details can't be read, company stays null and is passed that way.
+                TryDbOperation("Load company details", () => company = LoadCompanyInfo());
                 try
                 {
-                    // CreateAll gets the grace hours and a callback that opens a given PDF path
-                    // with the shell; its return value is taken as the number of statements made.
-                    int made = TollStatementPdf.CreateAll(all, fromDate, toDate, folder, this.TollGraceHours, pdfPath => Process.Start(pdfPath));
-                    // The message total covers every saved toll in the chosen days, as
-                    // TollRules.IsInPeriod decides, not only the filtered grid.
-                    string tolled = all.Where(t => TollRules.IsInPeriod(t, fromDate, toDate)).Sum(t => t.AmountCharged).ToString("C2", us);
+                    // WriteAll writes one statement per car and driver and returns their paths.
+                    int made = TollStatementPdf.WriteAll(folder, fromDate, toDate, all, company).Count;
+                    // The message total covers every saved toll in the chosen days, compared by
+                    // date as WriteAll does, not only the filtered grid.
+                    string tolled = all.Where(t => t.TollDateTime.Date >= fromDate.Date && t.TollDateTime.Date <= toDate.Date).Sum(t => t.AmountCharged).ToString("C2", us);
                     MessageBox.Show(made > 0
                                         ? "Statements saved for " + made + (made == 1 ? " car" : " cars") + " - tolls of " + tolled + " - in:" + Environment.NewLine + folder
                                           + Environment.NewLine + Environment.NewLine + "Print them or email them to the drivers."
@@ -304,7 +308,10 @@ namespace OBLEBEX
                 Task.Factory.StartNew(() =>
                 {
                     IpassFile.Read(path, out List<Toll> tolls, out List<TollCredit> fileCredits);
-                    return Tolls.Merge(tolls, fileCredits);
+                    int added = Tolls.AddTolls(tolls);
+                    int creditsAdded = Tolls.AddCredits(fileCredits);
+                    Tolls.Match();
+                    return new { Added = added, AlreadyImported = tolls.Count - added, CreditsAdded = creditsAdded, CreditsAlreadyImported = fileCredits.Count - creditsAdded };
                 }).ContinueWith(task =>
                 {
                     importButton.Enabled = true;
@@ -315,7 +322,7 @@ namespace OBLEBEX
                         MessageBox.Show("The file could not be read:" + Environment.NewLine + task.Exception.GetBaseException().Message, "Import I-PASS File", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                         return;
                     }
-                    MergeResult merged = task.Result;
+                    var merged = task.Result;
 
                     string message = "Tolls: " + merged.Added + " new, " + merged.AlreadyImported + " already saved." + Environment.NewLine
                                    + "Money added to I-PASS: " + merged.CreditsAdded + " new, " + merged.CreditsAlreadyImported + " already saved.";
@@ -359,7 +366,7 @@ namespace OBLEBEX
             };
 
             // Go out to I-PASS, come back, and the week's file is usually already sitting in Downloads.
-            Func<bool> onScreen = () => IsHandleCreated && !IsDisposed && FindForm() == this && grid.IsHandleCreated && !grid.IsDisposed && grid.Visible;
+            Func<bool> onScreen = () => IsHandleCreated && !IsDisposed && grid.FindForm() == this && grid.IsHandleCreated && !grid.IsDisposed && grid.Visible;
 
             // Stops a second scan from starting while one is awaiting the worker or showing its
             // question, since activation can fire again meanwhile.
@@ -447,11 +454,11 @@ namespace OBLEBEX
                                                                 .OrderByDescending(f => f.LastWriteTime).Take(10).ToList();
 
             // The ID sets are built lazily, only once some file has been read without error.
-            HashSet<int> savedIds = null;
+            HashSet<string> savedIds = null;
             HashSet<string> savedTransactions = null;
             Action collectIds = () =>
             {
-                savedIds = new HashSet<int>(saved.Select(t => t.TollId));
+                savedIds = new HashSet<string>(saved.Select(t => t.TransactionId ?? ""));
                 savedTransactions = new HashSet<string>(savedCredits.Select(c => c.TransactionId).Where(id => id != ""));
             };
             bool reloaded = false;
@@ -471,9 +478,9 @@ namespace OBLEBEX
                 }
                 if (savedIds == null) collectIds();
 
-                // A file counts as new when any toll ID or any credit transaction ID is missing
-                // from the saved sets.
-                Func<bool> hasNew = () => tolls.Any(t => !savedIds.Contains(t.TollId))
+                // A file counts as new when any toll or credit transaction ID is missing from the
+                // saved sets.
+                Func<bool> hasNew = () => UnsavedTolls(tolls, savedIds).Count > 0
                                           || credits.Any(c => !savedTransactions.Contains(c.TransactionId));
 
                 // What was passed in may be out of date: check once more with what is saved now.
@@ -487,7 +494,7 @@ namespace OBLEBEX
                 // The returned file carries only its unsaved tolls and a count of its unsaved
                 // credits.
                 if (hasNew())
-                    return new NewTollFile { File = file, Key = keyOf(file), Tolls = tolls.Where(t => !savedIds.Contains(t.TollId)).ToList(), Credits = credits.Count(c => !savedTransactions.Contains(c.TransactionId)) };
+                    return new NewTollFile { File = file, Key = keyOf(file), Tolls = UnsavedTolls(tolls, savedIds), Credits = credits.Count(c => !savedTransactions.Contains(c.TransactionId)) };
 
                 // Checked against current data and holding nothing new, so it is skipped on later
                 // scans until it changes.

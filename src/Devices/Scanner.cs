@@ -497,8 +497,17 @@ namespace OBLEBEX.Devices
         static dynamic CreateManager()
         {
             // A null type means the WIA ProgID isn't registered, which is reported as WIA being
-            // unavailable rather than as a crash.
-            Type progId = Type.GetTypeFromProgID("WIA.DeviceManager");
+            // unavailable rather than as a crash. A runtime without COM activation (Mono) throws
+            // NotImplementedException instead, which means the same.
+            Type progId;
+            try
+            {
+                progId = Type.GetTypeFromProgID("WIA.DeviceManager");
+            }
+            catch (NotImplementedException)
+            {
+                progId = null;
+            }
             if (progId == null)
                 throw new ScannerException(
                     "Windows Image Acquisition (WIA) isn't available on this PC, so scanners can't be used.",
