@@ -39,14 +39,6 @@ namespace OBLEBEX.Documents
         public bool IsFor(string driverName) { throw new NotImplementedException(); }
     }
 
-    internal static class TicketReader
-    {
-        public static bool SamePlate(string carPlate, string readPlate) { throw new NotImplementedException(); }
-        public static List<FoundTicket> ReadTickets(string path, IEnumerable<string> knownPlates, Action<int, int> progress) { throw new NotImplementedException(); }
-        public static List<ScannedPage> ReadPages(string path, Action<int, int> progress) { throw new NotImplementedException(); }
-        public static string ReadText(string path, int maxPages, bool flag) { throw new NotImplementedException(); }
-    }
-
     internal static class OutlookMail
     {
         public static bool Open(string to, string subject, string body, string attachment) { throw new NotImplementedException(); }
