@@ -6,39 +6,6 @@ using OBLEBEX.Data;
 
 namespace OBLEBEX.Documents
 {
-    internal class LeaseDocuments
-    {
-        public static LeaseDocuments For(DataStore db) { throw new NotImplementedException(); }
-        public static string SafeName(string name) { throw new NotImplementedException(); }
-        public static string NoDeductibleNote(Lease lease) { throw new NotImplementedException(); }
-        public static SignedCopy ReadSignedCopy(string path) { throw new NotImplementedException(); }
-        public static SignedCopy ChooseFor(List<SignedCopy> copies, DateTime when, string preferredPath, string driverName) { throw new NotImplementedException(); }
-        public string Root => throw new NotImplementedException();
-        public bool Remote => throw new NotImplementedException();
-        public string NoDeductibleWarning => throw new NotImplementedException();
-        public string DriverFolder(LeaseDriver driver) { throw new NotImplementedException(); }
-        public string SignedPathFor(LeaseCar car, LeaseDriver driver) { throw new NotImplementedException(); }
-        public void Keep(string full) { throw new NotImplementedException(); }
-        public string ToStoredPath(string full) { throw new NotImplementedException(); }
-        public string ToFullPath(string stored) { throw new NotImplementedException(); }
-        public bool Exists(string full) { throw new NotImplementedException(); }
-        public void TryRemove(string full) { throw new NotImplementedException(); }
-        public string ExistingPathFor(Lease lease, LeaseDriver driver) { throw new NotImplementedException(); }
-        public string ExistingSignedPathFor(Lease lease) { throw new NotImplementedException(); }
-        public string FindSignedCopy(Lease lease, LeaseCar car, LeaseDriver driver) { throw new NotImplementedException(); }
-        public IEnumerable<string> AllSignedCopies(List<Lease> leases, LeaseCar car, LeaseDriver driver) { throw new NotImplementedException(); }
-        public string Write(Lease lease, LeaseCar car, LeaseDriver driver, CompanyInfo company) { throw new NotImplementedException(); }
-    }
-
-    internal class SignedCopy
-    {
-        public string Path => throw new NotImplementedException();
-        public DateTime? Start => throw new NotImplementedException();
-        public DateTime? End => throw new NotImplementedException();
-        public string TermText => throw new NotImplementedException();
-        public bool IsFor(string driverName) { throw new NotImplementedException(); }
-    }
-
     internal static class OutlookMail
     {
         public static bool Open(string to, string subject, string body, string attachment) { throw new NotImplementedException(); }
