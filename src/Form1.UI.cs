@@ -419,9 +419,9 @@ namespace OBLEBEX
             split.Panel2.Controls.Add(credits);
             split.HandleCreated += (s, e) =>
             {
-                // Leaves about 195 pixels for the credits panel; if the assignment throws
-                // InvalidOperationException the default split stays.
-                try { split.SplitterDistance = split.Height - 195; } catch (InvalidOperationException) { }
+                // Leaves about 195 pixels for the credits panel; if the split is too small for
+                // that, the assignment throws and the default split stays.
+                try { split.SplitterDistance = split.Height - 195; } catch (Exception ex) when (ex is InvalidOperationException || ex is ArgumentOutOfRangeException) { }
             };
 
             Action reload = () => { loaded = true; loadInBackground(); };
