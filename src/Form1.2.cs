@@ -615,7 +615,7 @@ public partial class Form1 : Form
 				{
 					readText = TicketReader.ReadText(file, 40, true);
 				}
-				catch (Exception ex2) when (ex2 is IOException || ex2 is UnauthorizedAccessException || ex2 is InvalidOperationException || ex2 is ArgumentException)
+				catch (Exception ex2) when (ex2 is TicketReaderException || ex2 is IOException || ex2 is UnauthorizedAccessException || ex2 is InvalidOperationException || ex2 is ArgumentException)
 				{
 					problem = "The lease couldn't be read on this computer:\r\n\r\n" + ex2.Message;
 					return;
