@@ -623,9 +623,9 @@ namespace OBLEBEX
 
         /// <summary>
         /// Builds the category settings tab: an entry form at the top, a header with Move and
-        /// Delete, and a tree below. reload rebuilds both the tree and the parent list from the
-        /// repository and can reselect a category or sub category by id. Every add, delete and move
-        /// ends by calling it.
+        /// Delete, and a tree below, all worked by a CategoryEditor. Its Reload rebuilds both the
+        /// tree and the parent list from the repository and can reselect a category or sub
+        /// category by id. Every add, delete and move ends by calling it.
         /// </summary>
         Control CreateCategoryTab()
         {
