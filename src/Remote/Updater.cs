@@ -90,11 +90,12 @@ namespace OBLEBEX.Remote
             using (SHA256 sha = SHA256.Create())
             using (FileStream stream = file.OpenRead())
             { hash = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant(); }
-            if ((offer.Bytes > 0 && file.Length != offer.Bytes)
+            long size = file.Length;
+            if ((offer.Bytes > 0 && size != offer.Bytes)
                 || (offer.Sha256.Length > 0 && hash != offer.Sha256))
             {
                 file.Delete();
-                throw new InvalidDataException("The downloaded update is incomplete or changed (size " + file.Length + ").");
+                throw new InvalidDataException("The downloaded update is incomplete or changed (size " + size + ").");
             }
             return path;
         }
