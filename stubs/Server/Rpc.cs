@@ -159,8 +159,11 @@ namespace ObleBexServer
             if (value is string) return "\"" + value + "\"";
             if (value is IFormattable) return ((IFormattable)value).ToString(null, CultureInfo.InvariantCulture);
             if (value is IDictionary)
-                return "{" + string.Join(", ", ((IDictionary)value).Cast<DictionaryEntry>()
-                    .Where(e => !(e.Value is byte[])).Select(e => e.Key + ": " + Shown(e.Value))) + "}";
+            {
+                var entries = new List<string>();
+                foreach (DictionaryEntry e in (IDictionary)value) entries.Add(e.Key + ": " + Shown(e.Value));
+                return "{" + string.Join(", ", entries) + "}";
+            }
             string json = RpcJson.Serialize(value, value.GetType());
             return json.Length > 500 ? json.Substring(0, 500) + "…" : json;
         }
