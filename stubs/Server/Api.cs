@@ -432,6 +432,12 @@ namespace ObleBexServer
             foreach (CompanyRecord c in companies)
             {
                 var size = new Dictionary<string, object> { { "companyCode", c.Code }, { "designVersion", 1 }, { "maxMegabytes", null } };
+                if (!c.IsActive)
+                {
+                    size["problem"] = "Switched off " + (Stamp(c.ActiveChangedAtUtc) ?? "");
+                    sizes.Add(size);
+                    continue;
+                }
                 try
                 {
                     string cs = ConnectionString(c);
@@ -440,7 +446,6 @@ namespace ObleBexServer
                     size["drivers"] = new TableRepository(cs, Tables.Drivers).GetAll().Count;
                     size["runningLeases"] = running.Count;
                     size["carsInUse"] = running.Select(l => l.CarId).Distinct().Count();
-                    size["usedMegabytes"] = size["databaseMegabytes"] = Math.Round(FolderBytes(store.FilesFolder(c.Code)) / 1048576m, 2);
                 }
                 catch (Exception ex) when (ex is SqlException || ex is InvalidOperationException)
                 {
@@ -454,11 +459,6 @@ namespace ObleBexServer
                 { "accountsVersion", 1 }, { "accountsLatestVersion", 1 }, { "latestCompanyVersion", 1 },
                 { "activeLoginsLastHour", recent }, { "emailMode", "Folder" }, { "companies", sizes }
             });
-        }
-
-        private static long FolderBytes(string folder)
-        {
-            return Directory.Exists(folder) ? new DirectoryInfo(folder).GetFiles("*", SearchOption.AllDirectories).Sum(f => f.Length) : 0;
         }
 
         private static string WelcomeText(CompanyRecord company, string ownerName, string password)
