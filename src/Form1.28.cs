@@ -33,6 +33,50 @@ namespace OBLEBEX
 {
     public partial class Form1
     {
+        /// <summary>Set when Log Out closed the window, so the program signs in again.</summary>
+        internal bool LoggedOut { get; private set; }
+
+        /// <summary>
+        /// In server mode, Change Password and Log Out in the room the header keeps on its right:
+        /// 140 and 84 pixels wide, 10 apart, 24 from the edge.
+        /// </summary>
+        private void AddAccountButtons(HeaderBar header)
+        {
+            Button change = new Button { Text = "Change Password", Size = new Size(140, 32) };
+            Button logOut = new Button { Text = "Log Out", Size = new Size(84, 32) };
+            foreach (Button button in new[] { change, logOut })
+            {
+                button.FlatStyle = FlatStyle.Flat;
+                button.FlatAppearance.BorderColor = Color.White;
+                button.BackColor = HeaderEnd;
+                button.ForeColor = Color.White;
+                button.Font = new Font("Segoe UI", 9.5F);
+                button.Cursor = Cursors.Hand;
+                button.Top = (header.Height - button.Height) / 2;
+                header.Controls.Add(button);
+            }
+            EventHandler place = delegate
+            {
+                logOut.Left = header.Width - 24 - logOut.Width;
+                change.Left = logOut.Left - 10 - change.Width;
+            };
+            header.Resize += place;
+            place(header, EventArgs.Empty);
+
+            change.Click += delegate
+            {
+                using (ChangePasswordForm form = new ChangePasswordForm(Server, null, false))
+                    form.ShowDialog(this);
+            };
+            logOut.Click += delegate
+            {
+                Server.LogOut();
+                KeptLogin.Clear();
+                LoggedOut = true;
+                Close();
+            };
+        }
+
         private sealed partial class HeaderBar : PaintedControl
         {
             /// <summary>

@@ -50,23 +50,26 @@ namespace OBLEBEX {
             // With a server address set, a new version is offered first, then the user signs in
             // to that server; closing the sign-in closes the program.
             string serverAddress = ConfigurationManager.AppSettings["ObleBexServer"];
-            if (!string.IsNullOrWhiteSpace(serverAddress)) {
-                // The program exits with 0 without showing Form1 when the updater takes over, or
-                // on the next lines when the sign-in is closed.
-                if (Remote.Updater.OfferAtStart(serverAddress.Trim())) return 0;   // it is getting the new version
-                Remote.ServerConnection connection = LoginForm.Ask(serverAddress.Trim());
-                if (connection == null) return 0;
-                // The connection is handed over before Form1 is constructed.
-                Form1.UseServer(connection);
-            }
+            // The program exits with 0 without showing Form1 when the updater takes over, or
+            // on the next lines when the sign-in is closed.
+            if (!string.IsNullOrWhiteSpace(serverAddress) && Remote.Updater.OfferAtStart(serverAddress.Trim())) return 0;   // it is getting the new version
+            while (true) {
+                if (!string.IsNullOrWhiteSpace(serverAddress)) {
+                    Remote.ServerConnection connection = LoginForm.Ask(serverAddress.Trim());
+                    if (connection == null) return 0;
+                    // The connection is handed over before Form1 is constructed.
+                    Form1.UseServer(connection);
+                }
 
-            Form1 window = new Form1();
-            FreezeWatch.Step("window made");
-            // FreezeWatch starts after the window exists but before Application.Run shows it, as
-            // Start requires.
-            FreezeWatch.Start(window, development);
-            Application.Run(window);
-            return 0;
+                Form1 window = new Form1();
+                FreezeWatch.Step("window made");
+                // FreezeWatch starts after the window exists but before Application.Run shows it, as
+                // Start requires.
+                FreezeWatch.Start(window, development);
+                Application.Run(window);
+                // Log Out closes the window and goes back to the sign-in.
+                if (!window.LoggedOut) return 0;
+            }
         }
 
 

@@ -4,7 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using System.Windows.Forms;
 using OBLEBEX.Data;
 using OBLEBEX.Documents;
 using OBLEBEX.Remote;
@@ -168,7 +170,7 @@ namespace OBLEBEX.Tests.Server
         }
 
         [Fact]
-        public void A_kept_login_resumes_on_the_next_start_until_log_out()
+        public void A_kept_login_resumes_on_the_next_start_until_Log_Out_in_the_header()
         {
             string kept = KeptLogin.FilePath;
             KeptLogin.FilePath = Path.Combine(server.Data, "kept-login.dat");
@@ -179,12 +181,26 @@ namespace OBLEBEX.Tests.Server
                 ServerConnection resumed = ServerConnection.Resume(server.Url, entry.Token, entry.CompanyCode, entry.UserName);
                 Assert.True(resumed.User.IsOwner);
 
-                resumed.LogOut();
-                KeptLogin.Clear();
+                Form1.UseServer(resumed);
+                using (var window = new Form1())
+                {
+                    Func<Control, IEnumerable<Control>> all = null;
+                    all = c => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(all(x)));
+                    Assert.Contains(all(window), c => c is Button && c.Text == "Change Password");
+                    typeof(Button).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(all(window).Single(c => c is Button && c.Text == "Log Out"), new object[] { EventArgs.Empty });
+                    Assert.True(window.LoggedOut);
+                }
                 Assert.Null(KeptLogin.Load(server.Url));
                 Assert.Null(ServerConnection.Resume(server.Url, entry.Token, entry.CompanyCode, entry.UserName));
             }
-            finally { KeptLogin.FilePath = kept; }
+            finally
+            {
+                KeptLogin.FilePath = kept;
+                // Back to local mode for any other window made in this run.
+                typeof(Form1).GetProperty("Server", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+                typeof(Form1).GetField("db", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            }
         }
 
         [Fact]
