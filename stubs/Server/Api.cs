@@ -28,6 +28,8 @@ namespace ObleBexServer
     internal sealed partial class Api
     {
         private const int WrongTriesBeforeLock = 5;
+        /// <summary>A switched-off company may be switched on again freely this long, and deleted after it.</summary>
+        private const int DaysBeforeDelete = 30;
         private readonly Store store;
         private readonly string sqlServer;
         private readonly string schemaFile;
@@ -413,7 +415,7 @@ namespace ObleBexServer
                     { "companyCode", c.Code }, { "name", c.Name }, { "databaseName", c.DatabaseName }, { "isActive", c.IsActive },
                     { "users", c.Users.Count }, { "createdAtUtc", Stamp(c.CreatedAtUtc) }, { "activeChangedAtUtc", Stamp(c.ActiveChangedAtUtc) },
                     { "offReason", c.OffReason }, { "lastLoginAtUtc", Stamp(c.Users.Max(u => u.LastLoginAtUtc)) }, { "isProtected", false },
-                    { "deletableFromUtc", null }, { "allowObleBexEmail", c.AllowEmail }, { "isArchived", c.IsArchived },
+                    { "deletableFromUtc", c.IsActive ? null : Stamp(c.ActiveChangedAtUtc.Value.AddDays(DaysBeforeDelete)) }, { "allowObleBexEmail", c.AllowEmail }, { "isArchived", c.IsArchived },
                     { "archivedAtUtc", Stamp(c.ArchivedAtUtc) }, { "busyWith", null }, { "lastProblem", c.LastProblem }, { "leaseKind", null }
                 }).ToList());
             }
@@ -443,7 +445,7 @@ namespace ObleBexServer
                     string cs = ConnectionString(c);
                     var running = new LeasePaymentRepository(cs).RunningLeases(DateTime.Today);
                     size["cars"] = new TableRepository(cs, Tables.Cars).GetAll().Count;
-                    size["drivers"] = new TableRepository(cs, Tables.Drivers).GetAll().Count;
+                    size["drivers"] = new TableRepository(cs, Tables.Drivers).GetAll().Count(d => true.Equals(d["Active"]));
                     size["runningLeases"] = running.Count;
                     size["carsInUse"] = running.Select(l => l.CarId).Distinct().Count();
                 }
@@ -606,6 +608,8 @@ namespace ObleBexServer
                     throw new Refusal(400, "The code typed to confirm is not the company's code.");
                 if (company.IsActive) throw new Refusal(409, "Switch the company off before deleting it.");
                 if (company.IsArchived) throw new Refusal(409, "This company is deleted already.");
+                if (DateTime.UtcNow < company.ActiveChangedAtUtc.Value.AddDays(DaysBeforeDelete))
+                    throw new Refusal(409, "A company may be deleted " + DaysBeforeDelete + " days after it was switched off.");
                 // The database stays; the files and the change log go into the archive folder.
                 string archive = Path.Combine(store.ArchiveFolder, company.Code + "-" + DateTime.UtcNow.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture));
                 Directory.CreateDirectory(store.ArchiveFolder);
@@ -615,7 +619,7 @@ namespace ObleBexServer
                 company.ArchivedAtUtc = DateTime.UtcNow;
                 store.EndSessions(company.Code, null, null);
                 store.Save();
-                return Json(new Dictionary<string, object> { { "archiveFolder", archive }, { "keepUntilUtc", Stamp(company.ArchivedAtUtc.Value.AddDays(90)) } });
+                return Json(new Dictionary<string, object> { { "archiveFolder", archive }, { "keepUntilUtc", Stamp(company.ArchivedAtUtc.Value.AddYears(1)) } });
             }
         }
 
