@@ -95,6 +95,8 @@ namespace OBLEBEX.Tests.Server
             Assert.False(clerk.User.CanDelete);
             Assert.Throws<RemoteDataException>(() => clerk.ListUsers());
             Assert.Throws<RemoteDataException>(() => new DataStore(clerk).Repairs.Delete(1));
+            InWindow(clerk, window => Assert.Equal(new[] { "Home", "Accounts", "Cars" },
+                All(window).Where(c => c.GetType().Name == "NavButton").Select(c => c.Text)));
 
             listed.IsActive = false;
             owner.UpdateUser(listed);
@@ -112,6 +114,12 @@ namespace OBLEBEX.Tests.Server
 
             Assert.Equal("AB 123", db.Table(Tables.Cars).Get(car)["PlateNo"]);
             Assert.Equal(250m, db.Leases.Get(lease).LeaseRate);
+            Environment.SetEnvironmentVariable("OBLEBEX_APP", AppDomain.CurrentDomain.BaseDirectory);
+            LeaseDocuments papers = LeaseDocuments.For(db);
+            string paper = papers.Write(db.Leases.Get(lease), db.Leases.GetCars().Single(c => c.CarId == car),
+                                        db.Leases.GetDrivers().Single(d => d.DriverId == driver), db.Company.Get());
+            Assert.Equal(File.ReadAllBytes(paper), db.Files.Read("Leases", papers.ToStoredPath(paper)));
+            Directory.Delete(db.CopiesFolder, true);
             db.Categories.AddCategory(Category.Payable, "Fuel");
             Assert.Throws<DuplicateNameException>(() => db.Categories.AddCategory(Category.Payable, "Fuel"));
 
@@ -153,6 +161,8 @@ namespace OBLEBEX.Tests.Server
             File.WriteAllText(file, pdf(14), Encoding.ASCII);
             Assert.Null(CompanyTemplates.Upload(db, CompanyTemplates.Kind.Lease, file));
             Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(CompanyTemplates.PathFor(db, CompanyTemplates.Kind.Lease)));
+            CompanyTemplates.UseStandard(db, CompanyTemplates.Kind.Lease);
+            Assert.False(CompanyTemplates.HasOwn(db, CompanyTemplates.Kind.Lease));
             Directory.Delete(db.CopiesFolder, true);
         }
 
@@ -181,23 +191,34 @@ namespace OBLEBEX.Tests.Server
                 ServerConnection resumed = ServerConnection.Resume(server.Url, entry.Token, entry.CompanyCode, entry.UserName);
                 Assert.True(resumed.User.IsOwner);
 
-                Form1.UseServer(resumed);
-                using (var window = new Form1())
+                InWindow(resumed, window =>
                 {
-                    Func<Control, IEnumerable<Control>> all = null;
-                    all = c => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(all(x)));
-                    Assert.Contains(all(window), c => c is Button && c.Text == "Change Password");
+                    Assert.Contains(All(window), c => c is Button && c.Text == "Change Password");
                     typeof(Button).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)
-                        .Invoke(all(window).Single(c => c is Button && c.Text == "Log Out"), new object[] { EventArgs.Empty });
+                        .Invoke(All(window).Single(c => c is Button && c.Text == "Log Out"), new object[] { EventArgs.Empty });
                     Assert.True(window.LoggedOut);
-                }
+                });
                 Assert.Null(KeptLogin.Load(server.Url));
                 Assert.Null(ServerConnection.Resume(server.Url, entry.Token, entry.CompanyCode, entry.UserName));
             }
+            finally { KeptLogin.FilePath = kept; }
+        }
+
+        private static IEnumerable<Control> All(Control parent)
+        {
+            return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+        }
+
+        /// <summary>The main window as the program opens it for this login; local mode again after.</summary>
+        private static void InWindow(ServerConnection login, Action<Form1> check)
+        {
+            Form1.UseServer(login);
+            try
+            {
+                using (var window = new Form1()) check(window);
+            }
             finally
             {
-                KeptLogin.FilePath = kept;
-                // Back to local mode for any other window made in this run.
                 typeof(Form1).GetProperty("Server", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
                 typeof(Form1).GetField("db", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             }
