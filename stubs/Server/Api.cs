@@ -202,8 +202,8 @@ namespace ObleBexServer
                 {
                     if (user.TemporaryUntilUtc > now && Store.PasswordMatches(user.TemporaryHash, password))
                     {
-                        // The one-time password becomes the password until the user chooses their own.
-                        user.PasswordHash = user.TemporaryHash;
+                        // Used once: from now on it only lets the user choose their own password.
+                        user.UsedTemporaryHash = user.TemporaryHash;
                         user.MustChangePassword = true;
                     }
                     else
@@ -235,11 +235,13 @@ namespace ObleBexServer
             string newPassword = Str(body, "newPassword") ?? "";
             lock (gate)
             {
-                if (!Store.PasswordMatches(session.User.PasswordHash, Str(body, "currentPassword")))
+                if (!Store.PasswordMatches(session.User.PasswordHash, Str(body, "currentPassword"))
+                    && !Store.PasswordMatches(session.User.UsedTemporaryHash, Str(body, "currentPassword")))
                     throw new Refusal(403, "The current password is not right.");
                 if (newPassword.Length < 8) throw new Refusal(400, "The new password needs at least 8 characters.");
                 session.User.PasswordHash = Store.HashPassword(newPassword);
                 session.User.MustChangePassword = false;
+                session.User.UsedTemporaryHash = null;
                 // Other computers need the new password; this one stays logged in.
                 store.EndSessions(session.Company.Code, session.User.UserName, session.Token);
                 store.Save();
@@ -504,7 +506,7 @@ namespace ObleBexServer
             };
             var company = new CompanyRecord
             {
-                Code = code, Name = name, DatabaseName = "ObleBex_" + code, IsActive = true, AllowEmail = true,
+                Code = code, Name = name, DatabaseName = "ObleBex_" + code + "_" + DateTime.UtcNow.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture), IsActive = true, AllowEmail = true,
                 CreatedAtUtc = DateTime.UtcNow, Users = new List<UserRecord> { owner }
             };
             lock (gate)

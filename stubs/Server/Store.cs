@@ -55,6 +55,8 @@ namespace ObleBexServer
         /// <summary>A forgotten-password one-time password, good until TemporaryUntilUtc.</summary>
         public string TemporaryHash { get; set; }
         public DateTime? TemporaryUntilUtc { get; set; }
+        /// <summary>A one-time password used to sign in: good only for choosing the new password.</summary>
+        public string UsedTemporaryHash { get; set; }
         public DateTime? LastLoginAtUtc { get; set; }
     }
 
