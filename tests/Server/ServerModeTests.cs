@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -53,6 +54,14 @@ namespace OBLEBEX.Tests.Server
 
         public void Dispose()
         {
+            // The companies' databases go with the test server.
+            var master = new SqlConnectionStringBuilder(TableRepository.AppConfigConnectionString()) { InitialCatalog = "master" };
+            using (var connection = new SqlConnection(master.ConnectionString))
+            {
+                connection.Open();
+                foreach (CompanyEntry company in Admin().ListCompanies())
+                    using (var drop = new SqlCommand("DROP DATABASE IF EXISTS [" + company.DatabaseName + "]", connection)) drop.ExecuteNonQuery();
+            }
             host.Dispose();
             try { Directory.Delete(Data, true); } catch (IOException) { }
         }
