@@ -63,7 +63,7 @@ sealed class Interpreter
         foreach (var st in statements) Exec(st);
     }
 
-    Translator NewTranslator() => new Translator(Get, Global);
+    Translator NewTranslator() => new Translator(Get, Global, session.BitColumns());
 
     object Global(string name) => name.ToUpperInvariant() switch
     {
@@ -71,6 +71,7 @@ sealed class Interpreter
         "SCOPE_IDENTITY" or "@@IDENTITY" => scopeIdentity,
         "@@TRANCOUNT" => session.InTransaction ? 1 : 0,
         "@@ERROR" => 0,
+        "DB_NAME" => session.Database,
         _ => throw new SqlError(137, "Must declare the scalar variable \"" + name + "\".", 15)
     };
 
@@ -157,7 +158,7 @@ sealed class Interpreter
             case DeleteStatement del: Delete(del.DeleteSpecification); return;
             case RaiseErrorStatement re: RaiseError(re); return;
             case ExecuteStatement ex: Execute(ex.ExecuteSpecification); return;
-            case CreateTableStatement ct: CreateTable(ct); return;
+            case CreateTableStatement ct: CreateTable(ct); session.SchemaChanged(); return;
             case CreateIndexStatement ci:
                 {
                     var tr = NewTranslator();
@@ -178,10 +179,25 @@ sealed class Interpreter
             case DropDatabaseStatement dd:
                 foreach (var d in dd.Databases) session.DropDatabase(d.Value, dd.IsIfExists);
                 return;
-            case UseStatement use: session.Use(use.DatabaseName.Value); return;
+            case UseStatement use:
+                {
+                    string old = session.Database;
+                    session.Use(use.DatabaseName.Value);
+                    results.Add(new Result { NewDatabase = session.Database, OldDatabase = old });
+                    return;
+                }
             case BeginTransactionStatement: session.Begin(System.Data.IsolationLevel.ReadCommitted); return;
             case CommitTransactionStatement: session.Commit(); return;
             case RollbackTransactionStatement: session.Rollback(); return;
+            case WaitForStatement wf when wf.WaitForOption == WaitForOption.Delay:
+                {
+                    var delay = TimeSpan.Parse(Convert.ToString(Eval(wf.Parameter)), System.Globalization.CultureInfo.InvariantCulture);
+                    session.NonQuery("SELECT pg_sleep(" + delay.TotalSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture) + ")", null);
+                    return;
+                }
+            case PredicateSetStatement ps when (ps.Options & SetOptions.NoCount) != 0:
+                session.NoCount = ps.IsOn;
+                return;
             case SetOnOffStatement: case SetTransactionIsolationLevelStatement: case SetCommandStatement:
             case PrintStatement: case SetRowCountStatement:
                 return;

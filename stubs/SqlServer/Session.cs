@@ -19,7 +19,9 @@ sealed class Session
     volatile bool cancelled;
     volatile NpgsqlCommand running;
     public string Database = "master";
+    string loginDatabase = "master";
     public int RowCount;
+    public bool NoCount;   // SET NOCOUNT ON: no row counts in DONE tokens
     public bool InTransaction => tx != null;
     readonly Dictionary<string, string> identities = new Dictionary<string, string>();
 
@@ -44,6 +46,9 @@ sealed class Session
                 }
             }
             catch (Exception) { }
+            // The client has gone: what it asked for last is stopped.
+            cancelled = true;
+            try { running?.Cancel(); } catch (Exception) { }
             queue.CompleteAdding();
         }) { IsBackground = true };
         reader.Start();
@@ -60,7 +65,7 @@ sealed class Session
                         var w = new TdsWriter(); w.Done(0xFD, 0x20, 0, 0); tds.Send(0x04, w.ToArray());
                         break;
                     default:
-                        if ((status & 0x08) != 0) Reset();
+                        if ((status & 0x18) != 0) Reset((status & 0x10) != 0);
                         Request(type, data);
                         break;
                 }
@@ -124,7 +129,7 @@ sealed class Session
             return false;
         }
         if (string.IsNullOrEmpty(database)) database = "master";
-        try { conn = server.Open(database); Database = database; }
+        try { conn = server.Open(database); Database = loginDatabase = database; }
         catch (SqlError)
         {
             w.Error(4060, 11, "Cannot open database \"" + database + "\" requested by the login. The login failed.");
@@ -152,10 +157,12 @@ sealed class Session
     static int Unscramble(byte b) { b ^= 0xA5; return (b >> 4 | b << 4) & 0xFF; }
 
     /// <summary>A pooled connection handed to a new user: its transaction and temporary tables go.</summary>
-    void Reset()
+    void Reset(bool keepTransaction)
     {
-        if (tx != null) { try { tx.Rollback(); } catch (Exception) { } tx = null; }
-        NonQuery("DISCARD TEMP", null);
+        if (tx != null && !keepTransaction) { try { tx.Rollback(); } catch (Exception) { } tx = null; }
+        if (Database != loginDatabase) Use(loginDatabase);
+        NoCount = false;
+        if (tx == null) NonQuery("DISCARD TEMP", null);
     }
 
     void Request(byte type, byte[] data)
@@ -186,16 +193,23 @@ sealed class Session
             var se = Values.Error(e);
             results.Add(new Result { ErrorNumber = se.Number, ErrorClass = se.Class, ErrorMessage = se.Message });
         }
-        catch (Exception e) when (e is NpgsqlException || e is InvalidOperationException || e is OperationCanceledException)
+        catch (Exception e) when (e is not IOException && e is not SocketException)
         {
             if (!cancelled) results.Add(new Result { ErrorNumber = 50000, ErrorClass = 16, ErrorMessage = e.Message });
+            if (e is not NpgsqlException && e is not OperationCanceledException) Console.Error.WriteLine(e);
         }
-        if (cancelled) { tds.Send(0x04, w.ToArray()); return; }   // the attention's DONE follows
+        if (cancelled) return;   // the attention's DONE answers the request
 
         bool error = false;
+        server.Trace("results: " + string.Join(", ", results.Select(x => x.ErrorMessage ?? x.Count.ToString())));
         byte inner = rpc ? (byte)0xFF : (byte)0xFD;
         foreach (var res in results)
         {
+            if (res.NewDatabase != null)
+            {
+                w.EnvChange(1, Encoding.Unicode.GetBytes(res.NewDatabase), Encoding.Unicode.GetBytes(res.OldDatabase), true);
+                continue;
+            }
             if (res.ErrorMessage != null)
             {
                 w.Error(res.ErrorNumber, res.ErrorClass, res.ErrorMessage);
@@ -207,7 +221,7 @@ sealed class Session
                 w.ColMetadata(res.Columns);
                 foreach (var row in res.Rows) w.Row(res.Columns, row);
             }
-            w.Done(inner, 0x01 | 0x10, res.CurCmd, res.Count);
+            w.Done(inner, (ushort)(NoCount && res.CurCmd != 0xC1 ? 0x01 : 0x11), res.CurCmd, res.Count);
         }
         if (rpc) { w.B(0x79); w.U32(error ? 1u : 0u); w.Done(0xFE, (ushort)(error ? 0x02 : 0), 0, 0); }
         else w.Done(0xFD, (ushort)(error ? 0x02 : 0), 0, 0);
@@ -297,6 +311,7 @@ sealed class Session
         using var cmd = Command(sql, ps);
         running = cmd;
         try { return cmd.ExecuteNonQuery(); }
+        catch (PostgresException e) { server.Failed(sql, e); throw; }
         finally { running = null; }
     }
 
@@ -324,7 +339,23 @@ sealed class Session
             affected = rd.RecordsAffected;
             return new Result { Columns = cols, Rows = rows };
         }
+        catch (PostgresException e) { server.Failed(sql, e); throw; }
         finally { running = null; }
+    }
+
+    HashSet<string> bitColumns;
+
+    public void SchemaChanged() { bitColumns = null; identities.Clear(); }
+
+    /// <summary>The names of the database's bit columns.</summary>
+    public ISet<string> BitColumns()
+    {
+        if (bitColumns == null)
+        {
+            var res = Query("SELECT DISTINCT a.attname::text FROM pg_attribute a WHERE a.atttypid = to_regtype('tsql_bit') AND NOT a.attisdropped", null, out _);
+            bitColumns = new HashSet<string>(res.Rows.Select(r => (string)r[0]));
+        }
+        return bitColumns;
     }
 
     /// <summary>The identity column of a table, or null; SCOPE_IDENTITY() follows its inserts.</summary>
@@ -350,6 +381,6 @@ sealed class Session
     {
         var next = server.Open(name);
         conn?.Dispose();
-        conn = next; Database = name; identities.Clear();
+        conn = next; Database = name; identities.Clear(); bitColumns = null;
     }
 }

@@ -27,9 +27,11 @@ sealed class Translator
     public readonly List<NpgsqlParameter> Parameters = new List<NpgsqlParameter>();
     readonly Dictionary<string, int> bound = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
-    public Translator(Func<string, Variable> lookup, Func<string, object> global)
+    readonly ISet<string> bitColumns;
+
+    public Translator(Func<string, Variable> lookup, Func<string, object> global, ISet<string> bitColumns = null)
     {
-        this.lookup = lookup; this.global = global;
+        this.lookup = lookup; this.global = global; this.bitColumns = bitColumns;
     }
 
     public static string Quote(string name) => "\"" + name.ToLowerInvariant().Replace("\"", "\"\"") + "\"";
@@ -133,8 +135,8 @@ sealed class Translator
                     };
                     return "(" + Expr(b.FirstExpression) + " " + op + " " + Expr(b.SecondExpression) + ")";
                 }
-            case CastCall cc: return "CAST(" + Expr(cc.Parameter) + " AS " + PgTypeName(cc.DataType) + ")";
-            case ConvertCall cv: return "CAST(" + Expr(cv.Parameter) + " AS " + PgTypeName(cv.DataType) + ")";
+            case CastCall cc: return Cast(Expr(cc.Parameter), cc.DataType);
+            case ConvertCall cv: return Cast(Expr(cv.Parameter), cv.DataType);
             case SearchedCaseExpression sc:
                 {
                     var sb = new StringBuilder("CASE");
@@ -162,6 +164,15 @@ sealed class Translator
         throw new SqlError(102, "The stand-in cannot run the expression " + e.GetType().Name + ".", 15);
     }
 
+    /// <summary>CAST as T-SQL does it; to bit, any value but zero (or 'false') is 1.</summary>
+    static string Cast(string value, DataTypeReference type)
+    {
+        if (Values.TypeOf(type).Kind == TdsKind.Bit)
+            return "CAST(CASE WHEN (" + value + ") IS NULL THEN NULL WHEN lower((" + value + ")::text) IN ('0', 'false') OR ((" + value +
+                   ")::text ~ '^\\s*-?[0-9.]+\\s*$' AND (" + value + ")::text::numeric = 0) THEN 0 ELSE 1 END AS tsql_bit)";
+        return "CAST(" + value + " AS " + PgTypeName(type) + ")";
+    }
+
     string Column(ColumnReferenceExpression c)
     {
         if (c.ColumnType == ColumnType.Wildcard)
@@ -173,7 +184,12 @@ sealed class Translator
         return string.Join(".", ids.Select(i => i.Value.StartsWith("#") ? Quote(i.Value) : Quote(i.Value)));
     }
 
-    static string Literal(ScalarExpression e) => e is StringLiteral s ? s.Value : e is ColumnReferenceExpression c ? c.MultiPartIdentifier.Identifiers.Last().Value : null;
+    static string Literal(ScalarExpression e) => e switch
+    {
+        Literal l => l.Value,
+        ColumnReferenceExpression { MultiPartIdentifier: not null } c => c.MultiPartIdentifier.Identifiers.Last().Value,
+        _ => null
+    };
 
     string Function(FunctionCall f)
     {
@@ -183,7 +199,12 @@ sealed class Translator
         string distinct = f.UniqueRowFilter == UniqueRowFilter.Distinct ? "DISTINCT " : "";
         switch (name)
         {
-            case "ISNULL": return "COALESCE(" + A(0) + ", " + A(1) + ")";
+            case "ISNULL":
+                // ISNULL takes the type of its first argument, so ISNULL(bitColumn, 1) stays a bit.
+                if (bitColumns != null && a[0] is ColumnReferenceExpression { MultiPartIdentifier: not null } col &&
+                    bitColumns.Contains(col.MultiPartIdentifier.Identifiers.Last().Value.ToLowerInvariant()))
+                    return "CAST(COALESCE(" + A(0) + ", " + A(1) + ") AS tsql_bit)";
+                return "COALESCE(" + A(0) + ", " + A(1) + ")";
             case "COUNT":
                 if (a.Count == 1 && a[0] is ColumnReferenceExpression cr && cr.ColumnType == ColumnType.Wildcard) return "count(*)::int";
                 return "count(" + distinct + A(0) + ")::int";
@@ -208,7 +229,7 @@ sealed class Translator
             case "OBJECT_ID": return "object_id(" + A(0) + ")";
             case "COL_LENGTH": return "col_length(" + A(0) + ", " + A(1) + ")";
             case "DB_ID": return "db_id(" + A(0) + ")";
-            case "DB_NAME": return "current_database()";
+            case "DB_NAME": return Bind("DB_NAME()", new TdsType(TdsKind.NVarChar, 128), global("DB_NAME"));
             case "DATEADD":
                 {
                     string part = Literal(a[0]).ToLowerInvariant();
