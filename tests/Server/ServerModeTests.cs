@@ -67,6 +67,9 @@ namespace OBLEBEX.Tests.Server
         }
     }
 
+    /// <summary>The server-mode jobs through the program's own client classes. Windows are made on the one
+    /// window thread, never beside another window test.</summary>
+    [Collection("Main window")]
     public class ServerModeTests : IClassFixture<ServerFixture>
     {
         private readonly ServerFixture server;
@@ -224,7 +227,7 @@ namespace OBLEBEX.Tests.Server
             Form1.UseServer(login);
             try
             {
-                using (var window = new Form1()) check(window);
+                OBLEBEX.Tests.Shell.MainWindowTests.OnWindowThread(window => { using (window) check(window); });
             }
             finally
             {
