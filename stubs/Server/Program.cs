@@ -130,6 +130,11 @@ namespace ObleBexServer
                 status = refusal.Status;
                 body = Api.Json(new Dictionary<string, object> { { "detail", refusal.Message } });
             }
+            catch (FormatException ex)
+            {
+                status = 400;
+                body = Api.Json(new Dictionary<string, object> { { "detail", "The server could not read the request: " + ex.Message } });
+            }
             catch (Exception ex)
             {
                 status = 500;
