@@ -56,14 +56,20 @@ namespace OBLEBEX.Tests.Server
         {
             // The companies' databases go with the test server.
             var master = new SqlConnectionStringBuilder(TableRepository.AppConfigConnectionString()) { InitialCatalog = "master" };
-            using (var connection = new SqlConnection(master.ConnectionString))
+            try
             {
-                connection.Open();
-                foreach (CompanyEntry company in Admin().ListCompanies())
-                    using (var drop = new SqlCommand("DROP DATABASE IF EXISTS [" + company.DatabaseName + "]", connection)) drop.ExecuteNonQuery();
+                using (var connection = new SqlConnection(master.ConnectionString))
+                {
+                    connection.Open();
+                    foreach (CompanyEntry company in Admin().ListCompanies())
+                        using (var drop = new SqlCommand("DROP DATABASE IF EXISTS [" + company.DatabaseName + "]", connection)) drop.ExecuteNonQuery();
+                }
             }
-            host.Dispose();
-            try { Directory.Delete(Data, true); } catch (IOException) { }
+            finally
+            {
+                host.Dispose();
+                try { Directory.Delete(Data, true); } catch (IOException) { }
+            }
         }
     }
 
