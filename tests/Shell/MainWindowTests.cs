@@ -17,6 +17,7 @@ namespace OBLEBEX.Tests.Shell
     /// The main window in local mode, on the database the settings name. Message boxes are
     /// closed and kept by a timer on the window's thread, since a modal box would stop the test.
     /// </summary>
+    [Collection("Main window")]
     public class MainWindowTests
     {
         const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Instance;
@@ -142,7 +143,7 @@ namespace OBLEBEX.Tests.Shell
         }
 
         /// <summary>Builds the window on the window thread; an exception there or in a handler fails the test.</summary>
-        static void OnWindowThread(Action<Form1> body)
+        internal static void OnWindowThread(Action<Form1> body)
         {
             Exception failure = null;
             using (ManualResetEventSlim done = new ManualResetEventSlim())
