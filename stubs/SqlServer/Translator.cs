@@ -181,7 +181,7 @@ sealed class Translator
         // INSERTED.x / DELETED.x in an OUTPUT clause are the row itself.
         if (ids.Count == 2 && (ids[0].Value.Equals("INSERTED", StringComparison.OrdinalIgnoreCase) || ids[0].Value.Equals("DELETED", StringComparison.OrdinalIgnoreCase)))
             return Quote(ids[1].Value);
-        return string.Join(".", ids.Select(i => i.Value.StartsWith("#") ? Quote(i.Value) : Quote(i.Value)));
+        return string.Join(".", ids.Select(i => Quote(i.Value)));
     }
 
     static string Literal(ScalarExpression e) => e switch
