@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using OBLEBEX.Data;
 using OBLEBEX.Documents;
@@ -97,6 +98,55 @@ namespace OBLEBEX.Tests.Server
             Assert.False(ServerConnection.LogIn(server.Url, code, "boss", "chosen-pass-1").User.MustChangePassword);
             Assert.Throws<RemoteDataException>(() => ServerConnection.LogIn(server.Url, code, "boss", oneTime));
             Assert.Contains(server.Admin().ListCompanies(), c => c.CompanyCode == code && c.IsActive && c.Users == 1);
+        }
+
+        [Fact]
+        public void A_forgotten_password_is_mailed_as_a_one_time_password_that_makes_the_user_choose_a_new_one()
+        {
+            string code = server.NewCompany(out string welcome);
+            ServerConnection.LogIn(server.Url, code, "boss", welcome).ChangePassword(welcome, "chosen-pass-1");
+            Assert.Contains("temporary password", ServerConnection.ForgotPassword(server.Url, code, "boss"));
+            string mail = Directory.GetFiles(Path.Combine(server.Data, "mail")).Select(File.ReadAllText)
+                .Single(m => m.Contains("Company code: " + code) && m.Contains("Temporary password: "));
+            string oneTime = Regex.Match(mail, "Temporary password: (\\S+)").Groups[1].Value;
+
+            ServerConnection signedIn = ServerConnection.LogIn(server.Url, code, "boss", oneTime);
+            Assert.True(signedIn.User.MustChangePassword);
+            signedIn.ChangePassword(oneTime, "chosen-pass-2");
+            Assert.Throws<RemoteDataException>(() => ServerConnection.LogIn(server.Url, code, "boss", oneTime));
+            Assert.False(ServerConnection.LogIn(server.Url, code, "boss", "chosen-pass-2").User.MustChangePassword);
+        }
+
+        [Fact]
+        public void An_owner_who_has_just_chosen_a_password_is_offered_the_lease_setup_once()
+        {
+            string code = server.NewCompany(out string welcome);
+            ServerConnection owner = ServerConnection.LogIn(server.Url, code, "boss", welcome);
+            owner.ChangePassword(welcome, "chosen-pass-1");
+            PropertyInfo justChose = typeof(LoginForm).GetProperty("JustChoseNewPassword", BindingFlags.NonPublic | BindingFlags.Static);
+            justChose.SetValue(null, true);
+            try
+            {
+                InWindow(owner, window =>
+                {
+                    bool offered = false;
+                    var timer = new System.Windows.Forms.Timer { Interval = 100 };
+                    timer.Tick += delegate
+                    {
+                        Form offer = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text == "Set up your company");
+                        if (offer == null) return;
+                        offered = true;
+                        ((Button)All(offer).Single(c => c.Text == "Use the standard lease for now")).PerformClick();
+                    };
+                    timer.Start();
+                    window.Show();
+                    for (DateTime until = DateTime.Now.AddSeconds(30); !offered && DateTime.Now < until; System.Threading.Thread.Sleep(10)) Application.DoEvents();
+                    timer.Dispose();
+                    Assert.True(offered);
+                });
+            }
+            finally { justChose.SetValue(null, false); }
+            Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd"), new DataStore(owner).Company.GetSetting(CompanyRepository.LeaseSetupAsked));
         }
 
         [Fact]
