@@ -30,7 +30,7 @@ namespace OBLEBEX.Tests.Documents
         public void Write_fills_the_standard_template_in_the_drivers_folder()
         {
             // The program sets this at start; the template ships beside the program.
-            Environment.SetEnvironmentVariable("OBLEBEX_APP", AppDomain.CurrentDomain.BaseDirectory);
+            Program.SetFolderNames();
             string template = CompanyTemplates.StandardPath(CompanyTemplates.Kind.Lease);
             Assert.Null(CompanyTemplates.Problem(CompanyTemplates.Kind.Lease, File.ReadAllBytes(template)));
 
@@ -61,7 +61,9 @@ namespace OBLEBEX.Tests.Documents
 
             LeaseDocuments docs = LocalStore();
             var lease = new Lease { LeaseId = 8, LeaseRate = 900M, StartDate = new DateTime(2026, 3, 4), EndDate = new DateTime(2026, 9, 4), NoDeductibleFee = 50M };
-            string pdf = latin1.GetString(File.ReadAllBytes(docs.Write(lease, Car, Driver, null)));
+            string pdf;
+            try { pdf = latin1.GetString(File.ReadAllBytes(docs.Write(lease, Car, Driver, null))); }
+            finally { Program.SetFolderNames(); }
 
             Assert.Contains("no-deductible note can't be added", docs.NoDeductibleWarning);
             Assert.Contains("/V(John Sample)", pdf);

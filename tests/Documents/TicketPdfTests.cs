@@ -11,7 +11,7 @@ namespace OBLEBEX.Tests.Documents
         [Fact]
         public void A_ticket_letter_is_made_from_the_template()
         {
-            Environment.SetEnvironmentVariable("OBLEBEX_APP", AppDomain.CurrentDomain.BaseDirectory);
+            Program.SetFolderNames();
             var ticket = new Ticket
             {
                 TicketNumber = "70412293", DriverName = "Maria Lopez", DriversLicenseNo = "L123-4567-8901",

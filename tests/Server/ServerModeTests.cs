@@ -182,7 +182,7 @@ namespace OBLEBEX.Tests.Server
 
             Assert.Equal("AB 123", db.Table(Tables.Cars).Get(car)["PlateNo"]);
             Assert.Equal(250m, db.Leases.Get(lease).LeaseRate);
-            Environment.SetEnvironmentVariable("OBLEBEX_APP", AppDomain.CurrentDomain.BaseDirectory);
+            Program.SetFolderNames();
             LeaseDocuments papers = LeaseDocuments.For(db);
             string paper = papers.Write(db.Leases.Get(lease), db.Leases.GetCars().Single(c => c.CarId == car),
                                         db.Leases.GetDrivers().Single(d => d.DriverId == driver), db.Company.Get());

@@ -8,6 +8,7 @@ using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
 using OBLEBEX.Data;
+using OBLEBEX.Tests.Data;
 using Xunit;
 using Xunit.Abstractions;
 
@@ -25,9 +26,18 @@ namespace OBLEBEX.Tests.Shell
 
         public MainWindowTests(ITestOutputHelper output) { this.output = output; }
 
-        [Fact]
-        public void Every_page_and_tab_opens_without_an_error()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void Every_page_and_tab_opens_without_an_error(bool withData)
         {
+            Db.ClearAll();
+            if (withData)
+            {
+                int car = Db.Car("PAGE1");
+                Db.Car("PAGE2");
+                Db.Lease(car, Db.Driver("Page", "Tester"), DateTime.Today.AddDays(-10), DateTime.Today.AddDays(60));
+            }
             List<string> boxes = null;
             OnWindowThread(form =>
             {
@@ -69,7 +79,10 @@ namespace OBLEBEX.Tests.Shell
         [Fact]
         public void Home_cards_show_todays_counts()
         {
+            Db.ClearAll();
+            Db.Car("FREE1");
             TodayWork expected = Form1.Db.Today.Get(DateTime.Today);
+            Assert.Equal(1, expected.FreeCars);
             List<string> shown = null;
             string problem = null;
             OnWindowThread(form =>
