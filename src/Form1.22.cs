@@ -4,7 +4,7 @@
  * PDF into driver folders and builds the Settings page with its category tree. Each screen is
  * built in code from controls and anonymous delegates that share local variables, so state such as
  * the cars or leases last read lives in those closures rather than in fields. Data goes through
- * the Db repositories, Leases and CategoryForm; the expired-inspection check swallows data and
+ * the Db repositories and Leases; the expired-inspection check swallows data and
  * configuration errors so it never blocks a screen. The signed-lease tab enables Save only after a
  * file has been read, and Save always writes from that same file path.
  */

@@ -1,12 +1,12 @@
+/*
+ * What LicenseBarcode.Parse reads off a driver's licence: the fields the driver form fills in.
+ */
 using System;
 
 namespace OBLEBEX.Documents
 {
-    /// <summary>
-    /// What LicenseBarcode.Parse reads off a driver's licence: the fields the driver form fills in.
-    /// A field the card leaves out, or marks "NONE" or "unavl", stays null.
-    /// </summary>
-    public sealed class LicenseData
+    /// <summary>A field the card leaves out, or marks "NONE" or "unavl", stays null.</summary>
+    internal sealed class LicenseData
     {
         public string LastName { get; set; }
         public string FirstName { get; set; }

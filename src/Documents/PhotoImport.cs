@@ -64,7 +64,7 @@ namespace OBLEBEX.Documents
 
         // What a camera recorded about which way up it was: EXIF tag 274, one of
         // eight codes.
-        static RotateFlipType OrientationFix(Image image)
+        internal static RotateFlipType OrientationFix(Image image)
         {
             if (!image.PropertyIdList.Contains(274)) return RotateFlipType.RotateNoneFlipNone;
             var item = image.GetPropertyItem(274);

@@ -122,14 +122,19 @@ namespace OBLEBEX.Documents
                 }
                 else if (ext == ".tif" || ext == ".tiff")
                 {
-                    // Every frame of a multi-page TIFF is a page.
+                    // Every frame of a multi-page TIFF is a page, turned upright as PhotoImport
+                    // turns a photo.
                     using (Image tiff = Image.FromFile(path))
                     {
                         int frames = tiff.GetFrameCount(FrameDimension.Page);
                         for (int i = 0; i < frames && i < maxPages; i++)
                         {
                             tiff.SelectActiveFrame(FrameDimension.Page, i);
-                            using (var frame = new Bitmap(tiff)) pictures.Add(Jpeg(frame));
+                            using (var frame = new Bitmap(tiff))
+                            {
+                                frame.RotateFlip(PhotoImport.OrientationFix(tiff));
+                                pictures.Add(Jpeg(frame));
+                            }
                         }
                     }
                 }
