@@ -33,15 +33,17 @@ namespace ObleBexServer
         private readonly Store store;
         private readonly string sqlServer;
         private readonly string schemaFile;
+        private readonly decimal maxMegabytes;
         private readonly DateTime startedUtc = DateTime.UtcNow;
         /// <summary>One lock over the logins, companies and tokens; repository calls run outside it.</summary>
         private readonly object gate = new object();
 
-        public Api(Store store, string sqlServer, string schemaFile)
+        public Api(Store store, string sqlServer, string schemaFile, decimal maxMegabytes)
         {
             this.store = store;
             this.sqlServer = sqlServer;
             this.schemaFile = schemaFile;
+            this.maxMegabytes = maxMegabytes;
         }
 
         internal static string Json(object value)
@@ -435,7 +437,7 @@ namespace ObleBexServer
             var sizes = new List<object>();
             foreach (CompanyRecord c in companies)
             {
-                var size = new Dictionary<string, object> { { "companyCode", c.Code }, { "designVersion", 1 }, { "maxMegabytes", null } };
+                var size = new Dictionary<string, object> { { "companyCode", c.Code }, { "designVersion", 1 }, { "maxMegabytes", maxMegabytes } };
                 if (!c.IsActive)
                 {
                     size["problem"] = "Switched off " + (Stamp(c.ActiveChangedAtUtc) ?? "");
@@ -450,6 +452,18 @@ namespace ObleBexServer
                     size["drivers"] = new TableRepository(cs, Tables.Drivers).GetAll().Count(d => true.Equals(d["Active"]));
                     size["runningLeases"] = running.Count;
                     size["carsInUse"] = running.Select(l => l.CarId).Distinct().Count();
+                    // The data files' size and the part in use, as SQL Server counts them: 8 KB pages.
+                    using (var connection = new SqlConnection(cs))
+                    using (var pages = new SqlCommand("SELECT SUM(size), SUM(FILEPROPERTY(name, 'SpaceUsed')) FROM sys.database_files WHERE type = 0", connection))
+                    {
+                        connection.Open();
+                        using (SqlDataReader reader = pages.ExecuteReader())
+                        {
+                            reader.Read();
+                            size["databaseMegabytes"] = Math.Round(Convert.ToDecimal(reader[0]) / 128, 1);
+                            size["usedMegabytes"] = Math.Round(Convert.ToDecimal(reader[1]) / 128, 1);
+                        }
+                    }
                 }
                 catch (Exception ex) when (ex is SqlException || ex is InvalidOperationException)
                 {

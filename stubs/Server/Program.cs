@@ -9,7 +9,10 @@
  *   mono ObleBexServer.exe --port 8089 --data <folder> --admin-password <password>
  *        [--admin-company ADMIN] [--admin-user admin]
  *        [--sql "Data Source=127.0.0.1,14330;User ID=oblebex;Password=oblebex;Encrypt=False"]
- *        [--schema <Schema.sql>]
+ *        [--schema <Schema.sql>] [--max-megabytes 10240]
+ *
+ * --max-megabytes is each company database's size limit, as the Admin page and the start-up space
+ * warning measure it (the default is SQL Server Express's 10 GB per database).
  */
 using System;
 using System.Collections.Generic;
@@ -79,7 +82,8 @@ namespace ObleBexServer
             if (string.IsNullOrWhiteSpace(data)) throw new ArgumentException("Give the data folder: --data <folder>");
             string schema = option("schema", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Schema.sql"));
             var api = new Api(new Store(data),
-                option("sql", "Data Source=127.0.0.1,14330;User ID=oblebex;Password=oblebex;Encrypt=False"), schema);
+                option("sql", "Data Source=127.0.0.1,14330;User ID=oblebex;Password=oblebex;Encrypt=False"), schema,
+                decimal.Parse(option("max-megabytes", "10240"), CultureInfo.InvariantCulture));
             api.MakeAdministrator(option("admin-company", "ADMIN"), option("admin-user", "admin"), option("admin-password", null));
             var host = new Host(api, port, Path.GetFullPath(data));
             host.listener.Start();

@@ -23,7 +23,7 @@ namespace ObleBexServer
         private static readonly HashSet<string> Reads = new HashSet<string>
         {
             "Totals", "CarOfDriver", "LastPartyOfDriver", "EntriesUsing", "Read", "Exists", "List", "Expired",
-            "LatestWeekly", "DueNotEmailed", "PlanDueDayChange", "Available", "LastAsked", "SetLastAsked", "CountDue",
+            "LatestWeekly", "DueNotEmailed", "PlanDueDayChange", "Available", "LastAsked", "CountDue",
             "ForLease", "ForDriverAndCar", "RunningLeases", "CarLeaseStatuses", "HasIdleReasons", "CountLinked", "Run",
             "CarsByPaymentDay", "DriversAndCurrentCars", "CarLeasedBy", "DriverLeasing", "LeaseFor"
         };

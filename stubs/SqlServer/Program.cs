@@ -61,10 +61,11 @@ sealed class Server
     }
 
     /// <summary>What T-SQL needs in a PostgreSQL database: the dbo schema, SQL Server's case-insensitive
-    /// text, a bit type, string '+', and the functions translated statements call.</summary>
+    /// text, a bit type, string '+', the functions translated statements call, and sys.database_files
+    /// (one data file: the database's size in 8 KB pages; FILEPROPERTY's SpaceUsed, the pages its tables take).</summary>
     static void Support(NpgsqlConnection c)
     {
-        using (var check = new NpgsqlCommand("SELECT to_regprocedure('public.tsql_support_1()') IS NOT NULL", c))
+        using (var check = new NpgsqlCommand("SELECT to_regprocedure('public.tsql_support_2()') IS NOT NULL", c))
             if ((bool)check.ExecuteScalar()) return;
         const string sql = @"
 CREATE SCHEMA IF NOT EXISTS dbo;
@@ -83,7 +84,12 @@ CREATE OR REPLACE FUNCTION public.tsql_dateadd_day(d date, n int) RETURNS date L
 CREATE OR REPLACE FUNCTION public.tsql_dateadd_day(d timestamp, n int) RETURNS timestamp LANGUAGE sql IMMUTABLE AS $$ SELECT d + n * interval '1 day' $$;
 CREATE OR REPLACE FUNCTION public.tsql_dateadd(d date, i interval) RETURNS date LANGUAGE sql IMMUTABLE AS $$ SELECT (d + i)::date $$;
 CREATE OR REPLACE FUNCTION public.tsql_dateadd(d timestamp, i interval) RETURNS timestamp LANGUAGE sql IMMUTABLE AS $$ SELECT d + i $$;
-CREATE OR REPLACE FUNCTION public.tsql_support_1() RETURNS int LANGUAGE sql IMMUTABLE AS $$ SELECT 1 $$;
+CREATE SCHEMA IF NOT EXISTS sys;
+CREATE OR REPLACE VIEW sys.database_files AS SELECT 1 AS file_id, 0 AS type, current_database()::text AS name,
+  (pg_database_size(current_database()) / 8192)::int AS size;
+CREATE OR REPLACE FUNCTION public.fileproperty(file text, property text) RETURNS int LANGUAGE sql STABLE
+  AS $$ SELECT CASE WHEN lower(property) = 'spaceused' THEN (SELECT sum(pg_total_relation_size(oid)) / 8192 FROM pg_class WHERE relkind IN ('r', 'm'))::int END $$;
+CREATE OR REPLACE FUNCTION public.tsql_support_2() RETURNS int LANGUAGE sql IMMUTABLE AS $$ SELECT 1 $$;
 ";
         using var cmd = new NpgsqlCommand(sql, c);
         cmd.ExecuteNonQuery();

@@ -229,6 +229,7 @@ sealed class Translator
             case "OBJECT_ID": return "object_id(" + A(0) + ")";
             case "COL_LENGTH": return "col_length(" + A(0) + ", " + A(1) + ")";
             case "DB_ID": return "db_id(" + A(0) + ")";
+            case "FILEPROPERTY": return "fileproperty(" + A(0) + ", " + A(1) + ")";
             case "DB_NAME": return Bind("DB_NAME()", new TdsType(TdsKind.NVarChar, 128), global("DB_NAME"));
             case "DATEADD":
                 {

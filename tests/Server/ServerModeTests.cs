@@ -16,7 +16,8 @@ using Xunit;
 
 namespace OBLEBEX.Tests.Server
 {
-    /// <summary>The server stand-in on a free port with its own data folder, and one company whose owner has chosen a password.</summary>
+    /// <summary>The server stand-in on a free port with its own data folder, and one company whose owner has chosen a password.
+    /// Each company database may have 1 MB, so every one is past the space warning.</summary>
     public sealed class ServerFixture : IDisposable
     {
         internal const string AdminPassword = "admin-pass-1", OwnerPassword = "owner-pass-1";
@@ -30,7 +31,7 @@ namespace OBLEBEX.Tests.Server
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            host = ObleBexServer.Host.Start(new[] { "--port", port.ToString(), "--data", Data, "--admin-password", AdminPassword });
+            host = ObleBexServer.Host.Start(new[] { "--port", port.ToString(), "--data", Data, "--admin-password", AdminPassword, "--max-megabytes", "1" });
             Url = host.Address;
             company = new Lazy<string>(() =>
             {
@@ -270,6 +271,20 @@ namespace OBLEBEX.Tests.Server
                 Assert.Null(ServerConnection.Resume(server.Url, entry.Token, entry.CompanyCode, entry.UserName));
             }
             finally { KeptLogin.FilePath = kept; }
+        }
+
+        [Fact]
+        public void The_super_admin_is_warned_on_start_of_a_company_database_running_out_of_space()
+        {
+            string code = server.Code;
+            List<string> boxes = null;
+            InWindow(server.Admin(), window =>
+            {
+                boxes = OBLEBEX.Tests.Shell.MainWindowTests.WatchBoxes();
+                window.Show();
+                for (int i = 0; i < 100 && boxes.Count == 0; i++) OBLEBEX.Tests.Shell.MainWindowTests.Pump(100);
+            });
+            Assert.Contains(boxes, b => b.StartsWith("Database space: ") && Regex.IsMatch(b, code + ": [0-9.,]+ of 1 MB \\([0-9,]+%\\)"));
         }
 
         private static IEnumerable<Control> All(Control parent)

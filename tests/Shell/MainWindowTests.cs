@@ -102,7 +102,7 @@ namespace OBLEBEX.Tests.Shell
             parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
         /// <summary>Every window but the main one is taken as a box: its title and text are kept and it is closed.</summary>
-        static List<string> WatchBoxes()
+        internal static List<string> WatchBoxes()
         {
             List<string> boxes = new List<string>();
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
@@ -119,7 +119,7 @@ namespace OBLEBEX.Tests.Shell
             return boxes;
         }
 
-        static void Pump(int milliseconds)
+        internal static void Pump(int milliseconds)
         {
             DateTime until = DateTime.Now.AddMilliseconds(milliseconds);
             while (DateTime.Now < until)
