@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Starts the central-server stand-in (stubs/Server) in the background, building it first if needed.
 # Does nothing when it is already running on that port.
-#   stubs/start-server.sh [port] [data folder]
+#   stubs/start-server.sh [port] [data folder] [more options for the server, e.g. --max-megabytes N]
 # The super administrator (company code ADMIN, user admin) gets the password in
 # OBLEBEX_ADMIN_PASSWORD (default: oblebex-admin) on the first start of a data folder.
 # The company databases go to the SQL Server stand-in (stubs/start-database.sh) on 127.0.0.1,14330.
@@ -22,7 +22,7 @@ if [ ! -f "$exe" ] || [ -n "$newest_source" ]; then
 fi
 
 mkdir -p "$data"
-nohup mono "$exe" --port "$port" --data "$data" --admin-password "${OBLEBEX_ADMIN_PASSWORD:-oblebex-admin}" \
+nohup mono "$exe" --port "$port" --data "$data" --admin-password "${OBLEBEX_ADMIN_PASSWORD:-oblebex-admin}" "${@:3}" \
   >>"$data/server.log" 2>&1 &
 echo $! >"$data/server.pid"
 for _ in $(seq 1 50); do

@@ -119,6 +119,7 @@ namespace OBLEBEX.Tests.Shell
         {
             List<string> boxes = new List<string>();
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+            boxWatchers.Add(timer);
             timer.Tick += delegate
             {
                 foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => !(f is Form1) && f.Visible).ToList())
@@ -155,6 +156,9 @@ namespace OBLEBEX.Tests.Shell
             return thread;
         }
 
+        /// <summary>The box watchers of the test running on the window thread; they stop when it ends.</summary>
+        static readonly List<System.Windows.Forms.Timer> boxWatchers = new List<System.Windows.Forms.Timer>();
+
         /// <summary>Builds the window on the window thread; an exception there or in a handler fails the test.</summary>
         internal static void OnWindowThread(Action<Form1> body)
         {
@@ -167,7 +171,13 @@ namespace OBLEBEX.Tests.Shell
                     Application.ThreadException += caught;
                     try { body(new Form1()); }
                     catch (Exception e) { failure = failure ?? e; }
-                    finally { Application.ThreadException -= caught; done.Set(); }
+                    finally
+                    {
+                        Application.ThreadException -= caught;
+                        boxWatchers.ForEach(t => t.Dispose());
+                        boxWatchers.Clear();
+                        done.Set();
+                    }
                 });
                 Assert.True(windowThread.IsAlive && done.Wait(TimeSpan.FromMinutes(5)), "the window's thread did not finish");
             }
