@@ -609,8 +609,10 @@ namespace OBLEBEX
                 // A deep copy, so the byte[] can go and the image stays valid after the stream closes.
                 var loaded = new Bitmap(image);
 
-                // Keep the original's resolution, so its size on screen and on paper stays right.
-                loaded.SetResolution(image.HorizontalResolution, image.VerticalResolution);
+                // Keep the original's resolution, so its size on screen and on paper stays right,
+                // when it has one (a JPEG written without one reads back as 0 dpi).
+                if (image.HorizontalResolution > 0 && image.VerticalResolution > 0)
+                    loaded.SetResolution(image.HorizontalResolution, image.VerticalResolution);
                 // The caller owns the returned Bitmap and disposes it through its ScanPage.
                 // RotateClockwise depends on it being a Bitmap.
                 return loaded;
@@ -690,7 +692,8 @@ namespace OBLEBEX
                 // so a 300 by 200 dpi picture becomes 200 by 300 dpi and keeps its printed size.
                 float dpiX = image.HorizontalResolution, dpiY = image.VerticalResolution;
                 image.RotateFlip(RotateFlipType.Rotate90FlipNone);
-                ((Bitmap)image).SetResolution(dpiY, dpiX);
+                if (dpiX > 0 && dpiY > 0)
+                    ((Bitmap)image).SetResolution(dpiY, dpiX);
 
                 using (var stream = new MemoryStream())
                 {
