@@ -500,7 +500,7 @@ namespace OBLEBEX
                 })
                 {
                     var note = new Label { Dock = DockStyle.Top, Height = 48, Padding = new Padding(10, 8, 10, 0), Text = "Certificates kept for " + (item.Driver == null ? "this driver" : item.Driver.FullName) + " with this car on earlier leases. Tick the ones to use for this lease (the files are shared, not copied)." };
-                    var list = new CheckedListBox { Dock = DockStyle.Fill, CheckOnClick = true, IntegralHeight = false };
+                    var list = new CheckedListBox { Dock = DockStyle.Fill, CheckOnClick = true, IntegralHeight = false, FormattingEnabled = true };
                     // Certificates from the same lease as the first one listed are pre-ticked, so
                     // the most likely set is already chosen.
                     var sameLease = earlier[0].LeaseId;
