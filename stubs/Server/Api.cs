@@ -520,7 +520,7 @@ namespace ObleBexServer
             };
             var company = new CompanyRecord
             {
-                Code = code, Name = name, DatabaseName = "ObleBex_" + code + "_" + DateTime.UtcNow.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture), IsActive = true, AllowEmail = true,
+                Code = code, Name = name, DatabaseName = "ObleBex_" + code + "_" + DateTime.UtcNow.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture), IsActive = true,
                 CreatedAtUtc = DateTime.UtcNow, Users = new List<UserRecord> { owner }
             };
             lock (gate)

@@ -249,6 +249,19 @@ namespace OBLEBEX.Tests.Server
         }
 
         [Fact]
+        public void A_new_company_uses_its_own_email_until_email_through_the_server_is_switched_on()
+        {
+            string code = server.NewCompany(out string password);
+            Assert.False(server.Admin().ListCompanies().Single(c => c.CompanyCode == code).AllowObleBexEmail);
+            ServerConnection owner = ServerConnection.LogIn(server.Url, code, "boss", password);
+            Assert.Null(owner.ResetPassword("boss", "reset-pass-1", false, true));
+            Assert.Contains("switched off", owner.EmailProblem);
+
+            server.Admin().SetCompanyEmail(code, true);
+            Assert.Equal("boss@example.com", owner.ResetPassword("boss", "reset-pass-2", false, true));
+        }
+
+        [Fact]
         public void A_kept_login_resumes_on_the_next_start_until_Log_Out_in_the_header()
         {
             string kept = KeptLogin.FilePath;
