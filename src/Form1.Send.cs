@@ -85,6 +85,7 @@ namespace OBLEBEX
             List<TransferEmailRecord> saved = TransferEmailStatus.Load();
             int made = 0;
             string problem = null;
+            bool signedIn = false;
             using (CancellationTokenSource cancel = new CancellationTokenSource())
             using (Form wait = new Form())
             {
@@ -105,6 +106,7 @@ namespace OBLEBEX
                     try
                     {
                         await Task.Run(() => GmailDrafts.EnsureSignedIn(cancel.Token));
+                        signedIn = true;
                         foreach (string file in files)
                         {
                             note.Text = "Making draft " + (made + 1) + " of " + files.Length + ":  " + Path.GetFileName(file);
@@ -118,9 +120,12 @@ namespace OBLEBEX
                             made++;
                         }
                     }
-                    catch (Exception ex) when (ex is GmailException || ex is OperationCanceledException || ex is IOException || ex is UnauthorizedAccessException)
+                    catch (Exception ex)
                     {
-                        problem = ex is OperationCanceledException ? "Stopped." : ex.Message;
+                        // However the work ends (no browser to sign in with, a busy port…), the
+                        // wait window closes and the message says why.
+                        problem = ex is OperationCanceledException ? "Stopped." : ex is GmailException ? ex.Message
+                            : (signedIn ? "A draft couldn't be made: " : "Signing in to Google failed (it opens a web browser): ") + ex.Message;
                     }
                     wait.Close();
                 };
