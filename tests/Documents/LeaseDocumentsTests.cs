@@ -103,6 +103,36 @@ namespace OBLEBEX.Tests.Documents
             Assert.False(docs.Exists(first));
         }
 
+        [Fact]
+        public void A_scanned_packet_of_standard_leases_is_matched_by_the_start_on_each_paper()
+        {
+            Program.SetFolderNames();
+            LeaseDocuments docs = LocalStore();
+            var earlier = new Lease { LeaseId = 21, DriverId = 4, CarId = 9, LeaseRate = 900M, StartDate = new DateTime(2026, 1, 5), EndDate = new DateTime(2026, 4, 5) };
+            var later = new Lease { LeaseId = 22, DriverId = 4, CarId = 9, LeaseRate = 900M, StartDate = new DateTime(2026, 6, 1), EndDate = new DateTime(2026, 12, 1) };
+            var scans = new List<byte[]>();
+            foreach (string paper in new[] { docs.Write(earlier, Car, Driver, null), docs.Write(later, Car, Driver, null), CompanyTemplates.StandardPath(CompanyTemplates.Kind.Lease) })
+                using (var renderer = new PdfRenderer(paper))
+                using (System.Drawing.Bitmap page = renderer.RenderPage(0, 200))
+                using (var png = new MemoryStream())
+                {
+                    page.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+                    scans.Add(png.ToArray());
+                }
+            string packet = Path.Combine(folder, "packet.pdf");
+            File.WriteAllBytes(packet, ImagePdf.Create(scans, "Signed leases"));
+
+            List<SignedLeaseFound> found = SignedLeaseSplitter.Split(TicketReader.ReadPages(packet, (done, all) => { }), out List<ScannedPage> omitted);
+            SignedLeaseSplitter.Match(found, new List<Lease> { later, earlier }, new List<LeaseDriver> { Driver }, new List<LeaseCar> { Car });
+
+            Assert.Empty(omitted);
+            Assert.Equal(new DateTime?[] { earlier.StartDate, later.StartDate, null }, found.Select(f => f.StartRead));
+            Assert.Equal(new int?[] { 21, 22, null }, found.Select(f => f.Lease?.LeaseId));
+            Assert.Null(found[2].FolderDriver);
+            Assert.True(SignedLeaseSplitter.ReadTerm(found[1].Pages[0].Text, out DateTime start, out DateTime end));
+            Assert.Equal(new[] { later.StartDate, later.EndDate }, new[] { start, end });
+        }
+
         static SignedCopy Copy(string path, string lessee, DateTime start, DateTime end)
         {
             return new SignedCopy { Path = path, Start = start, End = end, Text = "MOTOR VEHICLE LEASE AGREEMENT\nLessee: " + lessee + "\nPlate No: 12345LY" };
