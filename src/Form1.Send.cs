@@ -132,7 +132,7 @@ namespace OBLEBEX
                 wait.ShowDialog(this);
             }
             SaveTransferStatus(saved);
-            string done = made + (made == 1 ? " draft" : " drafts") + " made in Gmail: open Gmail's Drafts to check and send " + (made == 1 ? "it." : "them.");
+            string done = made == 0 ? "No Gmail drafts were made." : made + (made == 1 ? " draft" : " drafts") + " made in Gmail: open Gmail's Drafts to check and send " + (made == 1 ? "it." : "them.");
             if (problem != null)
                 MessageBox.Show(done + "\r\n\r\n" + problem, "Gmail Drafts", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             else
