@@ -6,7 +6,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
@@ -16,6 +15,7 @@ using System.Threading.Tasks;
 using Windows.Foundation;
 using Windows.Storage;
 using Windows.Storage.Streams;
+using WinRTStandIns;
 
 [assembly: AssemblyTitle("Stand-in for Windows.Data.Pdf (Mono on Linux)")]
 
@@ -31,7 +31,7 @@ namespace Windows.Data.Pdf
         PdfDocument(string path)
         {
             this.path = path;
-            string info = Poppler.Run("pdfinfo", "-f", "1", "-l", int.MaxValue.ToString(CultureInfo.InvariantCulture), path);
+            string info = Work.Run("pdfinfo", "the PDF", "-f", "1", "-l", int.MaxValue.ToString(CultureInfo.InvariantCulture), path);
             var sizes = Regex.Matches(info, @"^Page\s+\d+\s+size:\s*([\d.]+)\s*x\s*([\d.]+)", RegexOptions.Multiline);
             var turns = Regex.Matches(info, @"^Page\s+\d+\s+rot:\s*(\d+)", RegexOptions.Multiline);
             for (int i = 0; i < sizes.Count; i++)
@@ -48,7 +48,7 @@ namespace Windows.Data.Pdf
 
         public static IAsyncOperation<PdfDocument> LoadFromFileAsync(StorageFile file)
         {
-            return AsyncInfo.Run(_ => Poppler.Now(() => new PdfDocument(file.Path)));
+            return AsyncInfo.Run(_ => Work.Now(() => new PdfDocument(file.Path)));
         }
 
         public PdfPage GetPage(uint pageIndex)
@@ -85,7 +85,7 @@ namespace Windows.Data.Pdf
         // Writes the page as a PNG, at the asked size or at 96 dpi.
         public IAsyncAction RenderToStreamAsync(IRandomAccessStream outputStream, PdfPageRenderOptions options)
         {
-            return AsyncInfo.Run(_ => (Task)Poppler.Now(() =>
+            return AsyncInfo.Run(_ => (Task)Work.Now(() =>
             {
                 long width = options.DestinationWidth > 0 ? options.DestinationWidth : (long)Math.Round(Size.Width);
                 long height = options.DestinationHeight > 0 ? options.DestinationHeight : (long)Math.Round(Size.Height);
@@ -96,7 +96,7 @@ namespace Windows.Data.Pdf
                 try
                 {
                     string page = (Index + 1).ToString(CultureInfo.InvariantCulture);
-                    Poppler.Run("pdftoppm", "-f", page, "-l", page,
+                    Work.Run("pdftoppm", "the PDF", "-f", page, "-l", page,
                                 "-scale-to-x", width.ToString(CultureInfo.InvariantCulture),
                                 "-scale-to-y", height.ToString(CultureInfo.InvariantCulture),
                                 "-png", "-singlefile", path, Path.Combine(folder, "page"));
@@ -116,43 +116,5 @@ namespace Windows.Data.Pdf
     {
         public uint DestinationWidth { get; set; }
         public uint DestinationHeight { get; set; }
-    }
-
-    static class Poppler
-    {
-        // Does the work on the calling thread and hands back its outcome as a finished task,
-        // so a caller that blocks on it needs no thread-pool thread.
-        public static Task<T> Now<T>(Func<T> work)
-        {
-            var task = new Task<T>(work);
-            task.RunSynchronously();
-            return task;
-        }
-
-        // Runs a poppler tool and gives back what it printed; a failure carries what it said.
-        public static string Run(string tool, params string[] args)
-        {
-            var start = new ProcessStartInfo(tool)
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                CreateNoWindow = true,
-                Arguments = string.Join(" ", Array.ConvertAll(args, a => "\"" + a.Replace("\"", "\\\"") + "\"")),
-            };
-            using (var process = Process.Start(start))
-            {
-                // What it says on stderr is read on a thread of its own, so neither pipe fills up.
-                string error = "";
-                var reader = new System.Threading.Thread(() => error = process.StandardError.ReadToEnd());
-                reader.Start();
-                string output = process.StandardOutput.ReadToEnd();
-                reader.Join();
-                process.WaitForExit();
-                if (process.ExitCode != 0)
-                    throw new IOException(tool + " couldn't read the PDF: " + error.Trim());
-                return output;
-            }
-        }
     }
 }

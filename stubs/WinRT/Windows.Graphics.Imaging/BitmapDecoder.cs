@@ -9,9 +9,9 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices.WindowsRuntime;
-using System.Threading.Tasks;
 using Windows.Foundation;
 using Windows.Storage.Streams;
+using WinRTStandIns;
 
 [assembly: AssemblyTitle("Stand-in for Windows.Graphics.Imaging (Mono on Linux)")]
 [assembly: InternalsVisibleTo("Windows.Media.Ocr")]
@@ -26,7 +26,7 @@ namespace Windows.Graphics.Imaging
 
         public static IAsyncOperation<BitmapDecoder> CreateAsync(IRandomAccessStream stream)
         {
-            return AsyncInfo.Run(_ => Now(() =>
+            return AsyncInfo.Run(_ => Work.Now(() =>
             {
                 using (Stream input = stream.GetInputStreamAt(0).AsStreamForRead())
                 using (var bytes = new MemoryStream())
@@ -39,7 +39,7 @@ namespace Windows.Graphics.Imaging
 
         public IAsyncOperation<SoftwareBitmap> GetSoftwareBitmapAsync()
         {
-            return AsyncInfo.Run(_ => Now(() =>
+            return AsyncInfo.Run(_ => Work.Now(() =>
             {
                 using (var bytes = new MemoryStream(picture))
                 using (var decoded = new Bitmap(bytes))
@@ -50,15 +50,6 @@ namespace Windows.Graphics.Imaging
                     return new SoftwareBitmap(copy);
                 }
             }));
-        }
-
-        // Does the work on the calling thread and hands back its outcome as a finished task,
-        // so a caller that blocks on it needs no thread-pool thread.
-        static Task<T> Now<T>(Func<T> work)
-        {
-            var task = new Task<T>(work);
-            task.RunSynchronously();
-            return task;
         }
     }
 

@@ -5,16 +5,15 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices.WindowsRuntime;
-using System.Threading.Tasks;
 using Windows.Foundation;
 using Windows.Graphics.Imaging;
+using WinRTStandIns;
 
 [assembly: AssemblyTitle("Stand-in for Windows.Media.Ocr (Mono on Linux)")]
 
@@ -33,7 +32,7 @@ namespace Windows.Media.Ocr
         {
             try
             {
-                string languages = Tesseract("--list-langs");
+                string languages = Work.Run("tesseract", "the picture", "--list-langs");
                 return languages.Split('\n').Any(l => l.Trim() == "eng") ? new OcrEngine() : null;
             }
             catch (System.ComponentModel.Win32Exception) { return null; }   // tesseract isn't installed
@@ -47,55 +46,19 @@ namespace Windows.Media.Ocr
             string file = Path.Combine(Path.GetTempPath(), "winrt-ocr-" + Guid.NewGuid().ToString("N") + ".png");
             bitmap.Bitmap.Save(file, ImageFormat.Png);
             float dpi = bitmap.Bitmap.HorizontalResolution;
-            return AsyncInfo.Run(_ => Now(() =>
+            return AsyncInfo.Run(_ => Work.Now(() =>
             {
                 try
                 {
                     var args = new List<string> { file, "stdout", "-l", "eng", "--psm", "3" };
                     if (dpi >= 70) args.AddRange(new[] { "--dpi", ((int)dpi).ToString(CultureInfo.InvariantCulture) });
-                    string text = Tesseract(args.ToArray());
+                    string text = Work.Run("tesseract", "the picture", args.ToArray());
                     var lines = text.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0)
                                     .Select(l => new OcrLine(l)).ToList();
                     return new OcrResult(lines);
                 }
                 finally { File.Delete(file); }
             }));
-        }
-
-        // Does the work on the calling thread and hands back its outcome as a finished task,
-        // so a caller that blocks on it needs no thread-pool thread.
-        static Task<T> Now<T>(Func<T> work)
-        {
-            var task = new Task<T>(work);
-            task.RunSynchronously();
-            return task;
-        }
-
-        static string Tesseract(params string[] args)
-        {
-            var start = new ProcessStartInfo("tesseract")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                CreateNoWindow = true,
-                Arguments = string.Join(" ", Array.ConvertAll(args, a => "\"" + a.Replace("\"", "\\\"") + "\"")),
-            };
-            // One thread a page: tesseract's own threads spin against each other when pages are
-            // read side by side, which makes it many times slower.
-            start.EnvironmentVariables["OMP_THREAD_LIMIT"] = "1";
-            using (var process = Process.Start(start))
-            {
-                // What it says on stderr is read on a thread of its own, so neither pipe fills up.
-                string error = "";
-                var reader = new System.Threading.Thread(() => error = process.StandardError.ReadToEnd());
-                reader.Start();
-                string output = process.StandardOutput.ReadToEnd();
-                reader.Join();
-                process.WaitForExit();
-                if (process.ExitCode != 0) throw new IOException("tesseract couldn't read the picture: " + error.Trim());
-                return output;
-            }
         }
     }
 

@@ -6,8 +6,8 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices.WindowsRuntime;
-using System.Threading.Tasks;
 using Windows.Foundation;
+using WinRTStandIns;
 
 [assembly: AssemblyTitle("Stand-in for Windows.Storage (Mono on Linux)")]
 
@@ -21,20 +21,11 @@ namespace Windows.Storage
 
         public static IAsyncOperation<StorageFile> GetFileFromPathAsync(string path)
         {
-            return AsyncInfo.Run(_ => Now(() =>
+            return AsyncInfo.Run(_ => Work.Now(() =>
             {
                 if (!File.Exists(path)) throw new FileNotFoundException("The system cannot find the file specified.", path);
                 return new StorageFile(path);
             }));
-        }
-
-        // Does the work on the calling thread and hands back its outcome as a finished task,
-        // so a caller that blocks on it needs no thread-pool thread.
-        static Task<T> Now<T>(Func<T> work)
-        {
-            var task = new Task<T>(work);
-            task.RunSynchronously();
-            return task;
         }
     }
 }
