@@ -27,8 +27,8 @@ namespace OBLEBEX.Documents
         /// metadata types, the second names the bridge assembly holding the AsTask and stream
         /// extensions.
         /// </summary>
-        const string WinRT = ", ContentType=WindowsRuntime";
-        const string Bridge = ", System.Runtime.WindowsRuntime, Version=4.0.0.0, Culture=neutral, " +
+        internal const string WinRT = ", ContentType=WindowsRuntime";
+        internal const string Bridge = ", System.Runtime.WindowsRuntime, Version=4.0.0.0, Culture=neutral, " +
                               "PublicKeyToken=b77a5c561934e089";
 
         /// <summary>
@@ -164,7 +164,7 @@ namespace OBLEBEX.Documents
             }
         }
 
-        static Exception Inner(Exception ex)
+        internal static Exception Inner(Exception ex)
         {
             // Strips reflection and task wrappers until reaching an exception that is neither, or
             // one with no inner exception.

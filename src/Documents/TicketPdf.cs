@@ -638,7 +638,7 @@ namespace OBLEBEX.Documents
         /// <summary>
         /// Saves the page losslessly as PNG first and lets ImagePdf.AsJpeg produce the JPEG bytes.
         /// </summary>
-        private static byte[] Jpeg(Bitmap page)
+        internal static byte[] Jpeg(Bitmap page)
         {
             using (var memory = new MemoryStream())
             {

@@ -22,10 +22,6 @@ namespace OBLEBEX.Documents
 {
     internal static class TicketReader
     {
-        const string WinRT = ", ContentType=WindowsRuntime";
-        const string Bridge = ", System.Runtime.WindowsRuntime, Version=4.0.0.0, Culture=neutral, " +
-                              "PublicKeyToken=b77a5c561934e089";
-
         /// <summary>Pages of a PDF are drawn at this resolution, or lower when the page would be
         /// bigger than the OCR engine takes.</summary>
         const int Dpi = 200;
@@ -116,7 +112,7 @@ namespace OBLEBEX.Documents
                             SizeF size = pdf.PageSize(i);
                             int dpi = Math.Min(Dpi, (int)(api.Value.MaxDimension * 72 / Math.Max(size.Width, size.Height)));
                             using (Bitmap page = pdf.RenderPage(i, dpi))
-                                pictures.Add(Jpeg(page));
+                                pictures.Add(TicketTransferFile.Jpeg(page));
                         }
                     }
                 }
@@ -133,7 +129,7 @@ namespace OBLEBEX.Documents
                             using (var frame = new Bitmap(tiff))
                             {
                                 frame.RotateFlip(PhotoImport.OrientationFix(tiff));
-                                pictures.Add(Jpeg(frame));
+                                pictures.Add(TicketTransferFile.Jpeg(frame));
                             }
                         }
                     }
@@ -153,15 +149,6 @@ namespace OBLEBEX.Documents
                 throw new TicketReaderException("This picture couldn't be read:\r\n" + path, ex);
             }
             return pictures;
-        }
-
-        static byte[] Jpeg(Bitmap page)
-        {
-            using (var png = new MemoryStream())
-            {
-                page.Save(png, ImageFormat.Png);
-                return ImagePdf.AsJpeg(png.ToArray());
-            }
         }
 
         /// <summary>The page's lines of text, one to a line.</summary>
@@ -199,18 +186,10 @@ namespace OBLEBEX.Documents
                 }
                 finally { (bitmap as IDisposable)?.Dispose(); }
             }
-            catch (TicketReaderException) { throw; }
             catch (Exception ex)
             {
-                throw new TicketReaderException("Windows couldn't read the text on this page: " + Inner(ex).Message, ex);
+                throw new TicketReaderException("Windows couldn't read the text on this page: " + PdfRenderer.Inner(ex).Message, ex);
             }
-        }
-
-        static Exception Inner(Exception ex)
-        {
-            while ((ex is TargetInvocationException || ex is AggregateException) && ex.InnerException != null)
-                ex = ex.InnerException;
-            return ex;
         }
 
         // ---- what a ticket's text says ----
@@ -368,12 +347,12 @@ namespace OBLEBEX.Documents
                 Type engine;
                 try
                 {
-                    engine = Type.GetType("Windows.Media.Ocr.OcrEngine, Windows.Media.Ocr" + WinRT, true);
-                    Result = Type.GetType("Windows.Media.Ocr.OcrResult, Windows.Media.Ocr" + WinRT, true);
-                    Decoder = Type.GetType("Windows.Graphics.Imaging.BitmapDecoder, Windows.Graphics.Imaging" + WinRT, true);
-                    SoftwareBitmap = Type.GetType("Windows.Graphics.Imaging.SoftwareBitmap, Windows.Graphics.Imaging" + WinRT, true);
-                    Type ext = Type.GetType("System.WindowsRuntimeSystemExtensions" + Bridge, true);
-                    Type stream = Type.GetType("System.IO.WindowsRuntimeStreamExtensions" + Bridge, true);
+                    engine = Type.GetType("Windows.Media.Ocr.OcrEngine, Windows.Media.Ocr" + PdfRenderer.WinRT, true);
+                    Result = Type.GetType("Windows.Media.Ocr.OcrResult, Windows.Media.Ocr" + PdfRenderer.WinRT, true);
+                    Decoder = Type.GetType("Windows.Graphics.Imaging.BitmapDecoder, Windows.Graphics.Imaging" + PdfRenderer.WinRT, true);
+                    SoftwareBitmap = Type.GetType("Windows.Graphics.Imaging.SoftwareBitmap, Windows.Graphics.Imaging" + PdfRenderer.WinRT, true);
+                    Type ext = Type.GetType("System.WindowsRuntimeSystemExtensions" + PdfRenderer.Bridge, true);
+                    Type stream = Type.GetType("System.IO.WindowsRuntimeStreamExtensions" + PdfRenderer.Bridge, true);
 
                     CreateDecoder = Decoder.GetMethods()
                         .First(m => m.Name == "CreateAsync" && m.GetParameters().Length == 1);
