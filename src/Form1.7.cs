@@ -121,7 +121,7 @@ namespace OBLEBEX
 
                 DueDayChange change = null;
                 TryDbOperation("Change the due day", () =>
-                    change = Invoices.ChangeDueDay(inv.LeaseId, newDay));
+                    change = ApplyDueDayChange(inv, dayBox));
                 return change;
             }
         }

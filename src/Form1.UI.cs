@@ -240,7 +240,6 @@ namespace OBLEBEX
             Action load = () =>
             {
                 readings++;
-                Tolls.Match();
                 all = Tolls.GetAll();
                 allCredits = Tolls.GetCredits();
                 showCredits(allCredits);
