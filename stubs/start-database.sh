@@ -14,11 +14,12 @@ root="$(cd "$here/.." && pwd)"
 dir="${OBLEBEX_DB_DIR:-/var/tmp/oblebex-sqlserver}"
 pgport="${OBLEBEX_PG_PORT:-54330}"
 sqlport="${OBLEBEX_SQL_PORT:-14330}"
-pgbin="$(ls -d /usr/lib/postgresql/*/bin 2>/dev/null | sort -V | tail -1)"
-
+# The newest PostgreSQL's programs; PostgreSQL is installed when they lack initdb.
+newest_pgbin() { ls -d /usr/lib/postgresql/*/bin 2>/dev/null | sort -V | tail -1; }
+pgbin="$(newest_pgbin)"
 if ! [ -x "$pgbin/initdb" ]; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq postgresql >/dev/null
-  pgbin="$(ls -d /usr/lib/postgresql/*/bin | sort -V | tail -1)"
+  pgbin="$(newest_pgbin)"
 fi
 
 listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
@@ -47,7 +48,7 @@ if ! listening "$sqlport"; then
     else echo "src/Data/Schema.sql has changed since MyCars was made; OBLEBEX_DB_RESET=1 makes it again (its rows are lost)." >&2; fi
   fi
   dotnet "$app/SqlServerStandIn.dll" --postgres "$pg" "${drop[@]}" --create MyCars "$root/src/Data/Schema.sql"
-  [ -n "${drop[*]}" ] || [ ! -f "$dir/schema.sha256" ] && echo "$sum" >"$dir/schema.sha256"
+  if [ -n "${drop[*]}" ] || [ ! -f "$dir/schema.sha256" ]; then echo "$sum" >"$dir/schema.sha256"; fi
   nohup dotnet "$app/SqlServerStandIn.dll" --postgres "$pg" --port "$sqlport" >"$dir/standin.log" 2>&1 &
   for i in $(seq 1 100); do listening "$sqlport" && break; sleep 0.2; done
   listening "$sqlport" || { cat "$dir/standin.log" >&2; exit 1; }

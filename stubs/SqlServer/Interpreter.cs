@@ -72,8 +72,10 @@ sealed class Interpreter
         "@@TRANCOUNT" => session.InTransaction ? 1 : 0,
         "@@ERROR" => 0,
         "DB_NAME" => session.Database,
-        _ => throw new SqlError(137, "Must declare the scalar variable \"" + name + "\".", 15)
+        _ => throw Undeclared(name)
     };
+
+    static SqlError Undeclared(string name) => new SqlError(137, "Must declare the scalar variable \"" + name + "\".", 15);
 
     /// <summary>The value of an expression, worked out on PostgreSQL unless it is plain.</summary>
     object Eval(ScalarExpression e)
@@ -83,23 +85,23 @@ sealed class Interpreter
             case StringLiteral s: return s.Value;
             case IntegerLiteral i: return int.TryParse(i.Value, out int n) ? n : (object)long.Parse(i.Value);
             case NullLiteral: return null;
-            case VariableReference v: return (Get(v.Name) ?? throw new SqlError(137, "Must declare the scalar variable \"" + v.Name + "\".", 15)).Value;
+            case VariableReference v: return (Get(v.Name) ?? throw Undeclared(v.Name)).Value;
         }
         var tr = NewTranslator();
-        var rows = session.Query("SELECT " + tr.Expr(e), tr.Parameters, out _);
+        var rows = session.Query("SELECT " + tr.Expr(e), tr.Parameters);
         return rows.Rows.Count > 0 ? rows.Rows[0][0] : null;
     }
 
     bool Test(BooleanExpression b)
     {
         var tr = NewTranslator();
-        var rows = session.Query("SELECT CASE WHEN " + tr.Bool(b) + " THEN 1 ELSE 0 END", tr.Parameters, out _);
+        var rows = session.Query("SELECT CASE WHEN " + tr.Bool(b) + " THEN 1 ELSE 0 END", tr.Parameters);
         return Convert.ToInt32(rows.Rows[0][0]) == 1;
     }
 
-    void Assign(VariableReference v, AssignmentKind kind, object value)
+    void Assign(VariableReference v, object value)
     {
-        var var = Get(v.Name) ?? throw new SqlError(137, "Must declare the scalar variable \"" + v.Name + "\".", 15);
+        var var = Get(v.Name) ?? throw Undeclared(v.Name);
         var.Value = Values.Coerce(value, var.Type);
     }
 
@@ -133,20 +135,20 @@ sealed class Interpreter
                 {
                     string name = dt.Body.VariableName.Value;
                     session.NonQuery("DROP TABLE IF EXISTS " + Translator.Quote(name), null);
-                    session.NonQuery("CREATE TEMP TABLE " + Translator.Quote(name) + " (" + string.Join(", ", dt.Body.Definition.ColumnDefinitions.Select(c => ColumnDdl(c, null))) + ")", null);
+                    session.NonQuery("CREATE TEMP TABLE " + Translator.Quote(name) + " (" + string.Join(", ", dt.Body.Definition.ColumnDefinitions.Select(ColumnDdl)) + ")", null);
                     tableVariables.Add(name);
                     vars[name] = new Variable { Name = name, TempTable = name, Type = new TdsType(TdsKind.Int) };
                     return;
                 }
             case SetVariableStatement sv:
                 {
-                    var var = Get(sv.Variable.Name) ?? throw new SqlError(137, "Must declare the scalar variable \"" + sv.Variable.Name + "\".", 15);
+                    var var = Get(sv.Variable.Name) ?? throw Undeclared(sv.Variable.Name);
                     object value;
                     if (sv.AssignmentKind == AssignmentKind.Equals) value = Eval(sv.Expression);
                     else
                     {
                         var tr = NewTranslator();
-                        value = session.Query("SELECT (" + tr.Expr(sv.Variable) + " " + Translator.Compound(sv.AssignmentKind) + " " + tr.Expr(sv.Expression) + ")", tr.Parameters, out _).Rows[0][0];
+                        value = session.Query("SELECT (" + tr.Expr(sv.Variable) + " " + Translator.Compound(sv.AssignmentKind) + " " + tr.Expr(sv.Expression) + ")", tr.Parameters).Rows[0][0];
                     }
                     var.Value = Values.Coerce(value, var.Type);
                     session.RowCount = 1;
@@ -219,7 +221,7 @@ sealed class Interpreter
         }
         var assigned = new List<SelectSetVariable>();
         string text = tr.Query(sel.QueryExpression, assigned);
-        var set = session.Query(text, tr.Parameters, out _);
+        var set = session.Query(text, tr.Parameters);
         session.RowCount = set.Rows.Count;
         if (assigned.Count > 0)
         {
@@ -227,7 +229,7 @@ sealed class Interpreter
             if (set.Rows.Count > 0)
             {
                 var last = set.Rows[set.Rows.Count - 1];
-                for (int i = 0; i < assigned.Count; i++) Assign(assigned[i].Variable, AssignmentKind.Equals, last[i]);
+                for (int i = 0; i < assigned.Count; i++) Assign(assigned[i].Variable, last[i]);
             }
             return;
         }
@@ -251,7 +253,7 @@ sealed class Interpreter
     {
         if (outputNames != null || trackIdentity)
         {
-            var set = session.Query(sql, tr.Parameters, out _);
+            var set = session.Query(sql, tr.Parameters);
             session.RowCount = set.Rows.Count;
             if (outputNames != null)
             {
@@ -305,21 +307,10 @@ sealed class Interpreter
         string Col(AssignmentSetClause s) => Translator.Quote(s.Column.MultiPartIdentifier.Identifiers.Last().Value);
         string sql;
         if (spec.FromClause == null && spec.TopRowFilter == null)
-        {
-            sql = "UPDATE " + table + " SET " + string.Join(", ", sets.Select(s => Col(s) + " = " + Value(s))) +
-                  (spec.WhereClause != null ? " WHERE " + tr.Bool(spec.WhereClause.SearchCondition) : "");
-        }
+            sql = "UPDATE " + table + " SET " + string.Join(", ", sets.Select(s => Col(s) + " = " + Value(s))) + Where(tr, spec);
         else
-        {
-            // The rows and their new values are picked by a SELECT over the same FROM clause, then
-            // the table is updated by row id: PostgreSQL's UPDATE ... FROM cannot join the target itself.
-            string from = spec.FromClause != null ? string.Join(", ", spec.FromClause.TableReferences.Select(tr.TableRef)) : table;
             sql = "UPDATE " + table + " AS \"__t\" SET " + string.Join(", ", sets.Select((s, i) => Col(s) + " = \"__s\".\"v" + i + "\"")) +
-                  " FROM (SELECT " + rowRef + ".ctid AS \"__rid\"" + string.Concat(sets.Select((s, i) => ", " + Value(s) + " AS \"v" + i + "\"")) +
-                  " FROM " + from + (spec.WhereClause != null ? " WHERE " + tr.Bool(spec.WhereClause.SearchCondition) : "") +
-                  (spec.TopRowFilter != null ? " LIMIT " + tr.Expr(spec.TopRowFilter.Expression) : "") +
-                  ") AS \"__s\" WHERE \"__t\".ctid = \"__s\".\"__rid\"";
-        }
+                  " FROM " + ByRowId(tr, spec, table, rowRef, () => string.Concat(sets.Select((s, i) => ", " + Value(s) + " AS \"v" + i + "\"")));
         sql += Returning(tr, spec.OutputClause, out var names);
         RunChange(sql, tr, names, 0xC5, false);
     }
@@ -330,17 +321,26 @@ sealed class Interpreter
         var (table, rowRef) = tr.Target(spec.Target, spec.FromClause);
         string sql;
         if (spec.FromClause == null && spec.TopRowFilter == null)
-            sql = "DELETE FROM " + table + (spec.WhereClause != null ? " WHERE " + tr.Bool(spec.WhereClause.SearchCondition) : "");
+            sql = "DELETE FROM " + table + Where(tr, spec);
         else
-        {
-            string from = spec.FromClause != null ? string.Join(", ", spec.FromClause.TableReferences.Select(tr.TableRef)) : table;
-            sql = "DELETE FROM " + table + " AS \"__t\" USING (SELECT " + rowRef + ".ctid AS \"__rid\" FROM " + from +
-                  (spec.WhereClause != null ? " WHERE " + tr.Bool(spec.WhereClause.SearchCondition) : "") +
-                  (spec.TopRowFilter != null ? " LIMIT " + tr.Expr(spec.TopRowFilter.Expression) : "") +
-                  ") AS \"__s\" WHERE \"__t\".ctid = \"__s\".\"__rid\"";
-        }
+            sql = "DELETE FROM " + table + " AS \"__t\" USING " + ByRowId(tr, spec, table, rowRef, () => "");
         sql += Returning(tr, spec.OutputClause, out var names);
         RunChange(sql, tr, names, 0xC4, false);
+    }
+
+    static string Where(Translator tr, UpdateDeleteSpecificationBase spec) =>
+        spec.WhereClause != null ? " WHERE " + tr.Bool(spec.WhereClause.SearchCondition) : "";
+
+    /// <summary>UPDATE or DELETE with FROM or TOP: the rows (and any further columns, such as new values)
+    /// are picked by a SELECT over the same FROM clause, then the target "__t" is changed by row id:
+    /// PostgreSQL's UPDATE ... FROM cannot join the target itself. The further columns are translated
+    /// after the FROM clause and before WHERE, as parameters are numbered in the order they are met.</summary>
+    static string ByRowId(Translator tr, UpdateDeleteSpecificationBase spec, string table, string rowRef, Func<string> columns)
+    {
+        string from = spec.FromClause != null ? string.Join(", ", spec.FromClause.TableReferences.Select(tr.TableRef)) : table;
+        return "(SELECT " + rowRef + ".ctid AS \"__rid\"" + columns() + " FROM " + from + Where(tr, spec) +
+               (spec.TopRowFilter != null ? " LIMIT " + tr.Expr(spec.TopRowFilter.Expression) : "") +
+               ") AS \"__s\" WHERE \"__t\".ctid = \"__s\".\"__rid\"";
     }
 
     void RaiseError(RaiseErrorStatement re)
@@ -364,12 +364,12 @@ sealed class Interpreter
             throw new SqlError(2812, "Could not find stored procedure '" + name + "'.");
         var ps = proc.Parameters;
         string text = Convert.ToString(Eval(ps[0].ParameterValue));
-        var declared = ps.Count > 1 ? ParseDeclarations(Convert.ToString(Eval(ps[1].ParameterValue))) : new List<(string, TdsType, bool)>();
+        var declared = ps.Count > 1 ? ParseDeclarations(Convert.ToString(Eval(ps[1].ParameterValue))) : new List<(string, TdsType)>();
         var inner = new Interpreter(session, results);
         var outputs = new List<(string inner, VariableReference outer)>();
         for (int i = 0; i < declared.Count; i++)
         {
-            var (pname, ptype, _) = declared[i];
+            var (pname, ptype) = declared[i];
             ExecuteParameter arg = ps.Skip(2).FirstOrDefault(a => a.Variable != null && a.Variable.Name.Equals(pname, StringComparison.OrdinalIgnoreCase))
                                    ?? (ps.Count > i + 2 && ps[i + 2].Variable == null ? ps[i + 2] : null);
             inner.Declare(pname, ptype, arg != null ? Eval(arg.ParameterValue) : null);
@@ -378,14 +378,14 @@ sealed class Interpreter
         try { inner.RunText(text); }
         finally
         {
-            foreach (var (iname, outer) in outputs) Assign(outer, AssignmentKind.Equals, inner.Get(iname).Value);
+            foreach (var (iname, outer) in outputs) Assign(outer, inner.Get(iname).Value);
         }
     }
 
-    /// <summary>"@a int, @b decimal(18, 2) OUTPUT" as names, types and output flags.</summary>
-    public static List<(string, TdsType, bool)> ParseDeclarations(string text)
+    /// <summary>"@a int, @b decimal(18, 2) OUTPUT" as names and types.</summary>
+    public static List<(string, TdsType)> ParseDeclarations(string text)
     {
-        var list = new List<(string, TdsType, bool)>();
+        var list = new List<(string, TdsType)>();
         if (string.IsNullOrWhiteSpace(text)) return list;
         var parts = new List<string>(); int depth = 0, start = 0;
         for (int i = 0; i < text.Length; i++)
@@ -399,21 +399,20 @@ sealed class Interpreter
         foreach (var raw in parts)
         {
             string p = raw.Trim();
-            bool output = false;
             foreach (var suffix in new[] { " OUTPUT", " OUT" })
-                if (p.EndsWith(suffix, StringComparison.OrdinalIgnoreCase)) { output = true; p = p.Substring(0, p.Length - suffix.Length).Trim(); }
+                if (p.EndsWith(suffix, StringComparison.OrdinalIgnoreCase)) p = p.Substring(0, p.Length - suffix.Length).Trim();
             int space = p.IndexOfAny(new[] { ' ', '\t', '\r', '\n' });
             string name = p.Substring(0, space), type = p.Substring(space + 1).Trim();
             var dt = parser.ParseScalarDataType(new StringReader(type), out var errors);
             if (errors.Count > 0) throw new SqlError(102, "Incorrect syntax near '" + type + "'.", 15);
-            list.Add((name, Values.TypeOf(dt), output));
+            list.Add((name, Values.TypeOf(dt)));
         }
         return list;
     }
 
     // ---------------------------------------------------------------- tables
 
-    string ColumnDdl(ColumnDefinition c, string tableName)
+    string ColumnDdl(ColumnDefinition c)
     {
         var tr = NewTranslator();
         var t = Values.TypeOf(c.DataType);
@@ -451,7 +450,7 @@ sealed class Interpreter
     void CreateTable(CreateTableStatement ct)
     {
         var tr = NewTranslator();
-        var items = ct.Definition.ColumnDefinitions.Select(c => ColumnDdl(c, ct.SchemaObjectName.BaseIdentifier.Value)).ToList();
+        var items = ct.Definition.ColumnDefinitions.Select(ColumnDdl).ToList();
         foreach (var con in ct.Definition.TableConstraints)
         {
             string name = con.ConstraintIdentifier != null ? "CONSTRAINT " + Translator.Quote(con.ConstraintIdentifier.Value) + " " : "";

@@ -35,20 +35,20 @@ sealed class Session
         var queue = new BlockingCollection<(byte type, byte status, byte[] data)>();
         var reader = new Thread(() =>
         {
+            void Cancel() { cancelled = true; try { running?.Cancel(); } catch (Exception) { } }
             try
             {
                 while (true)
                 {
                     var m = tds.ReadMessage();
                     if (m == null) break;
-                    if (m.Value.type == 0x06) { cancelled = true; try { running?.Cancel(); } catch (Exception) { } }
+                    if (m.Value.type == 0x06) Cancel();
                     queue.Add(m.Value);
                 }
             }
             catch (Exception) { }
             // The client has gone: what it asked for last is stopped.
-            cancelled = true;
-            try { running?.Cancel(); } catch (Exception) { }
+            Cancel();
             queue.CompleteAdding();
         }) { IsBackground = true };
         reader.Start();
@@ -121,22 +121,20 @@ sealed class Session
         }
         string database = Field(68);
         var w = new TdsWriter();
-        if (!server.CheckLogin(user, new string(pw)))
+        bool Refused()
         {
             w.Error(18456, 14, "Login failed for user '" + user + "'.");
             w.Done(0xFD, 0x02, 0, 0);
             tds.Send(0x04, w.ToArray());
             return false;
         }
+        if (!server.CheckLogin(user, new string(pw))) return Refused();
         if (string.IsNullOrEmpty(database)) database = "master";
         try { conn = server.Open(database); Database = loginDatabase = database; }
         catch (SqlError)
         {
             w.Error(4060, 11, "Cannot open database \"" + database + "\" requested by the login. The login failed.");
-            w.Error(18456, 14, "Login failed for user '" + user + "'.");
-            w.Done(0xFD, 0x02, 0, 0);
-            tds.Send(0x04, w.ToArray());
-            return false;
+            return Refused();
         }
         if (packetSize >= 512 && packetSize <= 32767) tds.PacketSize = packetSize;
         w.EnvChange(1, Encoding.Unicode.GetBytes(database), Encoding.Unicode.GetBytes("master"), true);
@@ -238,7 +236,7 @@ sealed class Session
         if (!proc.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase) && !proc.Equals("dbo.sp_executesql", StringComparison.OrdinalIgnoreCase))
             throw new SqlError(2812, "Could not find stored procedure '" + proc + "'.");
         var it = new Interpreter(this, results);
-        var declared = ps.Count > 1 ? Interpreter.ParseDeclarations(Convert.ToString(ps[1].Value)) : new List<(string, TdsType, bool)>();
+        var declared = ps.Count > 1 ? Interpreter.ParseDeclarations(Convert.ToString(ps[1].Value)) : new List<(string, TdsType)>();
         for (int i = 2; i < ps.Count; i++)
         {
             string name = !string.IsNullOrEmpty(ps[i].Name) ? ps[i].Name : i - 2 < declared.Count ? declared[i - 2].Item1 : "@p" + (i - 2);
@@ -305,43 +303,37 @@ sealed class Session
         return cmd;
     }
 
-    public int NonQuery(string sql, List<NpgsqlParameter> ps)
+    /// <summary>Runs a statement as the one a cancel stops; statements PostgreSQL refuses are logged.</summary>
+    T Run<T>(string sql, List<NpgsqlParameter> ps, Func<NpgsqlCommand, T> run)
     {
         server.Trace(sql);
         using var cmd = Command(sql, ps);
         running = cmd;
-        try { return cmd.ExecuteNonQuery(); }
+        try { return run(cmd); }
         catch (PostgresException e) { server.Failed(sql, e); throw; }
         finally { running = null; }
     }
 
-    public Result Query(string sql, List<NpgsqlParameter> ps, out int affected)
+    public int NonQuery(string sql, List<NpgsqlParameter> ps) => Run(sql, ps, cmd => cmd.ExecuteNonQuery());
+
+    public Result Query(string sql, List<NpgsqlParameter> ps) => Run(sql, ps, cmd =>
     {
-        server.Trace(sql);
-        using var cmd = Command(sql, ps);
-        running = cmd;
-        try
+        using var rd = cmd.ExecuteReader();
+        var rows = new List<object[]>();
+        while (rd.Read())
         {
-            using var rd = cmd.ExecuteReader();
-            var rows = new List<object[]>();
-            while (rd.Read())
-            {
-                var row = new object[rd.FieldCount];
-                for (int i = 0; i < row.Length; i++) row[i] = Values.FromPg(rd.GetValue(i));
-                rows.Add(row);
-            }
-            var cols = new List<Column>();
-            for (int i = 0; i < rd.FieldCount; i++)
-            {
-                int c = i;
-                cols.Add(new Column { Name = rd.GetName(i), Type = Values.ResultType(rd.GetDataTypeName(i), rows.Select(x => x[c])) });
-            }
-            affected = rd.RecordsAffected;
-            return new Result { Columns = cols, Rows = rows };
+            var row = new object[rd.FieldCount];
+            for (int i = 0; i < row.Length; i++) row[i] = Values.FromPg(rd.GetValue(i));
+            rows.Add(row);
         }
-        catch (PostgresException e) { server.Failed(sql, e); throw; }
-        finally { running = null; }
-    }
+        var cols = new List<Column>();
+        for (int i = 0; i < rd.FieldCount; i++)
+        {
+            int c = i;
+            cols.Add(new Column { Name = rd.GetName(i), Type = Values.ResultType(rd.GetDataTypeName(i), rows.Select(x => x[c])) });
+        }
+        return new Result { Columns = cols, Rows = rows };
+    });
 
     HashSet<string> bitColumns;
 
@@ -352,7 +344,7 @@ sealed class Session
     {
         if (bitColumns == null)
         {
-            var res = Query("SELECT DISTINCT a.attname::text FROM pg_attribute a WHERE a.atttypid = to_regtype('tsql_bit') AND NOT a.attisdropped", null, out _);
+            var res = Query("SELECT DISTINCT a.attname::text FROM pg_attribute a WHERE a.atttypid = to_regtype('tsql_bit') AND NOT a.attisdropped", null);
             bitColumns = new HashSet<string>(res.Rows.Select(r => (string)r[0]));
         }
         return bitColumns;
@@ -363,7 +355,7 @@ sealed class Session
     {
         if (identities.TryGetValue(table, out var col)) return col;
         var res = Query("SELECT a.attname::text FROM pg_attribute a WHERE a.attrelid = to_regclass($1) AND a.attidentity <> '' AND NOT a.attisdropped",
-            new List<NpgsqlParameter> { new NpgsqlParameter { Value = table, NpgsqlDbType = NpgsqlTypes.NpgsqlDbType.Text } }, out _);
+            new List<NpgsqlParameter> { new NpgsqlParameter { Value = table, NpgsqlDbType = NpgsqlTypes.NpgsqlDbType.Text } });
         col = res.Rows.Count > 0 ? (string)res.Rows[0][0] : null;
         if (!table.StartsWith("\"#")) identities[table] = col;
         return col;
@@ -381,6 +373,6 @@ sealed class Session
     {
         var next = server.Open(name);
         conn?.Dispose();
-        conn = next; Database = name; identities.Clear(); bitColumns = null;
+        conn = next; Database = name; SchemaChanged();
     }
 }

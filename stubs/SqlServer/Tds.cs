@@ -7,7 +7,7 @@ using System.Text;
 namespace SqlServerStandIn;
 
 /// <summary>The SQL Server types results and parameters travel as.</summary>
-enum TdsKind { Int, BigInt, Bit, Decimal, Date, Time, DateTime, DateTime2, NVarChar, Char, VarChar, Float, Null }
+enum TdsKind { Int, BigInt, Bit, Decimal, Date, Time, DateTime, DateTime2, NVarChar, Char, VarChar, Float }
 
 sealed class TdsType
 {
@@ -126,23 +126,16 @@ sealed class TdsWriter
     void Value(TdsType t, object v)
     {
         bool isNull = v == null || v is DBNull;
+        // null is a length of 0, except for text, which has its own
+        if (isNull && t.Kind is not (TdsKind.Char or TdsKind.VarChar or TdsKind.NVarChar)) { B(0); return; }
         switch (t.Kind)
         {
-            case TdsKind.Int:
-                if (isNull) { B(0); break; }
-                B(4); U32((uint)Convert.ToInt32(v)); break;
-            case TdsKind.BigInt:
-                if (isNull) { B(0); break; }
-                B(8); U64((ulong)Convert.ToInt64(v)); break;
-            case TdsKind.Bit:
-                if (isNull) { B(0); break; }
-                B(1); B((byte)(Convert.ToBoolean(v) ? 1 : 0)); break;
-            case TdsKind.Float:
-                if (isNull) { B(0); break; }
-                B(8); U64((ulong)BitConverter.DoubleToInt64Bits(Convert.ToDouble(v))); break;
+            case TdsKind.Int: B(4); U32((uint)Convert.ToInt32(v)); break;
+            case TdsKind.BigInt: B(8); U64((ulong)Convert.ToInt64(v)); break;
+            case TdsKind.Bit: B(1); B((byte)(Convert.ToBoolean(v) ? 1 : 0)); break;
+            case TdsKind.Float: B(8); U64((ulong)BitConverter.DoubleToInt64Bits(Convert.ToDouble(v))); break;
             case TdsKind.Decimal:
                 {
-                    if (isNull) { B(0); break; }
                     decimal d = Math.Round(Convert.ToDecimal(v), t.Scale, MidpointRounding.AwayFromZero);
                     var whole = new System.Numerics.BigInteger(Math.Abs(d) * Pow10(t.Scale));
                     // decimal * 10^scale is exact for the scales sent here
@@ -152,41 +145,29 @@ sealed class TdsWriter
                     for (int i = 0; i < n - 1; i++) B(i < bytes.Length ? bytes[i] : (byte)0);
                     break;
                 }
-            case TdsKind.Date:
-                if (isNull) { B(0); break; }
-                B(3); Days((DateTime)v); break;
-            case TdsKind.Time:
-                if (isNull) { B(0); break; }
-                B(5); Time(v is DateTime dt ? dt.TimeOfDay : (TimeSpan)v); break;
+            case TdsKind.Date: B(3); Days((DateTime)v); break;
+            case TdsKind.Time: B(5); Time(v is DateTime dt ? dt.TimeOfDay : (TimeSpan)v); break;
             case TdsKind.DateTime2:
                 {
-                    if (isNull) { B(0); break; }
                     var d = (DateTime)v;
                     B(8); Time(d.TimeOfDay); Days(d); break;
                 }
             case TdsKind.DateTime:
                 {
-                    if (isNull) { B(0); break; }
                     var d = (DateTime)v;
                     int days = (int)(d.Date - new DateTime(1900, 1, 1)).TotalDays;
                     uint ticks = (uint)Math.Round(d.TimeOfDay.Ticks / (double)TimeSpan.TicksPerMillisecond * 0.3);
                     B(8); U32((uint)days); U32(ticks); break;
                 }
-            case TdsKind.Char:
-            case TdsKind.VarChar:
-                {
-                    bool max = t.Kind == TdsKind.VarChar && (t.Length < 0 || t.Length > 8000);
-                    if (max) { Plp(isNull ? null : Latin.GetBytes(Text(v))); break; }
-                    if (isNull) { U16(0xFFFF); break; }
-                    var b = Latin.GetBytes(Text(v));
-                    U16(b.Length); Bytes(b); break;
-                }
             default:
                 {
-                    bool max = t.Length < 0 || t.Length > 4000;
-                    if (max) { Plp(isNull ? null : Encoding.Unicode.GetBytes(Text(v))); break; }
+                    // char and varchar as Latin-1, nvarchar as UTF-16; varchar(max) and nvarchar(max) as PLP
+                    bool unicode = t.Kind is not (TdsKind.Char or TdsKind.VarChar);
+                    var encoding = unicode ? Encoding.Unicode : Latin;
+                    bool max = t.Kind != TdsKind.Char && (t.Length < 0 || t.Length > (unicode ? 4000 : 8000));
+                    if (max) { Plp(isNull ? null : encoding.GetBytes(Text(v))); break; }
                     if (isNull) { U16(0xFFFF); break; }
-                    var b = Encoding.Unicode.GetBytes(Text(v));
+                    var b = encoding.GetBytes(Text(v));
                     U16(b.Length); Bytes(b); break;
                 }
         }
@@ -228,7 +209,6 @@ sealed class TdsWriter
 sealed class RpcParam
 {
     public string Name;
-    public bool Output;
     public TdsType Type;
     public object Value;
 }
@@ -258,7 +238,7 @@ sealed class TdsReader
     public RpcParam Param()
     {
         var r = new RpcParam { Name = BVarChar() };
-        r.Output = (U8() & 1) != 0;
+        U8();   // status flags (OUTPUT and the like)
         byte type = U8();
         switch (type)
         {
@@ -397,10 +377,10 @@ sealed class TdsStream
         var h = new byte[8];
         while (true)
         {
-            if (!ReadExactly(h, 8)) return null;
+            if (!ReadAll(h)) return null;
             int len = h[2] << 8 | h[3];
             var body = new byte[len - 8];
-            if (!ReadExactly(body, body.Length)) return null;
+            if (!ReadAll(body)) return null;
             if (first) { type = h[0]; firstStatus = h[1]; first = false; }
             ms.Write(body);
             if ((h[1] & 1) != 0) break;
@@ -408,17 +388,8 @@ sealed class TdsStream
         return (type, firstStatus, ms.ToArray());
     }
 
-    bool ReadExactly(byte[] buf, int n)
-    {
-        int got = 0;
-        while (got < n)
-        {
-            int r = s.Read(buf, got, n - got);
-            if (r <= 0) return false;
-            got += r;
-        }
-        return true;
-    }
+    /// <summary>Fills the buffer; false when the stream ends first.</summary>
+    bool ReadAll(byte[] buf) => s.ReadAtLeast(buf, buf.Length, throwOnEndOfStream: false) == buf.Length;
 
     readonly object writeLock = new object();
     public void Send(byte type, byte[] data)

@@ -29,7 +29,7 @@ sealed class Translator
 
     readonly ISet<string> bitColumns;
 
-    public Translator(Func<string, Variable> lookup, Func<string, object> global, ISet<string> bitColumns = null)
+    public Translator(Func<string, Variable> lookup, Func<string, object> global, ISet<string> bitColumns)
     {
         this.lookup = lookup; this.global = global; this.bitColumns = bitColumns;
     }
@@ -42,8 +42,6 @@ sealed class Translator
         if (baseName.StartsWith("#")) return Quote(baseName);
         return name.SchemaIdentifier != null ? Quote(name.SchemaIdentifier.Value) + "." + Quote(baseName) : Quote(baseName);
     }
-
-    public static string TableVariable(string name) => Quote(name);
 
     string Bind(string key, TdsType type, object value)
     {
@@ -74,7 +72,7 @@ sealed class Translator
         var s = dt as SqlDataTypeReference;
         switch (t.Kind)
         {
-            case TdsKind.Int: return s != null && (s.SqlDataTypeOption == SqlDataTypeOption.SmallInt || s.SqlDataTypeOption == SqlDataTypeOption.TinyInt) ? "integer" : "integer";
+            case TdsKind.Int: return "integer";   // smallint and tinyint too
             case TdsKind.BigInt: return "bigint";
             case TdsKind.Bit: return "tsql_bit";
             case TdsKind.Decimal: return "numeric(" + t.Precision + "," + t.Scale + ")";
@@ -201,7 +199,7 @@ sealed class Translator
         {
             case "ISNULL":
                 // ISNULL takes the type of its first argument, so ISNULL(bitColumn, 1) stays a bit.
-                if (bitColumns != null && a[0] is ColumnReferenceExpression { MultiPartIdentifier: not null } col &&
+                if (a[0] is ColumnReferenceExpression { MultiPartIdentifier: not null } col &&
                     bitColumns.Contains(col.MultiPartIdentifier.Identifiers.Last().Value.ToLowerInvariant()))
                     return "CAST(COALESCE(" + A(0) + ", " + A(1) + ") AS tsql_bit)";
                 return "COALESCE(" + A(0) + ", " + A(1) + ")";
