@@ -15,7 +15,7 @@ dir="${OBLEBEX_DB_DIR:-/var/tmp/oblebex-sqlserver}"
 pgport="${OBLEBEX_PG_PORT:-54330}"
 sqlport="${OBLEBEX_SQL_PORT:-14330}"
 # The newest PostgreSQL's programs; PostgreSQL is installed when they lack initdb.
-newest_pgbin() { ls -d /usr/lib/postgresql/*/bin 2>/dev/null | sort -V | tail -1; }
+newest_pgbin() { ls -d /usr/lib/postgresql/*/bin 2>/dev/null | sort -V | tail -1 || true; }
 pgbin="$(newest_pgbin)"
 if ! [ -x "$pgbin/initdb" ]; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq postgresql >/dev/null
