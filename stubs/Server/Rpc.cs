@@ -22,7 +22,7 @@ namespace ObleBexServer
         /// <summary>The methods that only read; every other call changes something.</summary>
         private static readonly HashSet<string> Reads = new HashSet<string>
         {
-            "Totals", "CarOfDriver", "LastPartyOfDriver", "EntriesUsing", "Read", "Exists", "List", "Expired",
+            "Totals", "CarOfDriver", "LastPartyOfDriver", "EntriesUsing", "Read", "Exists", "TablesExist", "List", "Expired",
             "LatestWeekly", "DueNotEmailed", "PlanDueDayChange", "Available", "LastAsked", "CountDue",
             "ForLease", "ForDriverAndCar", "RunningLeases", "CarLeaseStatuses", "HasIdleReasons", "CountLinked", "Run",
             "CarsByPaymentDay", "DriversAndCurrentCars", "CarLeasedBy", "DriverLeasing", "LeaseFor"
