@@ -6,6 +6,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Data.SqlClient;
 using System.Globalization;
 using System.IO;
@@ -89,7 +90,7 @@ namespace ObleBexServer
             return File.ReadAllBytes(file);
         }
 
-        public string Route(string verb, string[] s, Dictionary<string, string> query, string text, string token)
+        public string Route(string verb, string[] s, NameValueCollection query, string text, string token)
         {
             if (s.Length < 2 || s[0] != "api") throw new Refusal(404, "There is no such command.");
             Dictionary<string, object> body = text.Trim().Length == 0 ? new Dictionary<string, object>()
@@ -224,8 +225,7 @@ namespace ObleBexServer
                 store.State.Tokens.Add(new TokenRecord
                 {
                     Hash = Store.TokenHash(token), CompanyCode = company.Code, UserName = user.UserName,
-                    MachineName = Str(body, "machineName"), Kept = keep, LastSeenUtc = now,
-                    ExpiresUtc = now + (keep ? Store.KeptFor : Store.IdleFor)
+                    Kept = keep, LastSeenUtc = now, ExpiresUtc = now + (keep ? Store.KeptFor : Store.IdleFor)
                 });
                 store.Save();
                 return Json(new Dictionary<string, object> { { "token", token }, { "user", UserJson(company, user) } });
@@ -379,14 +379,13 @@ namespace ObleBexServer
             return Json(new Dictionary<string, object> { { "emailedTo", emailedTo }, { "emailProblem", problem } });
         }
 
-        private string ChangeLog(Session session, Dictionary<string, string> query)
+        private string ChangeLog(Session session, NameValueCollection query)
         {
-            Func<string, DateTime> at = key => query.TryGetValue(key, out string v) && DateTime.TryParse(v, CultureInfo.InvariantCulture,
+            Func<string, DateTime> at = key => DateTime.TryParse(query[key], CultureInfo.InvariantCulture,
                 DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out DateTime d) ? d : (key == "toUtc" ? DateTime.MaxValue : DateTime.MinValue);
             DateTime from = at("fromUtc"), to = at("toUtc");
-            int max = query.TryGetValue("max", out string m) && int.TryParse(m, out int n) ? n : 1000;
-            query.TryGetValue("user", out string user);
-            query.TryGetValue("area", out string area);
+            int max = int.TryParse(query["max"], out int n) ? n : 1000;
+            string user = query["user"], area = query["area"];
             var lines = store.ChangeLog(session.Company.Code)
                 .Where(l => l.ChangedAtUtc >= from && l.ChangedAtUtc < to
                     && (string.IsNullOrEmpty(user) || string.Equals(l.UserName, user, StringComparison.OrdinalIgnoreCase))
@@ -420,7 +419,7 @@ namespace ObleBexServer
                     { "users", c.Users.Count }, { "createdAtUtc", Stamp(c.CreatedAtUtc) }, { "activeChangedAtUtc", Stamp(c.ActiveChangedAtUtc) },
                     { "offReason", c.OffReason }, { "lastLoginAtUtc", Stamp(c.Users.Max(u => u.LastLoginAtUtc)) }, { "isProtected", false },
                     { "deletableFromUtc", c.IsActive ? null : Stamp(c.ActiveChangedAtUtc.Value.AddDays(DaysBeforeDelete)) }, { "allowObleBexEmail", c.AllowEmail }, { "isArchived", c.IsArchived },
-                    { "archivedAtUtc", Stamp(c.ArchivedAtUtc) }, { "busyWith", null }, { "lastProblem", c.LastProblem }, { "leaseKind", null }
+                    { "archivedAtUtc", Stamp(c.ArchivedAtUtc) }, { "busyWith", null }, { "lastProblem", null }, { "leaseKind", null }
                 }).ToList());
             }
         }

@@ -112,7 +112,6 @@ namespace ObleBexServer
                 string text;
                 using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) text = reader.ReadToEnd();
                 string url = context.Request.RawUrl;
-                string query = url.Contains("?") ? url.Substring(url.IndexOf('?') + 1) : "";
                 string path = url.Contains("?") ? url.Substring(0, url.IndexOf('?')) : url;
                 // Split before unescaping, so an escaped "/" stays inside its segment.
                 string[] segments = path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).Select(Uri.UnescapeDataString).ToArray();
@@ -126,7 +125,7 @@ namespace ObleBexServer
                 {
                     string header = context.Request.Headers["Authorization"] ?? "";
                     string token = header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? header.Substring(7).Trim() : null;
-                    body = Api.Route(context.Request.HttpMethod, segments, Query(query), text, token);
+                    body = Api.Route(context.Request.HttpMethod, segments, context.Request.QueryString, text, token);
                 }
             }
             catch (Refusal refusal)
@@ -155,18 +154,6 @@ namespace ObleBexServer
                 context.Response.OutputStream.Close();
             }
             catch (Exception) { /* the client went away */ }
-        }
-
-        private static Dictionary<string, string> Query(string query)
-        {
-            var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            foreach (string pair in query.Split('&').Where(p => p.Length > 0))
-            {
-                int at = pair.IndexOf('=');
-                string name = Uri.UnescapeDataString((at < 0 ? pair : pair.Substring(0, at)).Replace('+', ' '));
-                values[name] = at < 0 ? "" : Uri.UnescapeDataString(pair.Substring(at + 1).Replace('+', ' '));
-            }
-            return values;
         }
 
         public void Dispose()

@@ -37,30 +37,23 @@ namespace ObleBexServer
             { "Accidents", "Accident" }, { "Table.Cars", "Car" }, { "Table.Drivers", "Driver" }, { "Table.Company", "Company details" }
         };
 
+        /// <summary>
+        /// The program's own class for a target: for most, the repository DataStore gives under that
+        /// name, over the company's database.
+        /// </summary>
         private object Target(string target, CompanyRecord company)
         {
             string cs = ConnectionString(company);
             switch (target)
             {
-                case "Company": return new CompanyRepository(cs);
-                case "Inspections": return new InspectionRepository(cs);
-                case "Parties": return new PartyRepository(cs);
-                case "Categories": return new CategoryRepository(cs);
-                case "Leases": return new LeaseRepository(cs);
-                case "Invoices": return new InvoiceRepository(cs);
-                case "LeasePayments": return new LeasePaymentRepository(cs);
-                case "Today": return new TodayRepository(cs);
-                case "LeaseArchive": return new LeaseArchive(cs);
-                case "Accounts": return new AccountRepository(cs);
-                case "Tolls": return new TollRepository(cs);
-                case "Tickets": return new TicketRepository(cs);
-                case "Repairs": return new RepairRepository(cs);
-                case "Accidents": return new AccidentRepository(cs);
-                case "LeaseInsurance": return new LeaseInsurance(cs);
-                case "Reports": return new ReportsRepository(cs);
-                case "MasterReport": return new MasterReportRunner(cs);
+                // The company's files folder; DataStore's Files would be this machine's own folders.
                 case "Files": return FolderFileStore.ForCompanyFolder(store.FilesFolder(company.Code));
+                // DataStore has no MasterReport repository, only the method that calls this one.
+                case "MasterReport": return new MasterReportRunner(cs);
             }
+            PropertyInfo repository = typeof(DataStore).GetProperty(target);
+            if (repository != null && repository.PropertyType.IsInterface && repository.PropertyType.Namespace == "OBLEBEX.Data")
+                return repository.GetValue(new DataStore(cs));
             TableDefinition table = target.StartsWith("Table.")
                 ? new[] { Tables.Cars, Tables.Drivers, Tables.Company }.FirstOrDefault(t =>
                     string.Equals(t.TableName, "dbo." + target.Substring("Table.".Length), StringComparison.OrdinalIgnoreCase))

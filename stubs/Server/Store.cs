@@ -12,6 +12,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Web.Script.Serialization;
+using OBLEBEX.Remote;
 
 namespace ObleBexServer
 {
@@ -29,7 +30,6 @@ namespace ObleBexServer
         public bool AllowEmail { get; set; }
         public bool IsArchived { get; set; }
         public DateTime? ArchivedAtUtc { get; set; }
-        public string LastProblem { get; set; }
         public List<UserRecord> Users { get; set; }
 
         public UserRecord User(string userName)
@@ -66,22 +66,9 @@ namespace ObleBexServer
         public string Hash { get; set; }
         public string CompanyCode { get; set; }
         public string UserName { get; set; }
-        public string MachineName { get; set; }
         public bool Kept { get; set; }
         public DateTime LastSeenUtc { get; set; }
         public DateTime ExpiresUtc { get; set; }
-    }
-
-    internal sealed class ChangeRecord
-    {
-        public DateTime ChangedAtUtc { get; set; }
-        public string UserName { get; set; }
-        public string DisplayName { get; set; }
-        public string Action { get; set; }
-        public string Area { get; set; }
-        public string What { get; set; }
-        public int? RecordId { get; set; }
-        public string Details { get; set; }
     }
 
     internal sealed class State
@@ -185,7 +172,7 @@ namespace ObleBexServer
 
         public void Log(string companyCode, UserRecord who, string action, string area, string what, int? recordId, string details)
         {
-            var line = new ChangeRecord
+            var line = new ChangeLogLine
             {
                 ChangedAtUtc = DateTime.UtcNow, UserName = who == null ? "" : who.UserName,
                 DisplayName = who == null ? "" : who.DisplayName, Action = action, Area = area, What = what,
@@ -198,14 +185,14 @@ namespace ObleBexServer
             }
         }
 
-        public List<ChangeRecord> ChangeLog(string companyCode)
+        public List<ChangeLogLine> ChangeLog(string companyCode)
         {
             string file = ChangeLogFile(companyCode);
             lock (changeLogLock)
             {
-                if (!File.Exists(file)) return new List<ChangeRecord>();
+                if (!File.Exists(file)) return new List<ChangeLogLine>();
                 return File.ReadAllLines(file, Encoding.UTF8).Where(l => l.Trim().Length > 0)
-                    .Select(l => json.Deserialize<ChangeRecord>(l)).ToList();
+                    .Select(l => json.Deserialize<ChangeLogLine>(l)).ToList();
             }
         }
 
