@@ -564,7 +564,7 @@ namespace OBLEBEX.Data
             using (SqlConnection connection = Open())
             {
                 // The car is never changed here, so CheckEdit receives saved.CarId and only checks
-                // days outside the saved range. When the lease is missing, the check is skipped
+                // days outside the saved range and their edges. When the lease is missing, the check is skipped
                 // and the -1 below reports it.
                 CarAndDates saved = SavedCarAndDates(connection, leaseId);
                 if (saved != null)
@@ -622,11 +622,11 @@ namespace OBLEBEX.Data
         }
 
         // A lease moved to another car is checked over its whole range; otherwise only the days
-        // outside the saved range are checked, since the saved days are already booked.
+        // outside the saved range, each joined to the saved day beside it, are checked.
         private static void CheckEdit(SqlConnection connection, CarAndDates saved, int leaseId, int carId, DateTime start, DateTime end, TimeSpan? startTime, TimeSpan? returnTime)
         {
             // For example, a lease saved as the 10th to 20th and edited to the 8th to 25th checks
-            // the 8th to 9th with the new start time and no return time. It then checks the 21st
+            // the 8th to 10th with the new start time and no return time. It then checks the 20th
             // to 25th with no start time and the new return time. Shortening a lease checks
             // nothing.
             if (saved == null) return;
@@ -637,13 +637,13 @@ namespace OBLEBEX.Data
             }
             if (start.Date < saved.StartDate)
             {
-                // The null return time makes a lease that starts on the 9th, the day before the
-                // saved start, always pass the same-day clause in CheckCarIsFree.
-                CheckCarIsFree(connection, null, leaseId, carId, start, saved.StartDate.AddDays(-1), startTime, null);
+                // The range runs through the saved start, so a lease that starts on the 9th, the
+                // day before the saved start, cannot pass the same-day clause in CheckCarIsFree.
+                CheckCarIsFree(connection, null, leaseId, carId, start, saved.StartDate, startTime, null);
             }
             if (end.Date > saved.EndDate)
             {
-                CheckCarIsFree(connection, null, leaseId, carId, saved.EndDate.AddDays(1), end, null, returnTime);
+                CheckCarIsFree(connection, null, leaseId, carId, saved.EndDate, end, null, returnTime);
             }
         }
 

@@ -51,6 +51,8 @@ namespace OBLEBEX.Tests.Data
             Assert.Throws<InvalidOperationException>(() => leases.SetDates(later, Mon.AddDays(10), Mon.AddDays(20), null, null));
             Assert.Equal(0, leases.SetDates(later, Mon.AddDays(14), Mon.AddDays(30), null, new TimeSpan(8, 0, 0)));
             Assert.Equal(Mon.AddDays(30), leases.Get(later).EndDate);
+            Db.Lease(car, Db.Driver("Cy", "Ng"), Mon.AddDays(13), Mon.AddDays(14));   // the day before the later lease's start
+            Assert.Throws<InvalidOperationException>(() => leases.SetDates(later, Mon.AddDays(13), Mon.AddDays(30), null, null));
             Assert.Throws<InvalidOperationException>(() => leases.SetDates(later + 100, Mon, Mon, null, null));
         }
 
