@@ -707,6 +707,8 @@ namespace OBLEBEX.Data
             if (keyType.IsEnum) return Enum.ToObject(keyType, Int64.Parse(text, CultureInfo.InvariantCulture));
             if (keyType == typeof(DateTime)) return ReadDate(text);
             if (keyType == typeof(char)) return text.Length == 0 ? '\0' : text[0];
+            if (keyType == typeof(Guid)) return Guid.Parse(text);
+            if (keyType == typeof(TimeSpan)) return TimeSpan.ParseExact(text, "c", CultureInfo.InvariantCulture);
             return System.Convert.ChangeType(text, keyType, CultureInfo.InvariantCulture);
         }
 
