@@ -158,7 +158,7 @@ namespace OBLEBEX.Documents
                 if (!im.Value.Contains("/DCTDecode")) return null;   // not a JPEG
 
                 // A /Length given as an indirect reference cannot be used here.
-                var len = Regex.Match(im.Value, "/Length\\s+(\\d+)(?!\\s+\\d+\\s+R)");
+                var len = Regex.Match(im.Value, "/Length\\s+(\\d+)(?!\\d)(?!\\s+\\d+\\s+R)");
                 if (!len.Success) return null;
                 // Stream data begins right after the matched line end and runs for the /Length
                 // bytes.
