@@ -69,7 +69,7 @@ namespace OBLEBEX.Documents
                 // element that follows its "DL" instead.
                 int ansi = line.IndexOf("ANSI", StringComparison.Ordinal);
                 if (ansi < 0) ansi = line.IndexOf("AAMVA", StringComparison.Ordinal);
-                if (ansi >= 0)
+                if (ansi >= 0 && !(line.Length >= 3 && Codes.Contains(line.Substring(0, 3))))
                 {
                     int element = -1;
                     // Every "DL" after the header that is followed by a known code moves the

@@ -39,6 +39,8 @@ namespace OBLEBEX.Tests.Documents
             Assert.Equal("K1A 0B1", d.ZipCode);
             Assert.Equal(new DateTime(1990, 1, 2), d.DateOfBirth);
             Assert.Null(d.Expires);
+            // A street holding the header's word is still an element.
+            Assert.Equal("9 TRANSIT RD", LicenseBarcode.Parse(Header + "DAQX1234\nDCSSMITH\nDAG9 TRANSIT RD\n").Address);
         }
 
         [Fact]
