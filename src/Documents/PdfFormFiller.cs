@@ -236,12 +236,11 @@ namespace OBLEBEX.Documents
         // in a content stream of their own with a bold font added to its resources.
         private static void WriteMarks(string pdf, Stream output, SortedDictionary<int, long> offsets, ref int next, PageMarks marks)
         {
-            // The first object referenced by the first /Kids array in the file is taken as the
-            // first page.
-            var kids = Regex.Match(pdf, @"/Kids\s*\[\s*(\d+)\s+0\s+R");
-            if (!kids.Success)
+            // The first page is found by following the first kid of each page tree node down
+            // from the catalog's /Pages.
+            int pageNumber = FirstPage(pdf);
+            if (pageNumber < 0)
                 throw new InvalidOperationException("The lease template's first page wasn't found, so the no-deductible note can't be added.");
-            int pageNumber = int.Parse(kids.Groups[1].Value, CultureInfo.InvariantCulture);
             // LastDefinition returns the newest definition, so an earlier update to the page is
             // respected.
             string page = LastDefinition(pdf, pageNumber);
@@ -293,8 +292,10 @@ namespace OBLEBEX.Documents
 
             // Indirect resources are rewritten in place under their own object number, which also
             // adds the font for every page sharing them. Inline resources are edited inside the
-            // page itself.
-            var resources = Regex.Match(revised, @"/Resources\s*(\d+)\s+0\s+R");
+            // dictionary that holds them: the page, or the nearest ancestor it inherits them from.
+            int holder = Regex.IsMatch(revised, @"/Resources\b") ? pageNumber : ResourcesHolder(pdf, revised, pageNumber);
+            string holderDictionary = holder == pageNumber ? revised : LastDefinition(pdf, holder);
+            var resources = Regex.Match(holderDictionary, @"/Resources\s*(\d+)\s+0\s+R");
             if (resources.Success)
             {
                 int shared = int.Parse(resources.Groups[1].Value, CultureInfo.InvariantCulture);
@@ -304,6 +305,11 @@ namespace OBLEBEX.Documents
                         "so the no-deductible note can't be added.");
                 offsets[shared] = output.Position;
                 WriteAscii(output, shared + " 0 obj\n" + AddFont(sharedDictionary, font) + "\nendobj\n");
+            }
+            else if (holder != pageNumber)
+            {
+                offsets[holder] = output.Position;
+                WriteAscii(output, holder + " 0 obj\n" + AddFont(holderDictionary, font) + "\nendobj\n");
             }
             else
                 revised = AddFont(revised, font);
@@ -341,6 +347,42 @@ namespace OBLEBEX.Documents
             // entry before its closing brackets.
             return dict.Insert(dict.LastIndexOf(">>", StringComparison.Ordinal),
                 "/Resources<</Font<<" + entry + ">>>>");
+        }
+
+        private static int FirstPage(string pdf)
+        {
+            // Starts at the newest trailer's catalog and takes the first kid of each /Pages node
+            // until a node that isn't a /Pages node is reached. Returns -1 when the chain breaks.
+            var trailer = Regex.Matches(pdf, @"trailer\s*<<(.*?)>>\s*(?:%[^\r\n]*\s*)*startxref", RegexOptions.Singleline).Cast<Match>().LastOrDefault();
+            var root = trailer == null ? Match.Empty : Regex.Match(trailer.Groups[1].Value, @"/Root\s+(\d+)\s+0\s+R");
+            string catalog = root.Success ? LastDefinition(pdf, int.Parse(root.Groups[1].Value, CultureInfo.InvariantCulture)) : null;
+            var pages = catalog == null ? Match.Empty : Regex.Match(catalog, @"/Pages\s+(\d+)\s+0\s+R");
+            if (!pages.Success) return -1;
+            int number = int.Parse(pages.Groups[1].Value, CultureInfo.InvariantCulture);
+            while (true)
+            {
+                string node = LastDefinition(pdf, number);
+                if (node == null) return -1;
+                if (!Regex.IsMatch(node, @"/Type\s*/Pages\b")) return number;
+                var kid = Regex.Match(node, @"/Kids\s*\[\s*(\d+)\s+0\s+R");
+                if (!kid.Success) return -1;
+                number = int.Parse(kid.Groups[1].Value, CultureInfo.InvariantCulture);
+            }
+        }
+
+        private static int ResourcesHolder(string pdf, string page, int pageNumber)
+        {
+            // Walks up /Parent to the nearest node with /Resources, or gives the page itself.
+            string node = page;
+            while (true)
+            {
+                var parent = Regex.Match(node, @"/Parent\s+(\d+)\s+0\s+R");
+                if (!parent.Success) return pageNumber;
+                int number = int.Parse(parent.Groups[1].Value, CultureInfo.InvariantCulture);
+                node = LastDefinition(pdf, number);
+                if (node == null) return pageNumber;
+                if (Regex.IsMatch(node, @"/Resources\b")) return number;
+            }
         }
 
         private static string LastDefinition(string pdf, int number)
