@@ -390,7 +390,8 @@ namespace OBLEBEX
                     }
                     string pdf = null;
                     try { pdf = PhotoImport.Prepare(picked); }
-                    catch (Exception ex) when (ex is System.IO.IOException || ex is UnauthorizedAccessException) { skipped.Add(System.IO.Path.GetFileName(picked) + ": " + ex.Message); continue; }
+                    catch (Exception ex) when (ex is System.IO.IOException || ex is UnauthorizedAccessException
+                        || ex is ArgumentException || ex is OutOfMemoryException || ex is InvalidOperationException) { skipped.Add(System.IO.Path.GetFileName(picked) + ": " + ex.Message); continue; }
                     if (pdf == null) skipped.Add(System.IO.Path.GetFileName(picked) + ": not a PDF or a picture");
                     else sources.Add(new KeyValuePair<string, string>(System.IO.Path.GetFileName(picked), pdf));
                 }
