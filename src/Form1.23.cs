@@ -446,8 +446,8 @@ namespace OBLEBEX
                     Text = isEnd ? "Time the car came back (untick if unknown):" : "Time the driver took the car (untick if unknown):"
                 };
 
-                // With no stored time, the picker starts on the current minute and stays ticked,
-                // so saving without unticking it records that minute.
+                // With no stored time, the picker starts on the current minute but unticked,
+                // so saving without ticking it keeps the time unknown.
                 var time = new DateTimePicker
                 {
                     Format = DateTimePickerFormat.Custom,
@@ -457,7 +457,7 @@ namespace OBLEBEX
                     Location = new Point(14, 180),
                     Width = 160,
                     Value = DateTime.Today.Add(existing ?? NowToMinute()),
-                    Checked = true
+                    Checked = existing.HasValue
                 };
 
                 var note = new Label
