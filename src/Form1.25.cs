@@ -607,7 +607,8 @@ namespace OBLEBEX
                         {
                             picture = PhotoImport.Prepare(path);
                         }
-                        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException
+                            || ex is ArgumentException || ex is OutOfMemoryException || ex is InvalidOperationException)
                         {
                             unreadable.Add(Path.GetFileName(path) + ": " + ex.Message);
                             continue;
