@@ -1,10 +1,11 @@
 /*
- * Repeats of Form1 members, kept out of the build (see README): each part here is a second copy
- * of something another Form1 file holds, written against members that don't exist or that the
- * kept copy replaces. The kept copies are Form1.cs's db and repositories, Form1.26.cs's
- * WorkspaceBackColor and LicenseColumns, Form1.23.cs's Leases, the lazy Accounts, Tolls,
- * Categories and Parties of Form1.9.cs and Form1.22.cs, Form1.22.cs's CreateCategoryTab building
- * Form1.34.cs's CategoryEditor, and Form1.22.cs's Lease Update tab.
+ * Repeats of Form1 members, kept out of the build (see README): each part here is a second copy of
+ * something another Form1 file holds, written against members that don't exist or that the kept
+ * copy replaces. The kept copies are Form1.cs's db and repositories, Form1.Shared.cs's
+ * WorkspaceBackColor and LicenseColumns, Form1.Parties.cs's Leases, the lazy Accounts, Tolls,
+ * Categories and Parties of Form1.LeasePayments.cs and Form1.InspectionsAndSettings.cs,
+ * Form1.InspectionsAndSettings.cs's CreateCategoryTab building Form1.CategoryEditor.cs's
+ * CategoryEditor, and Form1.InspectionsAndSettings.cs's Lease Update tab.
  */
 namespace OBLEBEX
 {
@@ -20,7 +21,7 @@ using OBLEBEX.Documents;
 
 public partial class Form1 : Form
 {
-        // ── From Form1.10.cs ──────────────────────────────────────────────────────────────────
+        // ── From Form1.TollCredits.cs ────────────────────────────────────────────────────────────
         /// <summary>
         /// Accounts and Tolls are written in pairs for each credit, while Categories and Parties
         /// only supply lookups; all four are used inside TryDbOperation callbacks.
@@ -30,7 +31,7 @@ public partial class Form1 : Form
         private ICategoryRepository Categories { get; }
         private IPartyRepository Parties { get; }
 
-        // ── From Form1.Pages.cs ───────────────────────────────────────────────────────────────
+        // ── From Form1.CarsAndDrivers.cs ─────────────────────────────────────────────────────────
         /// <summary>
         /// Created on first use by Db from the application config, or set by UseServer; it is
         /// static, so every Form1 shares the same store.
@@ -67,7 +68,7 @@ public partial class Form1 : Form
             get { return (ILeaseRepository)RepositoryFor(Tables.Leases); }
         }
 
-        // ── From Form1.22.cs: the Category tab as first written ───────────────────────────────
+        // ── From Form1.InspectionsAndSettings.cs: the Category tab as first written ──────────────
         /// <summary>
         /// Builds the category settings tab: an entry form at the top, a header with Move and
         /// Delete, and a tree below. reload rebuilds both the tree and the parent list from the
