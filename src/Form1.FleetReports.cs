@@ -201,7 +201,7 @@ namespace OBLEBEX
 				{
 					// Builds the car label from the non-blank parts only, trimmed; "2019", " Ford
 					// " and null give "2019 Ford".
-					string car = string.Join(" ", new string[3]
+					string car = string.Join(" ", new string[]
 					{
 						row.Year,
 						row.Make,
@@ -241,7 +241,7 @@ namespace OBLEBEX
 	{
 		// The given lease comes first, followed by its same-day leases, and each candidate gets
 		// one button.
-		List<DriverAtTime> candidates = new DriverAtTime[1] { lease }.Concat(lease.SameDay).ToList();
+		List<DriverAtTime> candidates = new DriverAtTime[] { lease }.Concat(lease.SameDay).ToList();
 		List<LeaseDriver> driverList = drivers.ToList();
 		Func<DriverAtTime, string> driverName = delegate(DriverAtTime l)
 		{

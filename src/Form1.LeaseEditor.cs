@@ -275,9 +275,9 @@ namespace OBLEBEX
 				base.AutoSizeMode = AutoSizeMode.GrowAndShrink;
 				// Only the editable inputs get the font here; the read-only boxes get theirs in
 				// ReadOnlyBox.
-				foreach (Control item in new Control[10] { carBox, driverBox, mileage, rate, start, end, startTime, endTime, noDeductible, noDeductibleFee })
+				foreach (Control control in new Control[] { carBox, driverBox, mileage, rate, start, end, startTime, endTime, noDeductible, noDeductibleFee })
 				{
-					item.Font = new Font("Segoe UI", 10f);
+					control.Font = new Font("Segoe UI", 10f);
 				}
 				TableLayoutPanel tableLayoutPanel = new TableLayoutPanel
 				{
@@ -337,10 +337,10 @@ namespace OBLEBEX
 					// 25.5 as "25.5".
 					if (!loading && noDeductible.Checked && noDeductibleFee.Text.Trim().Length == 0 && UsualNoDeductibleFee != null)
 					{
-						decimal? num = UsualNoDeductibleFee();
-						if (num.HasValue && num.Value > 0m)
+						decimal? usualFee = UsualNoDeductibleFee();
+						if (usualFee.HasValue && usualFee.Value > 0m)
 						{
-							noDeductibleFee.Text = num.Value.ToString("0.##", CultureInfo.CurrentCulture);
+							noDeductibleFee.Text = usualFee.Value.ToString("0.##", CultureInfo.CurrentCulture);
 						}
 					}
 					RaiseChanged();
@@ -409,7 +409,7 @@ namespace OBLEBEX
 				int? driverId = SelectedDriver?.DriverId;
 				// Saves and restores the flag rather than resetting it to false, so this can run
 				// in the middle of a load without ending it early.
-				bool flag = loading;
+				bool wasLoading = loading;
 				loading = true;
 				cars = newCars;
 				drivers = newDrivers;
@@ -418,7 +418,7 @@ namespace OBLEBEX
 				driverBox.Items.Clear();
 				driverBox.Items.AddRange(drivers.Cast<object>().ToArray());
 				Select(carId, driverId);
-				loading = flag;
+				loading = wasLoading;
 			}
 
 			/// <summary>
@@ -470,8 +470,7 @@ namespace OBLEBEX
 
 			public void SetEditable(bool editable)
 			{
-				Control[] array = new Control[8] { carBox, driverBox, mileage, rate, start, end, startTime, endTime };
-				foreach (Control control in array)
+				foreach (Control control in new Control[] { carBox, driverBox, mileage, rate, start, end, startTime, endTime })
 				{
 					control.Enabled = editable;
 				}

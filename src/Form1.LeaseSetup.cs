@@ -41,13 +41,13 @@ public partial class Form1 : Form
 	/// </summary>
 	private static void PaintSpace(DataGridViewCell cell, AdminInformation.CompanySize size)
 	{
-		decimal? num = SpacePercent(size);
-		if (num.HasValue)
+		decimal? percent = SpacePercent(size);
+		if (percent.HasValue)
 		{
-			cell.Style.BackColor = ((!(num >= 95m)) ? ((!(num >= 80m)) ? Color.FromArgb(200, 230, 201) : Color.FromArgb(255, 224, 178)) : Color.FromArgb(255, 205, 210));
+			cell.Style.BackColor = ((!(percent >= 95m)) ? ((!(percent >= 80m)) ? Color.FromArgb(200, 230, 201) : Color.FromArgb(255, 224, 178)) : Color.FromArgb(255, 205, 210));
 			// A null font makes the cell inherit its font again, so a cell that was bold turns
 			// plain once its value drops below 80.
-			cell.Style.Font = ((!(num >= 80m)) ? null : new Font("Segoe UI", 9f, FontStyle.Bold));
+			cell.Style.Font = ((!(percent >= 80m)) ? null : new Font("Segoe UI", 9f, FontStyle.Bold));
 		}
 	}
 
@@ -58,10 +58,10 @@ public partial class Form1 : Form
 	/// </summary>
 	private static List<string> NearlyFullDatabases()
 	{
-		List<string> list = new List<string>();
+		List<string> nearlyFull = new List<string>();
 		if (Server == null || !Server.User.IsSuperAdmin)
 		{
-			return list;
+			return nearlyFull;
 		}
 		try
 		{
@@ -75,12 +75,12 @@ public partial class Form1 : Form
 				// Companies that report a Problem, and companies that are not active, are skipped.
 				if (size.Problem == null && active.Contains(size.CompanyCode))
 				{
-					decimal? num = SpacePercent(size);
+					decimal? percent = SpacePercent(size);
 					// A null percentage compares as false here, so a company without a known size
 					// is never listed.
-					if (num >= 80m)
+					if (percent >= 80m)
 					{
-						list.Add(size.CompanyCode + ": " + SpaceText(size, invariant));
+						nearlyFull.Add(size.CompanyCode + ": " + SpaceText(size, invariant));
 					}
 				}
 			}
@@ -88,7 +88,7 @@ public partial class Form1 : Form
 		catch (RemoteDataException)
 		{
 		}
-		return list;
+		return nearlyFull;
 	}
 
 	/// <summary>
@@ -96,10 +96,10 @@ public partial class Form1 : Form
 	/// </summary>
 	private void WarnAboutDatabaseSpace()
 	{
-		List<string> list = NearlyFullDatabases();
-		if (list.Count != 0)
+		List<string> nearlyFull = NearlyFullDatabases();
+		if (nearlyFull.Count != 0)
 		{
-			MessageBox.Show(this, "These company databases are running out of space:\r\n\r\n" + string.Join("\r\n", list) + "\r\n\r\nGive them more space in Azure (the database's size), or ask the company to clean up. Admin > Information shows all of them.", "Database space", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+			MessageBox.Show(this, "These company databases are running out of space:\r\n\r\n" + string.Join("\r\n", nearlyFull) + "\r\n\r\nGive them more space in Azure (the database's size), or ask the company to clean up. Admin > Information shows all of them.", "Database space", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 		}
 	}
 
@@ -202,7 +202,7 @@ public partial class Form1 : Form
 			Location = new Point(392, 520),
 			Size = new Size(352, 20)
 		};
-		box.Controls.AddRange(new Control[13]
+		box.Controls.AddRange(new Control[]
 		{
 			intro, status, scan, example, blankLabel, blanks, insert, help, text, preview,
 			trySave, remove, note
@@ -212,10 +212,10 @@ public partial class Form1 : Form
 		// enabled only while the box is empty, so it can never overwrite typed text.
 		Action show = delegate
 		{
-			bool flag = !string.IsNullOrWhiteSpace(saved);
-			status.Text = (flag ? "Every new lease is printed from this wording." : "No wording saved: new leases use the lease template below.");
-			status.ForeColor = (flag ? Color.FromArgb(46, 125, 50) : Color.DimGray);
-			remove.Enabled = flag;
+			bool hasWording = !string.IsNullOrWhiteSpace(saved);
+			status.Text = (hasWording ? "Every new lease is printed from this wording." : "No wording saved: new leases use the lease template below.");
+			status.ForeColor = (hasWording ? Color.FromArgb(46, 125, 50) : Color.DimGray);
+			remove.Enabled = hasWording;
 			example.Enabled = text.TextLength == 0;
 		};
 		// If loading fails, saved stays null and the page shows the "no wording saved" state with
@@ -292,8 +292,8 @@ public partial class Form1 : Form
 		trySave.Click += delegate
 		{
 			string wording = text.Text;
-			List<string> list = LeaseWording.UnknownBlanks(wording);
-			if (list.Count > 0 && MessageBox.Show(this, "These are in square brackets but aren't blanks the program can fill, so they will be printed as they are:\r\n\r\n" + string.Join("   ", list) + "\r\n\r\nSave anyway?", "Lease wording", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
+			List<string> unknown = LeaseWording.UnknownBlanks(wording);
+			if (unknown.Count > 0 && MessageBox.Show(this, "These are in square brackets but aren't blanks the program can fill, so they will be printed as they are:\r\n\r\n" + string.Join("   ", unknown) + "\r\n\r\nSave anyway?", "Lease wording", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
 			{
 				return;
 			}
@@ -392,16 +392,16 @@ public partial class Form1 : Form
 	/// </summary>
 	private void OfferLeaseSetup()
 	{
-		bool flag;
+		bool offer;
 		try
 		{
-			flag = string.IsNullOrEmpty(Db.Company.GetSetting(LeaseSetupAsked)) && CompanyTemplates.GetWording(Db) == null && !CompanyTemplates.HasOwn(Db, CompanyTemplates.Kind.Lease);
+			offer = string.IsNullOrEmpty(Db.Company.GetSetting(LeaseSetupAsked)) && CompanyTemplates.GetWording(Db) == null && !CompanyTemplates.HasOwn(Db, CompanyTemplates.Kind.Lease);
 		}
 		catch (Exception)
 		{
-			flag = false;
+			offer = false;
 		}
-		if (!flag)
+		if (!offer)
 		{
 			return;
 		}
@@ -455,7 +455,7 @@ public partial class Form1 : Form
 			};
 			return button;
 		};
-		dialog.Controls.AddRange(new Control[5]
+		dialog.Controls.AddRange(new Control[]
 		{
 			heading,
 			message,
@@ -508,14 +508,14 @@ public partial class Form1 : Form
 	/// </summary>
 	private string ScanLeaseToPdf(bool feeder)
 	{
-		List<byte[]> list = ScanSignedPages(feeder, "Lease wording", "your lease");
-		if (list == null || list.Count == 0)
+		List<byte[]> pages = ScanSignedPages(feeder, "Lease wording", "your lease");
+		if (pages == null || pages.Count == 0)
 		{
 			return null;
 		}
-		string text = Path.Combine(Path.GetTempPath(), "ObleBex scanned lease " + DateTime.Now.ToString("HHmmss") + ".pdf");
-		File.WriteAllBytes(text, ImagePdf.Create(list, "Scanned lease"));
-		return text;
+		string pdfPath = Path.Combine(Path.GetTempPath(), "ObleBex scanned lease " + DateTime.Now.ToString("HHmmss") + ".pdf");
+		File.WriteAllBytes(pdfPath, ImagePdf.Create(pages, "Scanned lease"));
+		return pdfPath;
 	}
 
 	/// <summary>
@@ -536,32 +536,32 @@ public partial class Form1 : Form
 		}
 		// Pages are ordered by file name, ignoring case, character by character. So "page10.jpg"
 		// comes before "page2.jpg".
-		List<string> list = dialog.FileNames.OrderBy((string f) => f, StringComparer.OrdinalIgnoreCase).ToList();
-		if (list.Count == 1)
+		List<string> files = dialog.FileNames.OrderBy((string f) => f, StringComparer.OrdinalIgnoreCase).ToList();
+		if (files.Count == 1)
 		{
-			return list[0];
+			return files[0];
 		}
-		if (list.Any((string f) => f.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)))
+		if (files.Any((string f) => f.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)))
 		{
 			MessageBox.Show(this, "Choose one PDF, or photos of the pages (not both).", "Lease wording", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 			return null;
 		}
-		List<byte[]> list2 = new List<byte[]>();
-		foreach (string item in list)
+		List<byte[]> pictures = new List<byte[]>();
+		foreach (string file in files)
 		{
 			// PhotoImport.Prepare gives a path whose bytes go into the PDF, or null. One file that
 			// isn't a picture cancels the whole choice.
-			string text = PhotoImport.Prepare(item);
-			if (text == null)
+			string picture = PhotoImport.Prepare(file);
+			if (picture == null)
 			{
-				MessageBox.Show(this, "This isn't a picture: " + Path.GetFileName(item), "Lease wording", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+				MessageBox.Show(this, "This isn't a picture: " + Path.GetFileName(file), "Lease wording", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 				return null;
 			}
-			list2.Add(File.ReadAllBytes(text));
+			pictures.Add(File.ReadAllBytes(picture));
 		}
-		string text2 = Path.Combine(Path.GetTempPath(), "ObleBex lease photos " + DateTime.Now.ToString("HHmmss") + ".pdf");
-		File.WriteAllBytes(text2, ImagePdf.Create(list2, "Lease photos"));
-		return text2;
+		string pdfPath = Path.Combine(Path.GetTempPath(), "ObleBex lease photos " + DateTime.Now.ToString("HHmmss") + ".pdf");
+		File.WriteAllBytes(pdfPath, ImagePdf.Create(pictures, "Lease photos"));
+		return pdfPath;
 	}
 
 	/// <summary>

@@ -58,7 +58,7 @@ namespace OBLEBEX
 					Width = 120,
 					Margin = new Padding(14, 6, 0, 0)
 				};
-				zoom.Items.AddRange(new object[5] { "Whole page", "50%", "75%", "100%", "150%" });
+				zoom.Items.AddRange(new object[] { "Whole page", "50%", "75%", "100%", "150%" });
 				Button close = Button("Close", SystemColors.Control, Color.Black, 90);
 				printerLabel = new Label
 				{
@@ -66,7 +66,7 @@ namespace OBLEBEX
 					ForeColor = Color.FromArgb(84, 110, 122),
 					Margin = new Padding(14, 10, 0, 0)
 				};
-				flowLayoutPanel.Controls.AddRange(new Control[7] { print, previousButton, pageLabel, nextButton, zoom, close, printerLabel });
+				flowLayoutPanel.Controls.AddRange(new Control[] { print, previousButton, pageLabel, nextButton, zoom, close, printerLabel });
 				preview = new PrintPreviewControl
 				{
 					Dock = DockStyle.Fill,
@@ -103,7 +103,7 @@ namespace OBLEBEX
 					{
 						// Index 0 is never used from this array, because "Whole page" turns
 						// AutoZoom on; setting Zoom for the other entries switches AutoZoom off.
-						preview.Zoom = new double[5] { 0.0, 0.5, 0.75, 1.0, 1.5 }[zoom.SelectedIndex];
+						preview.Zoom = new double[] { 0.0, 0.5, 0.75, 1.0, 1.5 }[zoom.SelectedIndex];
 					}
 				};
 				zoom.SelectedIndex = 0;
