@@ -564,8 +564,8 @@ namespace OBLEBEX.Data
             using (SqlConnection connection = Open())
             {
                 // The car is never changed here, so CheckEdit receives saved.CarId and only checks
-                // days outside the saved range and their edges. When the lease is missing, the check is skipped
-                // and the -1 below reports it.
+                // days outside the saved range and their edges. When the lease is missing, the
+                // check is skipped and the -1 below reports it.
                 CarAndDates saved = SavedCarAndDates(connection, leaseId);
                 if (saved != null)
                 {
