@@ -209,7 +209,7 @@ namespace OBLEBEX.Documents
                 }
 
                 if (marks != null && !marks.IsEmpty)
-                    WriteMarks(pdf, output, offsets, ref next, marks);
+                    WriteMarks(pdf, root, output, offsets, ref next, marks);
 
                 long xrefOffset = output.Position;
                 var xref = new StringBuilder("xref\n");
@@ -234,11 +234,11 @@ namespace OBLEBEX.Documents
 
         // Draws the requested strokes and text lines on the template's first page,
         // in a content stream of their own with a bold font added to its resources.
-        private static void WriteMarks(string pdf, Stream output, SortedDictionary<int, long> offsets, ref int next, PageMarks marks)
+        private static void WriteMarks(string pdf, string root, Stream output, SortedDictionary<int, long> offsets, ref int next, PageMarks marks)
         {
             // The first page is found by following the first kid of each page tree node down
             // from the catalog's /Pages.
-            int pageNumber = FirstPage(pdf);
+            int pageNumber = FirstPage(pdf, root);
             if (pageNumber < 0)
                 throw new InvalidOperationException("The lease template's first page wasn't found, so the no-deductible note can't be added.");
             // LastDefinition returns the newest definition, so an earlier update to the page is
@@ -349,13 +349,13 @@ namespace OBLEBEX.Documents
                 "/Resources<</Font<<" + entry + ">>>>");
         }
 
-        private static int FirstPage(string pdf)
+        private static int FirstPage(string pdf, string root)
         {
-            // Starts at the newest trailer's catalog and takes the first kid of each /Pages node
-            // until a node that isn't a /Pages node is reached. Returns -1 when the chain breaks.
-            var trailer = Regex.Matches(pdf, @"trailer\s*<<(.*?)>>\s*(?:%[^\r\n]*\s*)*startxref", RegexOptions.Singleline).Cast<Match>().LastOrDefault();
-            var root = trailer == null ? Match.Empty : Regex.Match(trailer.Groups[1].Value, @"/Root\s+(\d+)\s+0\s+R");
-            string catalog = root.Success ? LastDefinition(pdf, int.Parse(root.Groups[1].Value, CultureInfo.InvariantCulture)) : null;
+            // Starts at the catalog that the newest trailer's /Root names and takes the first kid
+            // of each /Pages node until a node that isn't a /Pages node is reached. Returns -1
+            // when the chain breaks.
+            var catalogNumber = Regex.Match(root, @"^\d+");
+            string catalog = catalogNumber.Success ? LastDefinition(pdf, int.Parse(catalogNumber.Value, CultureInfo.InvariantCulture)) : null;
             var pages = catalog == null ? Match.Empty : Regex.Match(catalog, @"/Pages\s+(\d+)\s+0\s+R");
             if (!pages.Success) return -1;
             int number = int.Parse(pages.Groups[1].Value, CultureInfo.InvariantCulture);
