@@ -123,6 +123,8 @@ namespace OBLEBEX.Devices
                 }
                 catch (WebException ex)
                 {
+                    // An error answer keeps its connection until it is closed, retried or not.
+                    using var answer = ex.Response;
                     int status = Status(ex);
                     if (status == 503 && attempt < 10)
                     {
@@ -158,6 +160,8 @@ namespace OBLEBEX.Devices
                 }
                 catch (WebException ex)
                 {
+                    // An error answer keeps its connection until it is closed, retried or not.
+                    using var answer = ex.Response;
                     var status = Status(ex);
                     if (status == 404 || status == 410) break;
                     if (status == 503)
@@ -204,7 +208,7 @@ namespace OBLEBEX.Devices
                         return "The document feeder's cover is open.";
                 }
             }
-            catch (WebException) { }
+            catch (WebException ex) { using (ex.Response) { } }
             catch (IOException) { }
             return "The scanner refused the scan. It may be busy (e.g. copying or another scan). Wait a moment and click Scan again.";
         }
@@ -213,7 +217,7 @@ namespace OBLEBEX.Devices
         private static void Cancel(string job)
         {
             try { using (Request(job, "DELETE").GetResponse()) { } }
-            catch (WebException) { }
+            catch (WebException ex) { using (ex.Response) { } }
         }
 
         private static HttpWebRequest Request(string url, string method)
